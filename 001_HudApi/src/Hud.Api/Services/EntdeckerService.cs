@@ -1,0 +1,87 @@
+using System.Text.Json;
+
+namespace Hud.Api;
+
+public sealed record EntdeckerQuest(
+    string Status, string ImageUrl, int RadiusM, string Difficulty,
+    long Reward, long RewardNow,
+    DateTimeOffset? ExpiresAt, DateTimeOffset? HintAvailableAt, bool HintUnlocked, float? Heat,
+    DateTimeOffset? FoundAt, string PlaceName, int HintCostPct, int? Finds,
+    string FailReason, DateTimeOffset? StartedAt)
+{
+    /// <summary>Wechselt mit jedem neuen Ziel.</summary>
+    public string Schluessel => $"{ImageUrl}|{ExpiresAt?.ToUnixTimeSeconds()}";
+}
+
+public sealed record EntdeckerData(bool Loaded, EntdeckerQuest? Quest, IReadOnlyList<string> AvailableTypes)
+{
+    public static readonly EntdeckerData Empty = new(false, null, Array.Empty<string>());
+}
+
+public sealed class EntdeckerService : PeriodicService
+{
+    private volatile bool _busy;
+
+    public EntdeckerData State => _state;
+    public bool Busy => _busy;
+
+    private volatile EntdeckerData _state = EntdeckerData.Empty;
+    private long _letzterAbruf = -60_000;
+
+    public EntdeckerService(BfClient api, Func<bool> auth) : base(api, auth, 5000) { }
+
+    protected override async Task Tick(CancellationToken ct)
+    {
+        var aktiv = _state.Quest?.Status == "active";
+        var frueh = Environment.TickCount64 - Interlocked.Read(ref _letzterAbruf) < 29_000;
+        if (!aktiv && frueh) return;
+        Interlocked.Exchange(ref _letzterAbruf, Environment.TickCount64);
+        var d = await Api.V2<JsonElement>("/me/quest", ct: ct).ConfigureAwait(false);
+        _state = Lies(d);
+    }
+
+    internal static EntdeckerData Lies(JsonElement d)
+    {
+        var avail = J.A(d, "available_types").Select(t => t.ValueKind == JsonValueKind.String ? t.GetString() ?? "" : "")
+                     .Where(t => t.Length > 0).ToList();
+        EntdeckerQuest? quest = null;
+        var aktiv = J.O(d, "explorer").ValueKind == JsonValueKind.Object ? d : J.O(d, "active");
+        var cont = J.O(aktiv, "explorer");
+        if (cont.ValueKind != JsonValueKind.Object)
+            return new EntdeckerData(true, null, avail);
+        var typ = J.S(aktiv, "type");
+        if (!string.IsNullOrEmpty(typ) && typ != "explorer")
+            return new EntdeckerData(true, null, avail);
+        float? heat = J.O(cont, "heat").ValueKind == JsonValueKind.Number ? (float)Math.Clamp(J.D(cont, "heat"), 0d, 1d) : null;
+        var reward = (long)J.D(cont, "reward");
+        var status = J.S(aktiv, "status");
+        quest = new EntdeckerQuest(
+            string.IsNullOrEmpty(status) ? "active" : status,
+            J.S(cont, "image_url"), J.NI(cont, "radius_m") ?? 0, J.S(cont, "difficulty"),
+            reward,
+            J.O(cont, "reward_now").ValueKind == JsonValueKind.Number ? (long)J.D(cont, "reward_now") : reward,
+            J.T(cont, "expires_at"), J.T(cont, "hint_available_at"),
+            J.B(cont, "hint_unlocked"), heat, J.T(cont, "found_at"),
+            J.S(cont, "place_name"), J.NI(cont, "hint_cost_pct") ?? 30,
+            J.NI(cont, "finds_total") ?? J.NI(cont, "found_count"),
+            J.S(cont, "fail_reason") is { Length: > 0 } fr ? fr : J.S(aktiv, "reason"),
+            J.T(cont, "started_at") ?? J.T(aktiv, "started_at"));
+        return new EntdeckerData(true, quest, avail);
+    }
+
+    public override void ClearState() { _state = EntdeckerData.Empty; }
+
+    private async Task<string?> Tu(Func<Task> fn)
+    {
+        if (_busy) return null;
+        _busy = true;
+        try { await fn().ConfigureAwait(false); Neu(); return null; }
+        catch (Exception ex) { var (msg, code) = J.Fehler(ex); return code switch { "no_place" => "Gerade ist kein neuer Ort frei. Versuch es später noch einmal.", "too_early" => "Der Hinweis lässt sich noch nicht freischalten.", _ => msg }; }
+        finally { _busy = false; }
+    }
+
+    public Task<string?> Wuerfeln() => Tu(() => Api.V2<JsonElement>("/me/quest", HttpMethod.Post, new { type = "explorer" }));
+    public Task<string?> Hinweis() => Tu(() => Api.V2<JsonElement>("/me/quest/hints", HttpMethod.Post));
+
+    public void Neu() { Interlocked.Exchange(ref _letzterAbruf, -60_000); RefreshNow(); }
+}
