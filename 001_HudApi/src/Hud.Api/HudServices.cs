@@ -216,7 +216,7 @@ public sealed class TeamService : PeriodicService
         string actingSteam) =>
         Tu(() => Api.Bf<JsonElement>("/admin/bans", HttpMethod.Post,
             new { steamId, hours, permanent, reason },
-            acting: true, extra: new Dictionary<string, string> { ["X-Acting-Steam"] = actingSteam }));
+            acting: true, headers: new Dictionary<string, string> { ["X-Acting-Steam"] = actingSteam }));
 
     /// <summary>Eintrag der Nutzerliste.</summary>
     public sealed record StaffUser(string SteamId, string Name);

@@ -57,7 +57,7 @@ public sealed class ServerService : PeriodicService
 
     protected override async Task Tick(CancellationToken ct)
     {
-        var s = await Api.Bf<StatusResponse>("/public/status", anon: true, ct: ct).ConfigureAwait(false);
+        var s = await Api.Bf<StatusResponse>("/public/status", ct: ct).ConfigureAwait(false);
         _state = new ServerData(s.Online, s.Max, s.Up, s.NextRestartAt, Loaded: true);
     }
 

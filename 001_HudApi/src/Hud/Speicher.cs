@@ -83,7 +83,12 @@ public sealed class Einstellungen
     public Dictionary<string, uint[]> PanelTasten { get; set; } = new();
     public List<string> FxAus { get; set; } = new();
     public float MinimapGroesse { get; set; } = 210f;
+    /// <summary>Gewählte Sprachgeräte (leer = Windows-Standard).</summary>
+    public string MikroGeraet { get; set; } = "";
+    public string AusgabeGeraet { get; set; } = "";
     public int MinimapReichweite { get; set; } = 300;
+
+    public void SetDevice(bool capture, string id) { if (capture) MikroGeraet = id; else AusgabeGeraet = id; }
 
     private static string Datei => Speicher.Pfad("settings.json");
 

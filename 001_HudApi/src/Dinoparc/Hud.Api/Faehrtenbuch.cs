@@ -28,6 +28,15 @@ public sealed record Faehrtenbuch(
     public static readonly string[] Kategorien = { "walk", "swim", "flight" };
 }
 
+public sealed record FbDino(string DinoId, string Name, string Species, string Status, bool Active);
+/// <summary>Strecke einer Kategorie in Metern, mit Rang der Woche und gesamt.</summary>
+public sealed record FbBereich(double WeekM, double TotalM, int? RankWeek, int? RankTotal);
+public sealed record FbMeilenstein(string Id, double Km, long Points, DateTimeOffset? ReachedAt);
+public sealed record FbPunkt(float X, float Y, string Kind);
+public sealed record FbTitel(string Category, int Place, string Title, string PlayerName, string DinoName, string Species, bool Mine);
+/// <summary>Ein eben erreichter Meilenstein (für „Nach dem Spiel“).</summary>
+public sealed record FbNeu(string DinoName, string Category, double Km, long Points);
+
 public sealed record FbRangZeile(
     int Rank,
     string DinoId,

@@ -32,7 +32,7 @@ public sealed class DinoService : PeriodicService
             (me.PrimeProgress ?? new())
                 .Where(kv => kv.Value != null && kv.Value.Need > 0)
                 .ToDictionary(kv => kv.Key, kv => new PrimeFortschritt(kv.Value.Done, kv.Value.Need)),
-            me.Hunger, me.Thirst, me.HungerCur, me.HungerMax, me.ThirstCur, me.ThirstMax);
+            me.Hunger, me.Thirst, me.HungerCur, me.HungerMax, me.ThirstCur, me.ThirstMax, true);
     }
 
     public override void ClearState() { _state = DinoData.Empty; }

@@ -11,6 +11,10 @@ namespace Hud.Api;
 
 // ============================================================= TELEPORT-MENÜ
 
+/// <summary>Ein Teleport-Ziel aus `/teleports` (Weltkoordinaten).</summary>
+public sealed record Teleport(string Id, string Name, int Number, float X, float Y, bool Water,
+    bool PatenReturn = false, long Price = 0, long CooldownMs = 0, bool CanUse = true);
+
 /// <summary>Teleport-Ziele und Punktestand, periodisch vom Server geholt.</summary>
 public sealed class TeleportsService : PeriodicService
 {
@@ -59,6 +63,10 @@ public sealed class TeleportsService : PeriodicService
     private sealed record Dto(List<Teleport>? Teleports, int? Points);
     private sealed record UseDto(bool Ok, int? Points, string? Warning);
 }
+
+/// <summary>Eine Overlay-Zone der Karte (Polygon in Weltkoordinaten), z. B. ein Revier.</summary>
+public sealed record Zone(string Id, string Type, string Name, IReadOnlyList<ZonePoint> Points);
+public sealed record ZonePoint(float X, float Y);
 
 /// <summary>Fraktions-Reviere: welcher Fraktion welche Map-Zone gehört
 /// (Zone-Id zu Fraktionsname).</summary>

@@ -25,7 +25,7 @@ public sealed class SkinService : PeriodicService
         ("clawsColor",       "Krallen"),
     };
 
-    public SkinService(BfClient api, Func<bool> auth) : base(api, auth, intervallMs: 15000) { }
+    public SkinService(BfClient api, Func<bool> auth) : base(api, auth, intervalMs: 15000) { }
 
     protected override async Task Tick(CancellationToken ct)
     {

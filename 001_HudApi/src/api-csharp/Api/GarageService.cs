@@ -17,7 +17,7 @@ public sealed class GarageService : PeriodicService
 
     protected override async Task Tick(CancellationToken ct)
     {
-        var g = await Api.Bf<JsonElement>("/me/garage", cancellationToken: ct).ConfigureAwait(false);
+        var g = await Api.Bf<JsonElement>("/me/garage", ct: ct).ConfigureAwait(false);
         var slots = new List<GarageSlotD>();
         var jetzt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
         if (g.TryGetProperty("slots", out var arr) && arr.ValueKind == JsonValueKind.Array)
@@ -55,7 +55,7 @@ public sealed class GarageService : PeriodicService
         Wuerfen(g);
         try
         {
-            var b = await Api.Bf<JsonElement>("/me/garage/names", cancellationToken: ct).ConfigureAwait(false);
+            var b = await Api.Bf<JsonElement>("/me/garage/names", ct: ct).ConfigureAwait(false);
             if (b.TryGetProperty("names", out var nn) && nn.ValueKind == JsonValueKind.Object)
                 foreach (var p in nn.EnumerateObject()) namen[p.Name] = p.Value.GetString() ?? "";
             Wuerfen(b);

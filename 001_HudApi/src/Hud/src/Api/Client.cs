@@ -36,7 +36,7 @@ public sealed class BfClient
 
     public static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
 
-    public async Task<T?> Bf<T>(string path, HttpMethod? method = null, object? body = null, bool raw = false, CancellationToken ct = default, IReadOnlyDictionary<string, string>? headers = null)
+    public async Task<T?> Bf<T>(string path, HttpMethod? method = null, object? body = null, bool raw = false, CancellationToken ct = default, IReadOnlyDictionary<string, string>? headers = null, bool acting = false)
     {
         using var req = new HttpRequestMessage(method ?? HttpMethod.Get, Base + (raw ? "" : "/v1") + path);
         req.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));

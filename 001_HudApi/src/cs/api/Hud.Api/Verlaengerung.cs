@@ -21,7 +21,7 @@ public static class Verlaengerung
         var vorher = session.Token;
         try
         {
-            var erg = await api.Bf<Antwort>("/auth/refresh", HttpMethod.Post, auth: true, ct: ct)
+            var erg = await api.Bf<Antwort>("/auth/refresh", HttpMethod.Post, raw: true, ct: ct)
                                .ConfigureAwait(false);
             if (string.IsNullOrEmpty(erg?.Session)) return Ergebnis.Stoerung;
 

@@ -51,7 +51,7 @@ public sealed class PositionsPoll : IDisposable
                 try
                 {
                     var d = await _api.Bf<PositionsResponse>(
-                            "/positions", cancellationToken: _cts.Token)
+                            "/positions", ct: _cts.Token)
                         .ConfigureAwait(false);
 
                     var players = d.Players ?? new();
@@ -67,8 +67,8 @@ public sealed class PositionsPoll : IDisposable
 
                     _state = new PollSnapshot(
                         Me: me,
-                        Others: players,
-                        BlockOthers: me != null
+                        Players: players,
+                        Others: me != null
                             ? players.Where(p => p.SteamId != me.SteamId).ToList()
                             : players,
                         ParkAt: d.ParkAt ?? 0,
@@ -95,7 +95,7 @@ public sealed class PositionsPoll : IDisposable
                     else if (DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()
                                  - _state.LastOk > 30_000
                              && _state.Others.Count > 0)
-                        _state = _state with { Others = new() };
+                        _state = _state with { Others = new List<PollPlayer>() };
 
                     if (status != 401)
                         _state = _state with

@@ -35,7 +35,7 @@ public sealed class PrimeLabelsService : IDisposable
             {
                 try
                 {
-                    var d = await _api.Bf<Dto>("/prime-labels", cancellationToken: _cts.Token)
+                    var d = await _api.Bf<Dto>("/prime-labels", ct: _cts.Token)
                         .ConfigureAwait(false);
                     _labels = (d.Labels ?? new()).Select(v => v ?? "").ToList();
                     break;
