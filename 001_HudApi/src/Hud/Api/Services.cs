@@ -68,6 +68,25 @@ public sealed class TeleportsService : PeriodicService
 public sealed record Zone(string Id, string Type, string Name, IReadOnlyList<ZonePoint> Points);
 public sealed record ZonePoint(float X, float Y);
 
+/// <summary>Overlay-Zonen der Karte (Reviere, PvP, Nistplätze …), periodisch vom Server geholt.</summary>
+public sealed class ZonenService : PeriodicService
+{
+    private volatile IReadOnlyList<Zone> _zonen = Array.Empty<Zone>();
+    public IReadOnlyList<Zone> Zonen => _zonen;
+
+    public ZonenService(BfClient api, Func<bool> auth) : base(api, auth, 120000) { }
+
+    protected override async Task Tick(CancellationToken ct)
+    {
+        Dto r = await Api.Bf<Dto>("/zones", null, null, false, ct).ConfigureAwait(false);
+        _zonen = r.Zones ?? new();
+    }
+
+    public override void ClearState() => _zonen = Array.Empty<Zone>();
+
+    private sealed record Dto(List<Zone>? Zones);
+}
+
 /// <summary>Fraktions-Reviere: welcher Fraktion welche Map-Zone gehört
 /// (Zone-Id zu Fraktionsname).</summary>
 public sealed class ReviereService : PeriodicService

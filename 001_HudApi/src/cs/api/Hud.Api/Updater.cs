@@ -34,9 +34,9 @@ public sealed class Updater : IDisposable
 
     public Updater(string apiBase)
     {
-        // Installiert: Host des eigenen Kanals. Portable Nutzung: die übergebene API-Basis.
+        // Installiert: Host des eigenen Kanals (HUD_FEED setzt ihn um). Portable Nutzung: die übergebene API-Basis.
         var host = Speicher.Installiert
-            ? (Kanal == "test" ? TestBasis : ProdBasis)
+            ? (Environment.GetEnvironmentVariable("HUD_FEED")?.TrimEnd('/') ?? (Kanal == "test" ? TestBasis : ProdBasis))
             : apiBase.TrimEnd('/');
         _feedUrl = host + "/overlay/hud-native.json";
     }
