@@ -10,7 +10,7 @@ static class TestUmgebung
     [ModuleInitializer]
     internal static void Setzen()
     {
-        Directory.CreateDirectory(Ordner);
+        Directory.CreateDirectory(Path.Combine(Ordner, "config"));
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Ordner, "config"));
         Environment.SetEnvironmentVariable("HOME", Ordner);
     }

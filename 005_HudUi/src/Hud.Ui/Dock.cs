@@ -7,6 +7,9 @@ using Vortice.Mathematics;
 
 namespace Hud.Ui
 {
+    /// <summary>Ein Eintrag der Dock-Leiste: Ziel-Schlüssel, Text-Schlüssel für I18n, Symbolname; NeueGruppe setzt davor einen Trenner.</summary>
+    public sealed record DockItem(string Key, string LabelKey, string IconName, bool NeueGruppe = false);
+
     /// <summary>Die Dock-Leiste: eine Reihe von Symbolknöpfen, die jeweils ein Ziel an- oder abschalten. Der Stil entscheidet über die Deko der Leiste:
     ///   · NACHTWANDEL: Aura, abgerundete Pille mit Inselrand und Rune-Naht.
     ///   · sonst: schlichte Kachel mit Hairline-Kante und feiner Naht.

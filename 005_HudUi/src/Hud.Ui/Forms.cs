@@ -1,7 +1,7 @@
 using System.Drawing;
 using Vortice.Direct2D1;
 using Vortice.Mathematics;
-using Theme = Hud.Core.Theme;
+using Theme = Hud.Ui.Theme;
 
 namespace Hud.Ui;
 

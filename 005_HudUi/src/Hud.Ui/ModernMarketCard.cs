@@ -68,4 +68,50 @@ public sealed class MarktKarte : Widget
         ctx.DrawText(text, FontRole.Small, new RectangleF(r.X + PadX / 2f, r.Y, w, 16f), farbe);
         return w;
     }
+
+    public override void Draw(UiContext ctx)
+    {
+        var t = ctx.Theme;
+        ctx.FillRounded(Bounds, 10f, Hovered ? new Color4(1, 1, 1, 0.06f) : Deko.KartenBg);
+        ctx.DrawRounded(Bounds, 10f, Kante ?? (Hovered ? t.Accent : Deko.KartenRand), 1f);
+
+        // Kopf: Bild, proportional eingepasst, sonst das Symbol
+        var kopf = new RectangleF(Bounds.X, Bounds.Y, Bounds.Width, KopfH);
+        var img = BildUrl.Length > 0 ? ctx.Images.Get(BildUrl) : null;
+        if (img != null)
+        {
+            var f = MathF.Min(kopf.Width / img.Size.Width, kopf.Height / img.Size.Height);
+            float w = img.Size.Width * f, h = img.Size.Height * f;
+            ctx.Dc.DrawBitmap(img, new Rect(kopf.X + (kopf.Width - w) / 2, kopf.Y + (kopf.Height - h) / 2, w, h),
+                1f, Vortice.Direct2D1.BitmapInterpolationMode.Linear, new Rect(0, 0, img.Size.Width, img.Size.Height));
+        }
+        else Icon.DrawAt(ctx, kopf.X + (kopf.Width - 28) / 2, kopf.Y + (kopf.Height - 28) / 2, 28, IconTone.Accent, IconName);
+
+        // Plaketten oben rechts: Alter, Prime, Elder
+        float rechts = Bounds.Right - 8;
+        if (Alter.Length > 0) rechts -= Plakette(ctx, Alter, rechts, kopf.Y + 8, t.Muted, t.Line) + 4;
+        if (Prime) rechts -= Plakette(ctx, "Prime", rechts, kopf.Y + 8, Theme.FromHex(0xFFD27A), Theme.FromHex(0xFFD27A, 0.5f)) + 4;
+        if (Elder) Plakette(ctx, "Elder", rechts, kopf.Y + 8, t.Accent2, t.Accent);
+
+        float y = kopf.Bottom + 6, tw = Bounds.Width - 2 * PadX;
+        ctx.DrawText(Deko.Kuerzen(ctx, Titel, FontRole.Body, tw), FontRole.Body, new RectangleF(Bounds.X + PadX, y, tw, 20), t.Text);
+        y += 22;
+        foreach (var m in new[] { Meta, Meta2, Meta3 })
+        {
+            if (m.Length == 0) continue;
+            ctx.DrawText(Deko.Kuerzen(ctx, m, FontRole.Small, tw), FontRole.Small, new RectangleF(Bounds.X + PadX, y, tw, 16), t.Muted);
+            y += 17;
+        }
+
+        // Fuß: Preis links, Knopf rechts
+        float fuss = Bounds.Bottom - FussH;
+        ctx.DrawText(Preis, FontRole.Body, new RectangleF(Bounds.X + PadX, fuss + (FussH - 20) / 2, tw, 20), t.Accent2);
+        if (KnopfText.Length == 0) { _knopf = RectangleF.Empty; return; }
+        float kw = ctx.MeasureText(KnopfText, FontRole.Small, float.MaxValue).Width + 2 * PadX;
+        _knopf = new RectangleF(Bounds.Right - PadX - kw, fuss + 6, kw, FussH - 12);
+        var farbe = !KnopfAktiv ? t.Muted : KnopfGefaehrlich ? t.Bad : t.Accent;
+        ctx.FillRounded(_knopf, 7f, new Color4(farbe.R, farbe.G, farbe.B, Pressed && _aufKnopf ? 0.3f : 0.16f));
+        ctx.DrawRounded(_knopf, 7f, farbe, 1f);
+        ctx.DrawText(KnopfText, FontRole.Small, new RectangleF(_knopf.X + PadX, _knopf.Y + (_knopf.Height - 16) / 2, kw, 16), farbe);
+    }
 }

@@ -30,4 +30,22 @@ public sealed class StummHinweis : Widget
         }
         Desired = new System.Drawing.SizeF(maxW + PadX * 2, zeilen * H + (zeilen - 1) * 6);
     }
+
+    public override void Draw(UiContext ctx)
+    {
+        float y = Bounds.Y;
+        if (TonStumm) { Zeile(ctx, I18n.T("voice.tonStummHinweis"), y); y += H + 6; }
+        if (NoclipSperre) Zeile(ctx, I18n.T("voice.noclipHinweis"), y);
+        else if (MikroStumm) Zeile(ctx, I18n.T("voice.mikroStummHinweis"), y);
+    }
+
+    /// <summary>Eine rote Pille mit dem Hinweistext.</summary>
+    private void Zeile(UiContext ctx, string text, float y)
+    {
+        var r = new System.Drawing.RectangleF(Bounds.X, y, Bounds.Width, H);
+        ctx.FillRounded(r, H / 2, new Color4(Rot.R, Rot.G, Rot.B, 0.18f));
+        ctx.DrawRounded(r, H / 2, Rot, 1f);
+        float th = ctx.MeasureText(text, FontRole.Body, float.MaxValue).Height;
+        ctx.DrawText(text, FontRole.Body, new System.Drawing.RectangleF(r.X + PadX, y + (H - th) / 2, r.Width - PadX * 2, th), Rot);
+    }
 }

@@ -68,6 +68,9 @@ public abstract class Container : Widget
 /// <summary>Vertikale Form: Kinder stapeln sich untereinander und nutzen die innere Breite.</summary>
 public sealed class Column : Container
 {
+    /// <summary>Hängt ein Kind an; verkettbar.</summary>
+    public Column Add(Widget w) { Children.Add(w); return this; }
+
     public override void Measure(UiContext ctx, SizeF available)
     {
         var inner = new SizeF(available.Width - 2 * Padding, available.Height);
@@ -98,6 +101,13 @@ public sealed class Column : Container
 public sealed class Row : Container
 {
     public bool Oben;  // Kinder an die Oberkante ziehen
+
+    /// <summary>Hängt ein Kind an; verkettbar.</summary>
+    public Row Add(Widget w) { Children.Add(w); return this; }
+    /// <summary>Hängt mehrere Kinder an; verkettbar.</summary>
+    public Row Has(params Widget[] ws) { Children.AddRange(ws); return this; }
+    /// <summary>Baut die Zeile in einem Zug weiter (Kinder anhängen, Werte setzen); verkettbar.</summary>
+    public Row Also(Action<Row> bau) { bau(this); return this; }
 
     public override void Measure(UiContext ctx, SizeF available)
     {

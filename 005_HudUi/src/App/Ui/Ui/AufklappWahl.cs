@@ -1,3 +1,4 @@
+using System.Drawing;
 namespace Hud.Ui;
 
 // Eine Auswahl-Dropdown: Aktueller Wert + eingebettete Liste. Jede Zahlen-

@@ -1,3 +1,6 @@
+using System.Drawing;
+using System.Numerics;
+using Vortice.Direct2D1;
 namespace Hud.Ui;
 
 // Fortschrittsring beim Looten. Die Leiste muss die Aktion ja nicht selbst

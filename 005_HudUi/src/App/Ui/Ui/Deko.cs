@@ -1,3 +1,4 @@
+using Vortice.Mathematics;
 namespace Hud.Ui;
 
 // Gemeinsame Bausteine für die Karten: Überschriften und gekürzte Texte,

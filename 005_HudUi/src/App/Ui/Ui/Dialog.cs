@@ -1,3 +1,4 @@
+using System.Drawing;
 namespace Hud.Ui;
 
 // Mittige Karte über dem ganzen Bildschirm mit abgedunkelter Fläche

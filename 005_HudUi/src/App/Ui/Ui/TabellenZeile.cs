@@ -1,3 +1,4 @@
+using System.Drawing;
 namespace Hud.Ui;
 
 // Eine Zeile der Ansichtstabelle: links der Name, rechts die Beschreibung.

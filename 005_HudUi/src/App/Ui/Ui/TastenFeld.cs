@@ -1,3 +1,4 @@
+using System.Drawing;
 using System.Runtime.InteropServices;
 namespace Hud.Ui;
 

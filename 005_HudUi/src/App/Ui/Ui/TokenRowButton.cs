@@ -1,3 +1,4 @@
+using System.Drawing;
 namespace Hud.Ui;
 
 // Kachel für ein Token: Symbol mit Rahmen links, Name mit Untertitel

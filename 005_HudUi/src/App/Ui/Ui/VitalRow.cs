@@ -1,3 +1,5 @@
+using System.Drawing;
+using Vortice.Mathematics;
 namespace Hud.Ui;
 
 // Eine Statuszeile: Icon + Bezeichnung + Fortschritt + Prozentzahl, und

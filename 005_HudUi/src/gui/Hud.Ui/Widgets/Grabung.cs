@@ -192,5 +192,63 @@ public sealed class Grabung : Widget
             dc.FillRectangle(new Rect(-halb, -dicke / 2 - randBreite, 2 * halb, dicke + 2 * randBreite), ctx.Brush(rand));
         dc.FillRectangle(new Rect(-halb, -dicke / 2, 2 * halb, dicke), ctx.Brush(fuell));
     }
+    private static readonly Color4 Sand = Theme.FromHex(0xC9A56A);
+    private static readonly Color4 Grund = Theme.FromHex(0x3B2A18);
+
+    public override void Draw(UiContext ctx)
+    {
+        float dt = _jetzt == 0 ? 0 : (float)Math.Clamp(ctx.Time - _jetzt, 0, 0.1);
+        _jetzt = ctx.Time;
+        var dc = ctx.Dc;
+        var prev = dc.Transform;
+        dc.PushAxisAlignedClip(Bounds, AntialiasMode.PerPrimitive);
+        ctx.FillRounded(Bounds, 10, Grund);
+
+        // Funde: Knochen mit Text; frisch freigelegte leuchten kurz golden nach
+        for (int i = 0; i < _funde.Count; i++)
+        {
+            var k = _funde[i];
+            float laenge = ctx.MeasureText(k.Text, FontRole.Small, float.MaxValue).Width + 36;
+            _laengen[i] = laenge;
+            bool frei = _frei.Contains(i);
+            float glanz = frei && _aufgedeckt.TryGetValue(i, out var seit) ? MathF.Max(0, 1 - ((float)_jetzt - seit) / 1.2f) : 0;
+            dc.Transform = Matrix3x2.CreateRotation(k.Winkel) * Matrix3x2.CreateTranslation(Mitte(k)) * prev;
+            if (glanz > 0) ZeichneKnochen(ctx, laenge + 10 * glanz, 22 + 10 * glanz, new Color4(Gold.R, Gold.G, Gold.B, glanz * .5f), Gold, 0);
+            ZeichneKnochen(ctx, laenge, 22, KnochenFarbe, frei ? Gold : KnochenRand, frei ? 1.5f : 1f);
+            if (frei) ctx.DrawText(k.Text, FontRole.Small, new RectangleF(-laenge / 2 + 18, -8, laenge - 36, 16), Schrift);
+            dc.Transform = prev;
+        }
+
+        // Sandgitter, leicht verrauscht
+        float cw = Bounds.Width / NX, ch = Bounds.Height / NY;
+        for (int r = 0; r < NY; r++)
+            for (int c = 0; c < NX; c++)
+            {
+                float s = _sand[r * NX + c];
+                if (s < .02f) continue;
+                float n = .85f + .15f * Rausch(c, r);
+                dc.FillRectangle(new Rect(Bounds.X + c * cw, Bounds.Y + r * ch, cw + .5f, ch + .5f),
+                    ctx.Brush(new Color4(Sand.R * n, Sand.G * n, Sand.B * n, MathF.Min(1, s * 1.2f))));
+            }
+
+        // Staubkörner und Rauch: Start beim ersten Bild, dann Flug mit Schwerkraft bzw. Bremse
+        for (int i = _koerner.Count - 1; i >= 0; i--)
+        {
+            var (p, v, leben, dicke, rauch) = _koerner[i];
+            leben = leben < 0 ? 0 : leben + dt;
+            float dauer = rauch ? .9f : .6f;
+            if (leben > dauer) { _koerner.RemoveAt(i); continue; }
+            p += v * dt;
+            v = rauch ? v * (1 - 2.5f * dt) : v + new Vector2(0, 260 * dt);
+            _koerner[i] = (p, v, leben, dicke, rauch);
+            float a = (1 - leben / dauer) * (rauch ? .35f : .8f), rad = rauch ? dicke * (1 + leben) : dicke / 2;
+            dc.FillEllipse(new Ellipse(p, rad, rad), ctx.Brush(new Color4(Sand.R, Sand.G, Sand.B, a)));
+        }
+
+        if (Interactive && Hovered)
+            dc.DrawEllipse(new Ellipse(_maus, PinselRadius, PinselRadius), ctx.Brush(new Color4(1, 1, 1, .35f)), 1.5f);
+        dc.PopAxisAlignedClip();
+        ctx.DrawRounded(Bounds, 10, KnochenRand, 1f);
+    }
     private sealed record Knochen(float X, float Y, float Winkel, string Text);
 }

@@ -1,7 +1,5 @@
 namespace Hud.Ui;
 
-public enum ToastLevel { Info, Warn, Error, Success, Team }
-
 public sealed class Toast
 {
     public int Id;
