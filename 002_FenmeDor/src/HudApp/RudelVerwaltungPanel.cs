@@ -45,7 +45,7 @@ internal sealed class RudelVerwaltungPanel
                 .Add(_ausschluss)
                 .Add(new Row { Gap = 8 }
                     .Add(new KleinKnopf(I18n.T("rudel.ausschlussSpieler"), () => AusschlussDialog(true)))
-                    .Add(new KleinKnopf(I18n.T("rudel.ausschlussRudel"), () => AusschlussDialog(false)))), initiallyOpen: false)
+                    .Add(new KleinKnopf(I18n.T("rudel.ausschlussRudel"), () => AusschlussDialog(false)))), open: false)
         { Breite = 700 };
 
         _inhalt.Add(Deko.H3(I18n.T("gruppe.mitglieder")));
@@ -86,7 +86,7 @@ internal sealed class RudelVerwaltungPanel
             var sid = p.SteamId;
             KleinKnopf? btn = null;
             btn = new KleinKnopf(I18n.T("gruppe.einladenKurz"), () => { Tu(() => _svc.Einladen(sid)); btn!.Text = "✓"; btn.Enabled = false; });
-            spalten.Add(new TabZeile(SpNaehe, zwischenraum: false, new Label(p.Name), new Label(p.Dino, FontRole.Small, TextRole.Dim), btn));
+            spalten.Add(new TabZeile(SpNaehe, kopf: false, new Label(p.Name), new Label(p.Dino, FontRole.Small, TextRole.Dim), btn));
         }
         if (wer.Count == 0) spalten.Add(new Label(I18n.T("gruppe.niemand"), FontRole.Small, TextRole.Dim));
         DialogOeffnen?.Invoke(new Dialog(I18n.T("rudel.einladenNaehe"), new ScrollView(spalten, 360) { BalkenAussen = true },
@@ -110,7 +110,7 @@ internal sealed class RudelVerwaltungPanel
                 {
                     var id = r.Id;
                     reihe.Add(Einstellung.Zeile(r.Label, id, new Schalter(gewaehlt.Contains(id),
-                        an => { if (an) gewaehlt.Add(id); else gewaehlt.Remove(id); }), breite: 520));
+                        an => { if (an) gewaehlt.Add(id); else gewaehlt.Remove(id); }), width: 520));
                 }
                 DialogOeffnen?.Invoke(new Dialog($"{I18n.T("rudel.rang")} {stufe}", new Column { Gap = 10 }.Add(kopfBox).Add(new ScrollView(reihe, 320) { BalkenAussen = true }),
                     new Button(I18n.T("abbrechen"), () => DialogSchliessen?.Invoke()),
@@ -264,7 +264,7 @@ internal sealed class RudelVerwaltungPanel
                 var anzeige = m.Rang.Length > 0 ? m.Rang : $"Stufe {m.Stufe}";
                 var mName = m.Name is { Length: > 0 } nm ? nm : sid;
                 rang = new KleinKnopf(anzeige + " ▾", () => RangWaehlenDialog(sid, mName, raenge));
-                aktion = new KleinKnopf(I18n.T("gruppe.entfernen"), () => Tu(() => _svc.Entfernen(sid)), gefahr: true);
+                aktion = new KleinKnopf(I18n.T("gruppe.entfernen"), () => Tu(() => _svc.Entfernen(sid)), gefaehrlich: true);
             }
             var spezText = !m.Online ? I18n.T("profil.offline") : m.AufSpezies || m.Dino.Length == 0 ? m.Dino : m.Dino + " · " + I18n.T("rudel.andereArt");
             var spezFarbe = m.Online && !m.AufSpezies ? TextRole.Gold : TextRole.Dim; // online, aber auf einer anderen Art: in Gold
@@ -297,7 +297,7 @@ internal sealed class RudelVerwaltungPanel
             if (rangWahl)
             {
                 inhalt.Add(new KleinKnopf(I18n.T("rudel.rangBearbeiten"), () => RangDialog(rr.Stufe, rr.Name, rr.Rechte)));
-                if (r.Stufe != 1) inhalt.Add(new KleinKnopf(I18n.T("rudel.rangLoeschen"), () => Tu(() => _svc.RangLoeschen(rr.Stufe)), gefahr: true) { Enabled = anzahl == 0 });
+                if (r.Stufe != 1) inhalt.Add(new KleinKnopf(I18n.T("rudel.rangLoeschen"), () => Tu(() => _svc.RangLoeschen(rr.Stufe)), gefaehrlich: true) { Enabled = anzahl == 0 });
             }
             _raenge.Add(inhalt);
         }

@@ -90,7 +90,7 @@ internal sealed class TeamPanel
                     !double.TryParse(ky.Text.Trim().Replace(',', '.'), System.Globalization.NumberStyles.Float, c, out var y)) return;
                 double? z = double.TryParse(kz.Text.Trim().Replace(',', '.'), System.Globalization.NumberStyles.Float, c, out var zz) ? zz : null;
                 Tu(() => _svc.ZuKoordinaten(x, y, z));
-            }, Accent: true))
+            }, primary: true))
             .Add(new Label(I18n.T("team.koordinatenHint"), FontRole.Small, TextRole.Muted)));
         inhalt.Children.Add(Deko.H3(I18n.T("team.ziel")));
         inhalt.Children.Add(new Row { Gap = 8 }.Add(_zielBox)
@@ -104,7 +104,7 @@ internal sealed class TeamPanel
                     {
                         if (!int.TryParse(_giftMenge.Text.Trim(), out var mg) || mg <= 0) mg = 1;
                         Tu(() => _svc.Schenken(sid, _giftTyp, mg));
-                    }), Accent: true))))
+                    }), primary: true))))
             { Breite = 760 });
         inhalt.Children.Add(new Fold(I18n.T("team.dinoGive"),
             new Column { Gap = 8 }
@@ -119,7 +119,7 @@ internal sealed class TeamPanel
                     var species = _dtSpecies.Length > 0 ? _dtSpecies : (_dtCfg?.Species.FirstOrDefault() ?? "");
                     Tu(() => _svc.DinoTokenVergeben(sid, species, _dtGender, _dtGrow.Value / 100f, el,
                         _dtPrimes.OrderBy(x => x).ToList(), _dtBase.ToList(), _dtParent.ToList(), _dtElderMut.ToList()));
-                }), Accent: true)))
+                }), primary: true)))
             { Breite = 760 });
         inhalt.Children.Add(new Fold(I18n.T("team.dinoEdit"),
             new Column { Gap = 8 }
@@ -129,20 +129,20 @@ internal sealed class TeamPanel
         inhalt.Children.Add(new Fold(I18n.T("team.pvp"),
             new Column { Gap = 8 }.Add(new Row { Gap = 8 }.Add(_pvpLabel)
                 .Add(new KleinKnopf(I18n.T("team.buildWaehlen"), BuildWaehlen))
-                .Add(new Button(I18n.T("team.geben"), () => MitZiel(sid => Tu(() => _svc.PvpVergeben(sid, _pvpBuild.Length > 0 ? _pvpBuild : (_pvpCfg?.Builds.FirstOrDefault()?.Key ?? "")))), Accent: true))
-                .Add(new KleinKnopf(I18n.T("team.entziehen"), () => MitZiel(sid => Tu(() => _svc.PvpEntziehen(sid))), Gefahr: true))))
+                .Add(new Button(I18n.T("team.geben"), () => MitZiel(sid => Tu(() => _svc.PvpVergeben(sid, _pvpBuild.Length > 0 ? _pvpBuild : (_pvpCfg?.Builds.FirstOrDefault()?.Key ?? "")))), primary: true))
+                .Add(new KleinKnopf(I18n.T("team.entziehen"), () => MitZiel(sid => Tu(() => _svc.PvpEntziehen(sid))), gefaehrlich: true))))
             { Breite = 760 });
         inhalt.Children.Add(new Fold(I18n.T("team.prime"),
             new Column { Gap = 8 }.Add(new ScrollView(_primeChips, 170) { BalkenAussen = true })
                 .Add(new Button(I18n.T("team.primeSetzen"), () => MitZiel(sid =>
-                    Tu(() => _svc.PrimeSetzen(sid, _primes.OrderBy(x => x).ToList()))), Accent: true)))
+                    Tu(() => _svc.PrimeSetzen(sid, _primes.OrderBy(x => x).ToList()))), primary: true)))
             { Breite = 760 });
         inhalt.Children.Add(new Fold(I18n.T("team.kontakt"), new Row { Gap = 8 }
             .Add(new KleinKnopf(I18n.T("team.nachricht"), () => MitZiel(sid =>
                 TextDialog(I18n.T("team.nachricht") + ": " + _zielName, I18n.T("team.text"), t => Tu(() => _svc.Nachricht(sid, t))))))
             .Add(new KleinKnopf(I18n.T("team.verwarnen"), () => MitZiel(sid =>
                 TextDialog(I18n.T("team.verwarnen") + ": " + _zielName, I18n.T("team.grund"), _ => { }, zweit: I18n.T("team.paragraph"),
-                    okZwei: (g, p) => Tu(() => _svc.Verwarnen(sid, g, p)))), Gefahr: true)))
+                    okZwei: (g, p) => Tu(() => _svc.Verwarnen(sid, g, p)))), gefaehrlich: true)))
             { Breite = 760 });
         inhalt.Children.Add(new Fold(I18n.T("team.spieler"),
             new ScrollView(_spieler, 300) { BalkenAussen = true }) { Breite = 760 });
@@ -416,7 +416,7 @@ internal sealed class TeamPanel
                                     if (err is null) GarageLaden(sid);
                                     return err;
                                 });
-                            }, Accent: true)) { Breite = 440 }), Gefahr: true)));
+                            }, primary: true)) { Breite = 440 }), gefaehrlich: true)));
                 }
             });
         });
@@ -458,7 +458,7 @@ internal sealed class TeamPanel
                     if (err is null) GarageLaden(sid);
                     return err;
                 });
-            }, Accent: true)) { Breite = 720 });
+            }, primary: true)) { Breite = 720 });
     }
 
     /// Ein Eingabedialog im HUD-Stil (kein Windows-Prompt).
@@ -478,7 +478,7 @@ internal sealed class TeamPanel
                 DialogSchliessen?.Invoke();
                 if (zweit is not null && okZwei is not null) okZwei(t, zwei.Text.Trim());
                 else ok(t);
-            }, Accent: true)) { Breite = 540 });
+            }, primary: true)) { Breite = 540 });
     }
 
     // ---- Frame-Update --------------------------------------------------------
@@ -526,11 +526,11 @@ internal sealed class TeamPanel
                     okZwei: (g, h) => { float.TryParse(h.Replace(',', '.'), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var hh); Tu(() => _svc.Timeout(sid, hh <= 0 ? 1 : hh, g)); })),
                 new KleinKnopf(I18n.T("team.bann"), () => TextDialog(
                     I18n.T("team.bann") + ": " + name, I18n.T("team.grund"), _ => { }, zweit: I18n.T("team.stundenPerma"),
-                    okZwei: (g, h) => { float.TryParse(h.Replace(',', '.'), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var hh); Tu(() => _svc.Bannen(sid, hh, hh <= 0, g, _meSteam)); }), Gefahr: true),
+                    okZwei: (g, h) => { float.TryParse(h.Replace(',', '.'), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var hh); Tu(() => _svc.Bannen(sid, hh, hh <= 0, g, _meSteam)); }), gefaehrlich: true),
                 new KleinKnopf(I18n.T("team.blitz"), () => DialogOeffnen?.Invoke(new Dialog(
                     I18n.T("team.blitz") + ": " + name, new Label(I18n.T("team.blitzText"), FontRole.Body),
                     new Button(I18n.T("abbrechen"), () => DialogSchliessen?.Invoke()),
-                    new Button(I18n.T("dino.ja"), () => { DialogSchliessen?.Invoke(); Tu(() => _svc.Blitz(sid)); }, Accent: true)) { Breite = 460 }), Gefahr: true)));
+                    new Button(I18n.T("dino.ja"), () => { DialogSchliessen?.Invoke(); Tu(() => _svc.Blitz(sid)); }, primary: true)) { Breite = 460 }), gefaehrlich: true)));
         }
         _hinweis.Text = I18n.T("team.rechteHint");
     }

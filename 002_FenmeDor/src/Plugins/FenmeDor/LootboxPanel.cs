@@ -23,7 +23,7 @@ internal sealed class LootboxPanel
     private readonly EierBereich _eier;
     private readonly Button _graben, _pinsel;
     private readonly Grabung _grabung = new();
-    private readonly Label _stand = new(""), _freiAnteil = new("", role: FontRole.Small, tone: TextRole.Dim);
+    private readonly Label _stand = new(""), _freiAnteil = new("", font: FontRole.Small, role: TextRole.Dim);
     private readonly Row _fundliste = new() { Gap = 6 };
     private int _fundeGezeigt = -1;
     private readonly Fold _chancenFold;
@@ -44,7 +44,7 @@ internal sealed class LootboxPanel
             Task.Run(async () => _ergebnisse.Enqueue(await _svc.Open()));
         }, true);
         _pinsel = new Button(I18n.T("grab.greifen"), () => _grabung.Pinsel = !_grabung.Pinsel);
-        _chancenFold = new Fold(I18n.T("loot.chancen"), _chancen, expanded: false);
+        _chancenFold = new Fold(I18n.T("loot.chancen"), _chancen, open: false);
 
         _grabSeite.Children.Add(_stand);
         _grabSeite.Children.Add(new Row { Gap = 10, Children = { _graben, _pinsel, _freiAnteil } });
@@ -119,7 +119,7 @@ internal sealed class LootboxPanel
             _chancenFold.Zusammenfassung = $"{s.Chances.Count}";
             _chancen.Children.Clear();
             foreach (var c in s.Chances)
-                _chancen.Children.Add(new Label($"{c.Id} — {c.Pct:0.#} %", role: FontRole.Small, tone: TextRole.Dim));
+                _chancen.Children.Add(new Label($"{c.Id} — {c.Pct:0.#} %", font: FontRole.Small, role: TextRole.Dim));
         }
     }
 }

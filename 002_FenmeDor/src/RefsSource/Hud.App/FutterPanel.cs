@@ -15,7 +15,7 @@ internal sealed class FutterPanel
     private readonly Chip _chip = new("—");
     private readonly Chip _beiMir, _lager;
     private readonly Column _liste = new() { Gap = 5 };
-    private readonly Label _hinweis = new("", role: FontRole.Small, tone: TextRole.Dim);
+    private readonly Label _hinweis = new("", font: FontRole.Small, role: TextRole.Dim);
     private readonly ConcurrentQueue<string?> _fehler = new();   // null = Erfolg, sonst Fehlertext
     private string _filter = "mir";
     private FutterData? _zuletzt;
@@ -31,7 +31,7 @@ internal sealed class FutterPanel
 
         var root = new Column { Gap = 12 };
         root.Children.Add(new Row { Gap = 6, Children = { _beiMir, _lager } });
-        root.Children.Add(new ScrollView(_liste, maxWidth: 430));
+        root.Children.Add(new ScrollView(_liste, viewportHeight: 430));
         root.Children.Add(_hinweis);
 
         Panel = new PanelFrame(I18n.T("dock.futter"), root) { KopfRechts = _chip };
@@ -66,7 +66,7 @@ internal sealed class FutterPanel
         _liste.Children.Clear();
         if (s.NichtVerfuegbar)
         {
-            _liste.Children.Add(new Label(I18n.T("futter.nichtVerfuegbar"), tone: TextRole.Dim));
+            _liste.Children.Add(new Label(I18n.T("futter.nichtVerfuegbar"), role: TextRole.Dim));
             _hinweis.Text = "";
             return;
         }
@@ -79,10 +79,10 @@ internal sealed class FutterPanel
             var zeile = new Row { Gap = 10 };
             zeile.Children.Add(new Icon(i.Art == "frucht" ? "leaf" : "meat", 16));
             zeile.Children.Add(new Label(i.Name + " · " + Gewicht(i.Gewicht)));
-            zeile.Children.Add(new Label(i.StufeName + " · " + Rest(i.RestSekunden), role: FontRole.Small, tone: TextRole.Dim));
+            zeile.Children.Add(new Label(i.StufeName + " · " + Rest(i.RestSekunden), font: FontRole.Small, role: TextRole.Dim));
             if (_filter == "mir")
             {
-                if (s.HatLager) zeile.Children.Add(new KleinKnopf(I18n.T("futter.auslagern"), () => Tu(() => _svc.Einlagern(id)), destruktiv: false) { Enabled = s.ImRevier });
+                if (s.HatLager) zeile.Children.Add(new KleinKnopf(I18n.T("futter.auslagern"), () => Tu(() => _svc.Einlagern(id)), gefaehrlich: false) { Enabled = s.ImRevier });
                 zeile.Children.Add(new KleinKnopf(I18n.T("futter.wegwerfen"), () => Tu(() => _svc.Wegwerfen(id))));
             }
             else
@@ -91,13 +91,13 @@ internal sealed class FutterPanel
             }
             _liste.Children.Add(zeile);
         }
-        if (ralle.Count == 0) _liste.Children.Add(new Label(I18n.T(s.Loaded ? "futter.leer" : "feed.loading"), role: FontRole.Small, tone: TextRole.Dim));
+        if (ralle.Count == 0) _liste.Children.Add(new Label(I18n.T(s.Loaded ? "futter.leer" : "feed.loading"), font: FontRole.Small, role: TextRole.Dim));
         if (_filter == "mir" && ralle.Count > 1 && s.HatLager)      // alles aufs Lager schieben
         {
             var alle = ralle.Select(i => i.Id).ToList();
             _liste.Children.Add(new Row { Gap = 10, Children = { new KleinKnopf(I18n.T("futter.allesAuslagern"),
                 () => Tu(async () => { string? f = null; foreach (var id in alle) if (f == null) f = await _svc.Einlagern(id); return f; }),
-                destruktiv: false) { Enabled = s.ImRevier } } });
+                gefaehrlich: false) { Enabled = s.ImRevier } } });
         }
 
         string info = "";

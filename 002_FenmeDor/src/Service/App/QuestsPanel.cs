@@ -29,7 +29,7 @@ internal sealed class QuestsPanel
 
     // Aktive Quest + aufgeben/abschliessen
     private readonly Chip _chip = new("—");
-    private readonly Label _titel = new("—", role: FontRole.Heading);
+    private readonly Label _titel = new("—", font: FontRole.Heading);
     private readonly Label _details = new("", FontRole.Small, TextRole.Muted);
     private readonly Label _handicap = new("", FontRole.BodyBold);
     private readonly Label _fortschritt = new("", FontRole.Small, TextRole.Muted);

@@ -89,8 +89,8 @@ internal sealed class FaehrtenbuchPanel
         _rangAnsicht.Children.Add(_meine);
         _rangAnsicht.Children.Add(_countdown);
 
-        _zuRang = new KleinKnopf(I18n.T("fb.ranglisten"), () => Ansicht(true), pillenform: false);
-        _zurueck = new KleinKnopf(I18n.T("fb.zurueck"), () => Ansicht(false), pillenform: false);
+        _zuRang = new KleinKnopf(I18n.T("fb.ranglisten"), () => Ansicht(true));
+        _zurueck = new KleinKnopf(I18n.T("fb.zurueck"), () => Ansicht(false));
         _inhalt.Children.Add(_haupt);
         Panel = new PanelFrame(I18n.T("fb.titel"), _inhalt) { KopfRechts = _zuRang };
     }
@@ -324,7 +324,7 @@ internal sealed class FaehrtenbuchPanel
         {
             if (_name.Length == 0) return;
             var t = ctx.Theme;
-            ctx.FillRounded(Bounds, 12, ref Deko.KartenBg);
+            ctx.FillRounded(Bounds, 12, in Deko.KartenBg);
             ctx.DrawRounded(Bounds, 12, Theme.FromHex(0x9CC5FF, .18f));
 
             // Das Bild des Tiers, ersatzweise der Anfangsbuchstabe

@@ -103,7 +103,7 @@ internal sealed class RudelPanel
 
         _raengeFold = new Fold(I18n.T("rudel.raenge"), _raenge, open: false);
 
-        _austretenBtn = new Button(I18n.T("rudel.austreten"), Austreten, danger: false);
+        _austretenBtn = new Button(I18n.T("rudel.austreten"), Austreten);
 
         _inhalt.Children.Add(_titel);
         _inhalt.Children.Add(_unter);
@@ -410,7 +410,7 @@ internal sealed class RudelPanel
                     new Label(string.Format(I18n.T("rudel.laedtEin"), e.RudelName, e.Spezies),
                         FontRole.Body),
                     new KleinKnopf(I18n.T("gruppe.annehmen"), () => Tu(() => _svc.EinladungAnnehmen(rid))),
-                    new KleinKnopf(I18n.T("gruppe.ablehnen"), () => Tu(() => _svc.EinladungAblehnen(rid)), danger: false)));
+                    new KleinKnopf(I18n.T("gruppe.ablehnen"), () => Tu(() => _svc.EinladungAblehnen(rid)), gefaehrlich: false)));
             }
             SetzeSichtbar(rudelTeile: false, board: true);
             BaueBlackboard(s, mitglied: false);
@@ -546,7 +546,7 @@ internal sealed class RudelPanel
                 werkzeug.Children.Add(new KleinKnopf(I18n.T("rudel.boten"), () => BotenDialog(qq)));
             if (s.Darf("quests.stellen"))
                 werkzeug.Children.Add(new KleinKnopf(I18n.T("rudel.zurueckziehen"),
-                    () => Tu(() => _svc.QuestZurueckziehen(qq.Id)), danger: true));
+                    () => Tu(() => _svc.QuestZurueckziehen(qq.Id)), gefaehrlich: true));
             _eigene.Children.Add(new TabZeile(SpQuest, false,
                 new Label(q.Titel + (q.ZielRudelName.Length > 0 ? "  →  " + q.ZielRudelName : ""),
                     FontRole.Body),
