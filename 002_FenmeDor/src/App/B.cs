@@ -13,7 +13,7 @@ namespace Hud.App;
 
 internal static partial class Program
 {
-    private sealed partial class jb
+    private sealed partial class HudZustand
     {
         internal void bfq()
         {
@@ -45,10 +45,10 @@ internal static partial class Program
                 BalkenAussen = true
             }, new Button(I18n.T("abbrechen"), delegate
             {
-                bet();
+                DialogZu();
             }, primary: false));
             dialog.Breite = 460f;
-            beu(dialog2);
+            DialogZeigen(dialog2);
         }
 
         internal void bfs(int i)
@@ -125,9 +125,9 @@ internal static partial class Program
                 column.Gap = 10f;
                 ((Container)column).Children.Add(box);
                 ((Container)column).Children.Add(price);
-                beu(new Dialog(I18n.T("dino.umbenennen"), column, new Button(I18n.T("abbrechen"), delegate
+                DialogZeigen(new Dialog(I18n.T("dino.umbenennen"), column, new Button(I18n.T("abbrechen"), delegate
                 {
-                    bet();
+                    DialogZu();
                 }, primary: false), new Button(I18n.T("dino.speichern"), delegate
                 {
                     Umbenennen(box.Text);
@@ -139,7 +139,7 @@ internal static partial class Program
                 void Umbenennen(string name)
                 {
                     bft(() => garageSvc.Umbenennen(id, name), I18n.T("dino.umbenannt"));
-                    bet();
+                    DialogZu();
                 }
             }
         }
@@ -666,10 +666,10 @@ internal static partial class Program
             Column column2 = column;
             ((Container)column2).Children.Add(new TabellenZeile(I18n.T("settings.standardGeraet"), "", () =>
             {
-                voice.SetzeGeraet("", capture);
+                voice.WaehleGeraet(capture, "", "");
                 einst.SetDevice(capture, "");
                 einst.Speichern();
-                bet();
+                DialogZu();
             })
             {
                 Selected = aktiv.Length == 0
@@ -678,10 +678,10 @@ internal static partial class Program
             {
                 ((Container)column2).Children.Add(new TabellenZeile(dd.Name, "", () =>
                 {
-                    voice.SetzeGeraet(dd.Id, capture);
+                    voice.WaehleGeraet(capture, dd.Id, dd.Name);
                     einst.SetDevice(capture, dd.Id);
                     einst.Speichern();
-                    bet();
+                    DialogZu();
                 })
                 {
                     Selected = dd.Id == aktiv,
@@ -695,10 +695,10 @@ internal static partial class Program
                 BalkenAussen = true
             }, new Button(I18n.T("abbrechen"), delegate
             {
-                bet();
+                DialogZu();
             }, primary: false));
             dialog.Breite = 600f;
-            beu(dialog2);
+            DialogZeigen(dialog2);
         }
 
         internal void bic()

@@ -98,11 +98,11 @@ internal static partial class Program
             stummHinweis.Measure(ctx, seite);
             stummHinweis.Arrange(new System.Drawing.RectangleF((seite.Width - stummHinweis.Desired.Width) / 2, 130, stummHinweis.Desired.Width, stummHinweis.Desired.Height));
             Magnet.Rects.Clear();
-            QuelleMerken(kompass, kompass.Sichtbar); QuelleMerken(minimap, minimap.Sichtbar); QuelleMerken(kopfLeiste, kopfLeiste.Sichtbar); QuelleMerken(kopfInsel, kopfInsel.Sichtbar);
-            QuelleMerken(toastHost, true); QuelleMerken(timerPillen, true); QuelleMerken(sprecherLeiste, true);
-            QuelleMerken(stummHinweis, true);
+            su(kompass, kompass.Sichtbar); su(minimap, minimap.Sichtbar); su(kopfLeiste, kopfLeiste.Sichtbar); su(kopfInsel, kopfInsel.Sichtbar);
+            su(toastHost, true); su(timerPillen, true); su(sprecherLeiste, true);
+            su(stummHinweis, true);
             // Das Dock rastet nur ein, solange das Fenster klickbar ist
-            QuelleMerken(dock, !window.ClickThrough);
+            su(dock, !window.ClickThrough);
             if (dialogAktiv is not null)
             {
                 dialogAktiv.Measure(ctx, seite); dialogAktiv.Arrange(new System.Drawing.RectangleF(0, 0, seite.Width, seite.Height));
@@ -192,7 +192,7 @@ internal static partial class Program
             string neu = box.Text.Trim();
             if (neu.Length == 0) return;
             zustand.Neuaufbau();
-            zustand.GarageAktion(() => zustand.garageSvc.Umbenennen(id, neu), I18n.T("garage.umbenannt"));
+            zustand.bft(() => zustand.garageSvc.Umbenennen(id, neu), I18n.T("garage.umbenannt"));
         }
 
         internal void BeiEnter(string _) => Ausfuehren();
@@ -281,7 +281,7 @@ internal static partial class Program
         {
             zustand.einst.PanelTasten[key2] = new uint[] { vk, mod };
             zustand.einst.Speichern();
-            zustand.TastenRegistrieren();
+            zustand.biu();
         }
     }
 

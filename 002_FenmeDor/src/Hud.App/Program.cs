@@ -7,8 +7,10 @@ namespace Hud.App;
 
 internal static partial class Program
 {
+    private sealed partial class HudZustand
+    {
     /// <summary>InstaGrow-Dialog — vier Chips, je eine Auswahl, mit Tabelle darunter.</summary>
-    private static void OeffneInstaGrow(Dialog lade, InstaGrowAngebot? angebot, string fehler)
+    internal void OeffneInstaGrow(Dialog lade, InstaGrowAngebot? angebot, string fehler)
     {
         if (!ReferenceEquals(dialogAktiv, lade)) return; // schon weg
         if (angebot is null)
@@ -87,7 +89,7 @@ internal static partial class Program
     }
 
     /// <summary>Kill melden — öffnet ein Support-Ticket der Kategorie <c>report</c> und meldet das Ergebnis als Toast.</summary>
-    private static void MeldeKill(string bericht, string ziel)
+    private void MeldeKill(string bericht, string ziel)
     {
         DialogZu();
         Task.Run(async () =>
@@ -99,7 +101,7 @@ internal static partial class Program
     }
 
     /// <summary>Fragt nach, ob der Kill gemeldet werden soll.</summary>
-    private static void FrageKillMeldung(Column daten, Button meldenBtn)
+    private void FrageKillMeldung(Column daten, Button meldenBtn)
     {
         var inhalt = new Column { Gap = 10 };
         inhalt.Children.Add(new Label(I18n.T("kill.frage"), FontRole.Body, TextRole.Normal));
@@ -111,7 +113,7 @@ internal static partial class Program
     }
 
     /// <summary>Eine Zeile der Garage, samt laufendem Wachstums-Effekt.</summary>
-    private static GarageZeile GarageZeileFuer(GarageData gd, GarageSlotD slot)
+    private GarageZeile GarageZeileFuer(GarageData gd, GarageSlotD slot)
     {
         var eigen = gd.Names.TryGetValue(slot.Id, out var n) && n.Length > 0 ? n : "";
         var zeile = new GarageZeile
@@ -138,25 +140,25 @@ internal static partial class Program
     }
 
     /// <summary>Vitalbalken des gewählten Garagen-Slots; ohne Auswahl leer.</summary>
-    private static void ZeigeVital(VitalBar bar, float? wert, GarageSlotD? garSel)
+    private void ZeigeVital(VitalBar bar, float? wert, GarageSlotD? garSel)
     {
         bar.Fraction = garSel is null ? null : wert;
         bar.ValueText = garSel is not null && wert is { } w ? $"{w * 100f:0} %" : "—";
     }
 
     /// <summary>Restzeit in ms; Werte bis 3600 gelten als Sekunden.</summary>
-    private static long RestMs(long roh, long garNow, GarageData gd) =>
+    private long RestMs(long roh, long garNow, GarageData gd) =>
         roh > 0 ? Math.Max(0L, (roh > 3600 ? roh : roh * 1000) - (garNow - gd.FetchedAt)) : 0;
 
     /// <summary>Der eigene Spieler oder ein Mitglied der eigenen Gruppe.</summary>
-    private static bool IstGruppenMitglied(PollPlayer p, PollSnapshot snap)
+    private bool IstGruppenMitglied(PollPlayer p, PollSnapshot snap)
     {
         var ich = p.IsYou || snap.Me is not null && p.SteamId == snap.Me.SteamId;
         if (ich || snap.Me is not { } me) return ich;
         return InGruppe(me, p);
     }
 
-    private static bool InGruppe(PollPlayer me, PollPlayer o)
+    private bool InGruppe(PollPlayer me, PollPlayer o)
     {
         if (AdminPawn.Ist(o) && !me.Team) return false;
         var gleich = me.GroupId is { Length: > 0 } gruppe && o.GroupId == gruppe
@@ -164,15 +166,15 @@ internal static partial class Program
         return gleich && (einst.GruppenReichweite <= 0 || PositionsPoll.DistanceM(me, o) <= einst.GruppenReichweite);
     }
 
-    private static bool IstGewaehlt((TeleportRow Zeile, Teleport Tp, long Wann) z, Teleport gewaehlt) => z.Tp.Id == gewaehlt.Id;
+    private bool IstGewaehlt((TeleportRow Zeile, Teleport Tp, long Wann) z, Teleport gewaehlt) => z.Tp.Id == gewaehlt.Id;
 
-    private static bool PasstSpieler((string, string Name, string Id) z, string spielerQ) =>
+    private bool PasstSpieler((string, string Name, string Id) z, string spielerQ) =>
         spielerQ.Length == 0 || z.Name.Contains(spielerQ, StringComparison.OrdinalIgnoreCase) || z.Id.Contains(spielerQ, StringComparison.OrdinalIgnoreCase);
 
-    private static string LimitText(string art, Dictionary<string, int> zaehl) =>
+    private string LimitText(string art, Dictionary<string, int> zaehl) =>
         $"{art}:{zaehl.GetValueOrDefault(art)}/{dinoLimitsSvc.Limits.GetValueOrDefault(art)}";
 
-    private static void SpielerLautstaerkeGeaendert(Label wert, string sid3, float v)
+    private void SpielerLautstaerkeGeaendert(Label wert, string sid3, float v)
     {
         wert.Text = $"{v:0} %";
         einst.VoiceSpieler[sid3] = v / 100f;
@@ -181,10 +183,10 @@ internal static partial class Program
     }
 
     /// <summary>Postfach-Filter: „alle“, „system“ (unbekannte Kategorien) oder genau eine Kategorie.</summary>
-    private static bool PasstPostfach(Postfach.Note n, HashSet<string> bekannt) =>
+    private bool PasstPostfach(Postfach.Note n, HashSet<string> bekannt) =>
         pfFilter == "alle" || (pfFilter == "system" ? !bekannt.Contains(n.Cat) : n.Cat == pfFilter);
 
-    private static bool PasstGarage(GarageSlotD s, string q, GarageData gd)
+    private bool PasstGarage(GarageSlotD s, string q, GarageData gd)
     {
         var art = DinoBild.Kurz(s.Dino);
         if (garArt.Length > 0 && !art.Equals(garArt, StringComparison.OrdinalIgnoreCase)) return false;
@@ -193,19 +195,19 @@ internal static partial class Program
         return art.Contains(q, StringComparison.OrdinalIgnoreCase) || gd.Name(s).Contains(q, StringComparison.OrdinalIgnoreCase);
     }
 
-    private static MapPlayer KartenSpieler(PollPlayer p, PollSnapshot snap, float meinYaw)
+    private MapPlayer KartenSpieler(PollPlayer p, PollSnapshot snap, float meinYaw)
     {
         var ich = p.IsYou || snap.Me is not null && p.SteamId == snap.Me.SteamId;
-        return new MapPlayer(p.X, p.Y, HeadingWinkel(ich ? meinYaw : p.Heading), p.Name, ich, p.Team && p.OnDuty);
+        return new MapPlayer(p.X, p.Y, sr(ich ? meinYaw : p.Heading), p.Name, ich, p.Team && p.OnDuty);
     }
 
-    private static MiniOther MiniAnderer(PollPlayer me, PollPlayer o)
+    private MiniOther MiniAnderer(PollPlayer me, PollPlayer o)
     {
         var (x, y) = calSvc.Cal.WorldToNorm(o.X, o.Y);
-        return new MiniOther(x, y, HeadingWinkel(o.Heading), true, PositionsPoll.DistanceM(me, o), o.Team && o.OnDuty);
+        return new MiniOther(x, y, sr(o.Heading), true, PositionsPoll.DistanceM(me, o), o.Team && o.OnDuty);
     }
 
-    private static void SchalteZone(string zone, bool an)
+    private void SchalteZone(string zone, bool an)
     {
         if (an) einst.ZonenAus.Remove(zone);
         else if (!einst.ZonenAus.Contains(zone)) einst.ZonenAus.Add(zone);
@@ -214,18 +216,19 @@ internal static partial class Program
         minimap.ZonenAus = mapView.ZonenAus;
     }
 
-    private static void WaehleTeleport(Teleport tp)
+    private void WaehleTeleport(Teleport tp)
     {
         tpAuswahl = tp.Id;
         var (x, y) = calSvc.Cal.WorldToNorm(tp.X, tp.Y);
         mapView.CenterOn(x, y);
     }
 
-    private static void EntferneWegpunkt(string id)
+    private void EntferneWegpunkt(string id)
     {
         wpListe.RemoveAll(x => x.Item1 == id);
         wpVersion++;
     }
 
-    private static void EntferneMarker(string id) => markerStore.Remove(id);
+    private void EntferneMarker(string id) => markerStore.Remove(id);
+    }
 }

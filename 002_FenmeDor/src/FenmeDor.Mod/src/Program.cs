@@ -12,15 +12,17 @@ namespace Hud.App;
 
 internal static partial class Program
 {
+	private sealed partial class HudZustand
+	{
 	const uint VkReturn = 13;
 	const uint VkEscape = 27;
 
-	static void GarageNeuLaden()
+	void GarageNeuLaden()
 	{
 		garageSvc.RefreshNow();
 	}
 
-	static void GroesseAendern(float v)
+	void GroesseAendern(float v)
 	{
 		dockGroesseWert.Text = $"{v:0} %";
 		einst.DockSkalierung = v / 100f;
@@ -28,14 +30,14 @@ internal static partial class Program
 		einstDirty = true;
 	}
 
-	static void StilAendern(int i)
+	void StilAendern(int i)
 	{
 		dock.Stil = i == 1 ? DockStil.Classic : DockStil.Polygon;
 		einst.DockStil = dock.Stil.ToString();
 		einst.Speichern();
 	}
 
-	static void SwitchTo(string? key)
+	void SwitchTo(string? key)
 	{
 		if (aktiv == skinP.Panel && key != "skin")
 			skinP.Verlassen();
@@ -57,12 +59,12 @@ internal static partial class Program
 			gruppe.PopStart = ctx.Time;
 	}
 
-	static void OverlayAusblenden()
+	void OverlayAusblenden()
 	{
 		window.SetClickThrough(true);
 	}
 
-	static void Taste(int id)
+	void Taste(int id)
 	{
 		switch (id)
 		{
@@ -88,7 +90,7 @@ internal static partial class Program
 				einst.Speichern();
 				break;
 			case 7:
-				if (IstAdminOderZucht(profil.State))
+				if (bir(profil.State))
 				{
 					_ = Task.Run(async () =>
 					{
@@ -126,9 +128,9 @@ internal static partial class Program
 				if (id >= 100 && id < 100 + panelKeys.Length)
 				{
 					var key = panelKeys[id - 100];
-					if (key == "team" && !IstAdmin(profil.State))
+					if (key == "team" && !biq(profil.State))
 						return;
-					if (key == "rudelverwaltung" && !DarfRudelverwaltung())
+					if (key == "rudelverwaltung" && !bit())
 						return;
 					if (window.ClickThrough)
 						window.SetClickThrough(false);
@@ -138,7 +140,7 @@ internal static partial class Program
 		}
 	}
 
-	static void Eintrag(int id)
+	void Eintrag(int id)
 	{
 		switch (id)
 		{
@@ -150,63 +152,63 @@ internal static partial class Program
 					dock.Toggle("settings");
 				if (id == 3)
 				{
-					PanelOeffnen("update");
+					bje("update");
 					updater.PruefeJetzt();
 				}
 				break;
 		}
 	}
 
-	static void SprecherVerschoben(float x, float y)
+	void SprecherVerschoben(float x, float y)
 	{
 		einst.SprecherX = x + sprecherLeiste.Desired.Width / 2f;
 		einst.SprecherY = y;
 		einstDirty = true;
 	}
 
-	static void MeldungenVerschoben(float x, float y)
+	void MeldungenVerschoben(float x, float y)
 	{
 		einst.MeldungenX = x;
 		einst.MeldungenY = y;
 		einstDirty = true;
 	}
 
-	static void WabenStandard(int i)
+	void WabenStandard(int i)
 	{
 		einst.WabenBlock = i == 1;
 		vitalWabe.BlockStandard = einst.WabenBlock;
 		einst.Speichern();
 	}
 
-	static void BalkenLayoutGeaendert()
+	void BalkenLayoutGeaendert()
 	{
 		einst.BalkenX = float.IsNaN(vitalWabe.BalkenX) ? null : vitalWabe.BalkenX;
 		einst.BalkenY = float.IsNaN(vitalWabe.BalkenY) ? null : vitalWabe.BalkenY;
 		einstDirty = true;
 	}
 
-	static void MinimapVerschoben(float x, float y)
+	void MinimapVerschoben(float x, float y)
 	{
 		einst.MinimapX = x;
 		einst.MinimapY = y;
 		einstDirty = true;
 	}
 
-	static void KompassVerschoben(float x, float y)
+	void KompassVerschoben(float x, float y)
 	{
 		einst.KompassX = x;
 		einst.KompassY = y;
 		einstDirty = true;
 	}
 
-	static void KopfVerschoben(float x, float y)
+	void KopfVerschoben(float x, float y)
 	{
 		einst.KopfX = x;
 		einst.KopfY = y;
 		einstDirty = true;
 	}
 
-	static void ModusShowcase(bool ct)
+	void ModusShowcase(bool ct)
 	{
 		modeTile.Value = I18n.T(ct ? "demo.mode.click" : "demo.mode.interactive");
 		if (ct)
@@ -222,7 +224,7 @@ internal static partial class Program
 		{
 			if (dock.Active != null)
 				dock.Toggle(dock.Active);
-			PollErgebnisSchliessen();
+			DialogZu();
 			root.Children.Remove(dock);
 		}
 		else if (!root.Children.Contains(dock))
@@ -234,7 +236,7 @@ internal static partial class Program
 		}
 	}
 
-	static bool KameraDragStart(float x, float y)
+	bool KameraDragStart(float x, float y)
 	{
 		if (dock.Active != "skin" || window.ClickThrough)
 			return false;
@@ -243,7 +245,7 @@ internal static partial class Program
 		return true;
 	}
 
-	static void TastenDruck(uint vk)
+	void TastenDruck(uint vk)
 	{
 		if (vk == VkReturn)
 		{
@@ -255,14 +257,14 @@ internal static partial class Program
 		if (TextBox.LoeseFokus())
 			return;
 		if (dialogAktiv is not null)
-			PollErgebnisSchliessen();
+			DialogZu();
 		else if (dock.Active is not null)
 			dock.Toggle(dock.Active);
 		else
 			window.SetClickThrough(true);
 	}
 
-	static async Task KillOpferAufloesen()
+	async Task KillOpferAufloesen()
 	{
 		var todZeit = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
 		KillReport? kr = null;
@@ -290,41 +292,41 @@ internal static partial class Program
 			$"{I18n.T("kill.f.ort")}: {ort}");
 		string ziel = kr.KillerName.Length > 0 ? kr.KillerName : kr.KillerSteamId;
 
-		Button meldenBtn = new Button(I18n.T("support.melden"), () => KillMelden(ziel, bericht), true);
+		Button meldenBtn = new Button(I18n.T("support.melden"), () => MeldeKill(bericht, ziel), true);
 		var daten = new Column { Gap = 3 };
 		daten.Children.Add(new Label($"{I18n.T("kill.f.angreifer")}: {angreifer}" + (kr.KillerDino.Length > 0 ? $" · {angriffDino}" : ""), FontRole.Small, TextRole.Muted));
 		daten.Children.Add(new Label($"{I18n.T("kill.f.opfer")}: {opferDino}", FontRole.UiBold, TextRole.Body));
 		daten.Children.Add(new Label($"{I18n.T("kill.f.ort")}: {ort}", FontRole.UiBold, TextRole.Body));
 		daten.Children.Add(new Label($"{I18n.T("kill.f.zeit")}: {zeit}", FontRole.UiBold, TextRole.Body));
-		uiAktionen.Enqueue(() => KillKarteZeigen(meldenBtn, daten));
+		uiAktionen.Enqueue(() => FrageKillMeldung(daten, meldenBtn));
 	}
 
-	static bool SpielerIstWachsen(PollPlayer p) => !p.IsDead && (p.Grow ?? 0f) >= dinoLimitsSvc.GrowSchwelle - 0.005f;
+	bool SpielerIstWachsen(PollPlayer p) => !p.IsDead && (p.Grow ?? 0f) >= dinoLimitsSvc.GrowSchwelle - 0.005f;
 
-	static async Task AdminToastVerzoegert()
+	async Task AdminToastVerzoegert()
 	{
 		await Task.Delay(2500);
 		uiAktionen.Enqueue(LagerAdminSchliessen);
 	}
 
-	static string TitelVon(string nick) => titelCache.GetValueOrDefault(nick, "");
+	string TitelVon(string nick) => titelCache.GetValueOrDefault(nick, "");
 
-	static bool NichtAusgewaehlt(GarageSlotD s) => s.Id != garAuswahl;
+	bool NichtAusgewaehlt(GarageSlotD s) => s.Id != garAuswahl;
 
-	static bool IstAusgewaehlt(GarageSlotD s) => s.Id == garAuswahl;
+	bool IstAusgewaehlt(GarageSlotD s) => s.Id == garAuswahl;
 
-	static (float, float) WeltZuNorm(float wx, float wy) => calSvc.Cal.WorldToNorm(wx, wy);
+	(float, float) WeltZuNorm(float wx, float wy) => calSvc.Cal.WorldToNorm(wx, wy);
 
-	static MapZone ZoneAbbilden(Zone z) =>
+	MapZone ZoneAbbilden(Zone z) =>
 		new MapZone(z.Id, z.Type, z.Name, z.Points.Select(ZonenPunkt).ToList());
 
-	static Vector2 ZonenPunkt(ZonePoint p)
+	Vector2 ZonenPunkt(ZonePoint p)
 	{
 		var (nx, ny) = lastCal.WorldToNorm(p.X, p.Y);
 		return new Vector2(nx, ny);
 	}
 
-	static void ZonenZuruecksetzen()
+	void ZonenZuruecksetzen()
 	{
 		einst.ZonenAus.Clear();
 		einst.Speichern();
@@ -333,21 +335,22 @@ internal static partial class Program
 		lastZones = null;
 	}
 
-	static MapTeleport TeleportAbbilden(Teleport tp)
+	MapTeleport TeleportAbbilden(Teleport tp)
 	{
 		var (nx, ny) = calSvc.Cal.WorldToNorm(tp.X, tp.Y);
 		return new MapTeleport(tp.Id, nx, ny, tp.Number, tp.PatenReturn ? I18n.T("map.tpReturnName") : tp.Name, tp.Water, tp.PatenReturn);
 	}
 
-	static MapWaypoint WegpunktAbbilden((string, float, float) w)
+	MapWaypoint WegpunktAbbilden((string, float, float) w)
 	{
 		var (nx, ny) = calSvc.Cal.WorldToNorm(w.Item2, w.Item3);
 		return new MapWaypoint(w.Item1, nx, ny);
 	}
 
-	static MapMarkerV MarkerAbbilden(MarkerStore.Marker m)
+	MapMarkerV MarkerAbbilden(MarkerStore.Marker m)
 	{
 		var (nx, ny) = calSvc.Cal.WorldToNorm(m.X, m.Y);
 		return new MapMarkerV(m.Id, m.Icon, m.Label, nx, ny);
+	}
 	}
 }

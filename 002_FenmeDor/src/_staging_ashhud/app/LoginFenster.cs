@@ -13,7 +13,7 @@ namespace Hud.App;
 /// </summary>
 internal static class LoginFenster
 {
-    public enum Grund { NichtAngemeldet, Abgelaufen, NichtVerknuepft, Gebannt }
+    public enum Grund { NichtAngemeldet, Abgelaufen, NichtVerknuepft, Gebannt, Beenden, Unbekannt = NichtAngemeldet }
 
     /// <returns>true, wenn eine gültige Sitzung besteht (Anmeldung oder bereits gültiges Token).</returns>
     public static bool Zeigen(BfClient api, Session session, Grund grund)

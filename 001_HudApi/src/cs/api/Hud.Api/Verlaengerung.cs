@@ -8,7 +8,7 @@ namespace Hud.Api;
 /// </summary>
 public static class Verlaengerung
 {
-    public enum Ergebnis { Verlaengert, Abgelaufen, NichtVerknuepft, Gebannt, Stoerung, Abgelehnt }
+    public enum Ergebnis { Verlaengert, Abgelaufen, NichtVerknuepft, Gebannt, Stoerung, Abgelehnt = NichtVerknuepft }
 
     private sealed record Antwort(string? Session, long ExpiresAt);
 
