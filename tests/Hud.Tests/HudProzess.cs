@@ -1,0 +1,75 @@
+using System.Diagnostics;
+using System.Drawing;
+
+namespace Hud.Tests;
+
+/// <summary>Das Overlay als eigener Prozess (ValleFenHud) gegen den Backend-Stellvertreter: Eingaben kommen aus einem
+/// Skript, das der Test fortschreibt, die Texte jedes Bildes aus HUD_BILD.</summary>
+sealed class Hud : IDisposable
+{
+    readonly string _ordner = Path.Combine(TestUmgebung.Ordner, "hud-" + Guid.NewGuid().ToString("N"));
+    readonly Process _p;
+    string Skript => Path.Combine(_ordner, "eingabe.txt");
+    string Bild => Path.Combine(_ordner, "bild.txt");
+
+    public Hud(BackendFixture b, params string[] args)
+    {
+        Directory.CreateDirectory(_ordner);
+        File.WriteAllText(Skript, "");
+        var psi = new ProcessStartInfo("dotnet") { WorkingDirectory = AppContext.BaseDirectory };
+        psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "ValleFenHud.dll"));
+        foreach (var a in args) psi.ArgumentList.Add(a);
+        psi.Environment["ASH_BACKEND"] = b.BaseUrl;
+        psi.Environment["HUD_EINGABE"] = Skript;
+        psi.Environment["HUD_BILD"] = Bild;
+        psi.Environment["HOME"] = _ordner;
+        psi.Environment["XDG_CONFIG_HOME"] = Path.Combine(_ordner, "config");
+        _p = Process.Start(psi)!;
+    }
+
+    public void Eingabe(string zeile) => File.AppendAllText(Skript, zeile + "\n");
+
+    /// <summary>Die Texte des letzten Bildes.</summary>
+    public List<(Rectangle R, string Text)> Texte()
+    {
+        var zeilen = File.Exists(Bild) ? File.ReadAllLines(Bild) : [];
+        int ab = Array.FindLastIndex(zeilen, z => z.StartsWith("--- Bild"));
+        return zeilen.Skip(ab + 1).Where(z => z.StartsWith('[')).Select(z =>
+        {
+            var zahlen = z[1..z.IndexOf(']')].Split(',').Select(int.Parse).ToArray();
+            return (new Rectangle(zahlen[0], zahlen[1], zahlen[2], zahlen[3]), z[(z.IndexOf(']') + 2)..]);
+        }).ToList();
+    }
+
+    /// <summary>Wartet, bis das letzte Bild <paramref name="text"/> genau <paramref name="mal"/>-mal zeigt.</summary>
+    public List<Rectangle> WarteAuf(string text, int mal = 1)
+    {
+        var ende = DateTime.UtcNow.AddSeconds(30);
+        while (true)
+        {
+            var treffer = Texte().Where(t => t.Text == text).Select(t => t.R).ToList();
+            if (treffer.Count == mal) return treffer;
+            Assert.True(DateTime.UtcNow < ende && !_p.HasExited, $"„{text}“ nicht {mal}× im Bild: {string.Join(" | ", Texte().Select(t => t.Text))}");
+            Thread.Sleep(100);
+        }
+    }
+
+    /// <summary>Klickt auf den Dock-Eintrag (die unterste Stelle, an der sein Text steht).</summary>
+    public void KlickeDock(string text, int mal = 1)
+    {
+        var r = WarteAuf(text, mal).MaxBy(r => r.Y);
+        Eingabe($"klick {r.X + r.Width / 2} {r.Y + r.Height / 2}");
+    }
+
+    public int Ende()
+    {
+        Assert.True(_p.WaitForExit(30_000), "HUD endet nicht");
+        return _p.ExitCode;
+    }
+
+    public void Dispose()
+    {
+        if (!_p.HasExited) _p.Kill(true);
+        _p.Dispose();
+    }
+}
