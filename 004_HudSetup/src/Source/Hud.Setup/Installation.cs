@@ -29,7 +29,7 @@ internal static class Installation
     }
 
     public static string DesktopLnk => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "ValleFen.lnk");
+        Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory, Environment.SpecialFolderOption.DoNotVerify), "ValleFen.lnk");
 
     public static string StartMenuLnk => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
