@@ -174,6 +174,7 @@ public sealed class Updater : IDisposable
         await using (var ziel = File.Create(neu))
         await using (var quelle = await _http.GetStreamAsync(feed.Url, _cts.Token))
             await quelle.CopyToAsync(ziel, _cts.Token);
+        if (!OperatingSystem.IsWindows()) File.SetUnixFileMode(neu, File.GetUnixFileMode(exe));   // ausführbar wie die alte
 
         {
             await using var ziel = File.OpenRead(neu);
