@@ -226,7 +226,7 @@ public sealed class MapView : Widget
             // Namen in der Zonenmitte, nur wenn diese im Bild liegt
             foreach (var (_, type, name, nm) in _zoneGeos)
             {
-                if (OutlineTypes.Contains(type) || name.Length == 0) continue;
+                if (ZonenAus.Contains(type) || ZoneStil.NieZeigen.Contains(type) || OutlineTypes.Contains(type) || name.Length == 0) continue;
                 var (sx, sy) = NormToScreen(nm.X, nm.Y);
                 if (sx < Bounds.X || sx > Bounds.Right || sy < Bounds.Y || sy > Bounds.Bottom) continue;
                 var tw = ctx.MeasureText(name, FontRole.Small, float.MaxValue).Width;
