@@ -12,20 +12,31 @@ sealed class Hud : IDisposable
     string Skript => Path.Combine(_ordner, "eingabe.txt");
     string Bild => Path.Combine(_ordner, "bild.txt");
 
-    public Hud(BackendFixture b, params string[] args)
+    public Hud(BackendFixture b, params string[] args) : this(b, new Dictionary<string, string>(), args) { }
+
+    /// <summary>Mit weiterer Umgebung (etwa TS_TEILNEHMER); was der Prozess auf stderr schreibt, sammelt <see cref="Stderr"/>.</summary>
+    public Hud(BackendFixture b, Dictionary<string, string> umgebung, params string[] args)
     {
+        Einzeln.Wait();
         Directory.CreateDirectory(_ordner);
         File.WriteAllText(Skript, "");
-        var psi = new ProcessStartInfo("dotnet") { WorkingDirectory = AppContext.BaseDirectory };
-        psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "ValleFenHud.dll"));
+        var exe = umgebung.GetValueOrDefault("exe");   // eine installierte Kopie: ihr Apphost statt dotnet ValleFenHud.dll
+        var psi = new ProcessStartInfo(exe ?? "dotnet") { WorkingDirectory = AppContext.BaseDirectory };
+        if (exe is null) psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "ValleFenHud.dll"));
         foreach (var a in args) psi.ArgumentList.Add(a);
         psi.Environment["ASH_BACKEND"] = b.BaseUrl;
         psi.Environment["HUD_EINGABE"] = Skript;
         psi.Environment["HUD_BILD"] = Bild;
         psi.Environment["HOME"] = _ordner;
         psi.Environment["XDG_CONFIG_HOME"] = Path.Combine(_ordner, "config");
+        foreach (var (k, v) in umgebung) psi.Environment[k] = v;
+        psi.RedirectStandardError = true;
         _p = Process.Start(psi)!;
+        _p.ErrorDataReceived += (_, e) => { if (e.Data is not null) Stderr.Enqueue(e.Data); };
+        _p.BeginErrorReadLine();
     }
+
+    public readonly System.Collections.Concurrent.ConcurrentQueue<string> Stderr = new();
 
     public void Eingabe(string zeile) => File.AppendAllText(Skript, zeile + "\n");
 
@@ -57,7 +68,9 @@ sealed class Hud : IDisposable
     /// <summary>Klickt auf den Dock-Eintrag (die unterste Stelle, an der sein Text steht).</summary>
     public void KlickeDock(string text, int mal = 1)
     {
-        var r = WarteAuf(text, mal).MaxBy(r => r.Y);
+        Rectangle r = default, vorher;
+        do { vorher = r; Thread.Sleep(200); r = WarteAuf(text, mal).MaxBy(r => r.Y); }
+        while (r != vorher);                    // erst klicken, wenn das Dock nicht mehr wandert
         Eingabe($"klick {r.X + r.Width / 2} {r.Y + r.Height / 2}");
     }
 
@@ -71,5 +84,9 @@ sealed class Hud : IDisposable
     {
         if (!_p.HasExited) _p.Kill(true);
         _p.Dispose();
+        Einzeln.Release();
     }
+
+    /// <summary>Das HUD läuft je Sitzung nur einmal (Mutex „AshHudNative“, ein zweiter Start endet sofort): HUD-Prozesse der Tests laufen nacheinander.</summary>
+    static readonly SemaphoreSlim Einzeln = new(1, 1);
 }

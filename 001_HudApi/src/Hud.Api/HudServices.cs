@@ -158,14 +158,14 @@ public sealed class TeamService : PeriodicService
         int elderStacks, List<int> primes, List<string> basis, List<string> parent, List<string> elder) =>
         Tu(() => Api.Bf<JsonElement>("/admin/dino-token/create", HttpMethod.Post,
             new { target = "user", steamId, dino, gender, grow, elderStacks, primes,
-                  mutations = new { basis, parent, elder } }, acting: false));
+                  mutations = new { @base = basis, parent, elder } }, acting: false));
 
     // Vorhandenen Token ändern oder löschen.
     public Task<string?> DinoTokenBearbeiten(string steamId, string slotId, string gender, float grow,
         int elderStacks, List<int> primes, List<string> basis, List<string> parent, List<string> elder) =>
         Tu(() => Api.Bf<JsonElement>("/admin/dino-token/edit", HttpMethod.Post,
             new { steamId, slotId, gender, grow, elderStacks, primes,
-                  mutations = new { basis, parent, elder } }, acting: false));
+                  mutations = new { @base = basis, parent, elder } }, acting: false));
 
     public Task<string?> DinoTokenLoeschen(string steamId, string slotId) =>
         Tu(() => Api.Bf<JsonElement>("/admin/dino-token/delete", HttpMethod.Post, new { steamId, slotId },
@@ -182,7 +182,7 @@ public sealed class TeamService : PeriodicService
 
     // Primes direkt setzen.
     public Task<string?> PrimeSetzen(string steamId, List<int> primes) =>
-        Tu(() => Api.Bf<JsonElement>("/admin/prime", HttpMethod.Post, new { user = steamId, primes },
+        Tu(() => Api.Bf<JsonElement>("/admin/prime", HttpMethod.Post, new { steamId, primes },
             acting: false));
 
     // Verwarnung mit Grund und Paragraph.

@@ -193,8 +193,8 @@ internal static partial class Program
         {
             Task.Run(async () =>
             {
-                var (fehler, _) = await TokenRedeem.Einsetzen(api, typ, inventory, vitalsSvc, dinoSvc, targetPct, mutations!);
-                uiAktionen.Enqueue(() => toastCenter.Push(fehler is null ? I18n.T("dino.tokenUsed") : "❌ " + fehler,
+                var (fehler, erg) = await TokenRedeem.Einsetzen(api, typ, inventory, vitalsSvc, dinoSvc, targetPct, mutations!);
+                uiAktionen.Enqueue(() => toastCenter.Push(fehler is null ? TokenErgebnis(erg) : "❌ " + fehler,
                     fehler is null ? ToastLevel.Success : ToastLevel.Error, null));
             });
         }

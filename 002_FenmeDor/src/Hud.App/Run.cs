@@ -71,6 +71,7 @@ internal static partial class Program
             serverSvc = Dienst(new ServerService(api));
             migrationSvc = Dienst(new MigrationService(api, auth));
             reviereSvc = Dienst(new ReviereService(api, auth));
+            zonenSvc = Dienst(new ZonenService(api, auth));
             futterSvc = Dienst(new FutterService(api, auth));
             questSvc = Dienst(new QuestService(api, auth));
             entdeckerSvc = Dienst(new EntdeckerService(api, auth));
@@ -113,9 +114,9 @@ internal static partial class Program
             vitalWabe.BalkenY = einst.BalkenY ?? float.NaN;
             stummHinweis = new StummHinweis();
             aufnahme = new Aufnahme(futterSvc, toastCenter) { Vk = einst.AufnahmeVk, Mod = einst.AufnahmeMod };
-            tpScroll = new ScrollView(new Column(), 300);
+            tpScroll = new ScrollView(tpListe, 300);
             garScroll = new ScrollView(new Column(), 300);
-            buehne = new KarteBuehne(mapView, tpScroll, new Column());
+            buehne = new KarteBuehne(mapView, tpScroll, new ScrollView(karteRechts, 400));
 
             // Steuerungen, die Tasten und Modus schon vor der Einstellungsseite brauchen
             modeTile = new StatTile(I18n.T("demo.mode.interactive"), I18n.T("demo.mode"));
@@ -195,10 +196,15 @@ internal static partial class Program
             skinP.DialogSchliessen = questsP.DialogSchliessen = marktP.DialogSchliessen = kapselP.DialogSchliessen = gruppeP.DialogSchliessen
                 = rudelP.DialogSchliessen = rudelVerwP.DialogSchliessen = freundeP.DialogSchliessen = teamP.DialogSchliessen = DialogZu;
 
+            panels["profil"] = ProfilBauen();
+            panels["dino"] = DinoPanel();
+            panels["map"] = kartePanel = KarteBauen();
             panels["quests"] = questsP.Panel;
             panels["wandern"] = faehrtenP.Panel;
             panels["lexikon"] = lexikonP.Panel;
             panels["market"] = marktP.Panel;
+            panels["garage"] = GarageBauen();
+            KapselBereichAnhaengen((PanelFrame)panels["garage"]);
             panels["lootbox"] = lootboxP.Panel;
             panels["kapsel"] = kapselP.Panel;
             panels["futter"] = futterP.Panel;
@@ -211,6 +217,8 @@ internal static partial class Program
             panels["advent"] = adventP.Panel;
             panels["erfolge"] = erfolgeP.Panel;
             panels["team"] = teamP.Panel;
+            panels["postfach"] = PostfachBauen();
+            panels["settings"] = EinstellungenBauen();
             panelKeys = panels.Keys.ToArray();
         }
 
@@ -233,21 +241,28 @@ internal static partial class Program
         private void PanelsAktualisieren(PollSnapshot snap)
         {
             var meSteam = session.SteamId();
+            DinoAktualisieren(snap);
+            KarteAktualisieren(snap);
             questsP.Update(toastCenter);
             faehrtenP.Update(toastCenter, dock.Active == "wandern");
             marktP.Update(toastCenter, profil.State.Points, meSteam);
+            GarageAktualisieren();
             lootboxP.Update(toastCenter);
             kapselP.Update(toastCenter);
+            kapselB.Update(toastCenter);
             futterP.Update(toastCenter);
             skinP.Update(toastCenter, snap.Me is not null);
             gruppeP.Update(toastCenter, snap);
             rudelP.Update(toastCenter);
             rudelVerwP.Update(toastCenter, snap);
+            if (bit()) dock.Versteckt.Remove("rudelverwaltung"); else dock.Versteckt.Add("rudelverwaltung");
             freundeP.Update(toastCenter);
             supportP.Update(toastCenter, dock.Active == "support");
             adventP.Update(toastCenter);
             erfolgeP.Update(toastCenter);
             teamP.Update(toastCenter, snap, meSteam);
+            if (biq(profil.State)) dock.Versteckt.Remove("team"); else dock.Versteckt.Add("team");
+            EinstellungenAktualisieren();
         }
 
         /// <summary>Die Frame-Schleife; <paramref name="frames"/> &gt; 0 endet nach so vielen Frames (Smoke).</summary>
@@ -284,6 +299,9 @@ internal static partial class Program
                 foreach (var t in serverToasts) postfach.Notiere(t);
                 toastCenter.UpdateVomPoll(serverToasts, snap.ParkAt, I18n.T, snap.ParkGrund);
                 PanelsAktualisieren(snap);
+                HudLeisteAktualisieren(snap);
+                SpracheAktualisieren(snap);
+                TodPruefen(snap);
                 aufnahme.Update(session.IsAuthenticated, jetzt);
 
                 compositor.RenderFrame(Baue, true);

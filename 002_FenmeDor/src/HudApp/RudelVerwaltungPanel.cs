@@ -39,7 +39,7 @@ internal sealed class RudelVerwaltungPanel
         _hinweis = new Label("", FontRole.Small, TextRole.Dim);
         _ausschluss = new Column { Gap = 0 };
         // Ausschluss: die Blacklist des Rudels; sichtbar nur für den, der die Mitglieder verwalten darf.
-        _ausschlussFold = new Fold(I18n.T(""),
+        _ausschlussFold = new Fold(I18n.T("rudel.ausschluss"),
             new Column { Gap = 8 }
                 .Add(new Label(I18n.T("rudel.ausschlussHinweis"), FontRole.Small, TextRole.Dim))
                 .Add(_ausschluss)
@@ -183,7 +183,7 @@ internal sealed class RudelVerwaltungPanel
                 var gBox = new TextBox { Platzhalter = I18n.T("rudel.grund"), Width = 520, MaxLaenge = 200 };
                 DialogOeffnen?.Invoke(new Dialog(titel, new Column { Gap = 10 }.Add(zielLabel).Add(new ScrollView(inhalt, 220) { BalkenAussen = true }).Add(gBox),
                     new Button(I18n.T("abbrechen"), () => DialogSchliessen?.Invoke()),
-                    new Button(I18n.T(""), () =>
+                    new Button(I18n.T("rudel.ausschliessen"), () =>
                     {
                         if (ziel == null) return;
                         var z2 = ziel; var g = gBox.Text.Trim();

@@ -98,14 +98,14 @@ internal sealed class QuestsPanel
         _svc = svc; _ent = ent;
         _dino = dino; _primeLabels = primeLabels;
         _start = new Button(I18n.T("quest.start"), () => Tu(() => _svc.Starte()), primary: true);
-        _abschliessen = new Button(I18n.T(""), () =>
+        _abschliessen = new Button(I18n.T("quest.abschliessen"), () =>
         {
             // zweimal klicken, wie beim Aufgeben; ein Fehlschlag haelt die Quest aktiv
             long jetzt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
             if (jetzt - _abschliessenArm < 2500)
             {
                 _abschliessenArm = 0;
-                _abschliessen.Text = I18n.T("");
+                _abschliessen.Text = I18n.T("quest.abschliessen");
                 // der Aufruf sitzt nicht am Klick: ein unerreichbarer Server friert das Panel nicht ein
                 _ = Task.Run(async () => { string? e = await _svc.Abschliessen(); _fehler.Enqueue(e ?? Erfolg); });
             }
@@ -132,7 +132,7 @@ internal sealed class QuestsPanel
         });
 
         // Fortschrittsleiste: gebaut wird einmal, je Tick geaendert.
-        _fortschrittSpalte.Children.Add(Deko.H3(I18n.T("")));
+        _fortschrittSpalte.Children.Add(Deko.H3(I18n.T("quest.fortschritt")));
         _fortschrittSpalte.Children.Add(_fsTitel);
         _fortschrittSpalte.Children.Add(_growBar);
         _fortschrittSpalte.Children.Add(_primeStand);
@@ -303,7 +303,7 @@ internal sealed class QuestsPanel
             if (_abschliessenArm != 0 && DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() - _abschliessenArm >= 2500)
             {
                 _abschliessenArm = 0;
-                _abschliessen.Text = I18n.T("");
+                _abschliessen.Text = I18n.T("quest.abschliessen");
             }
 
             // Live-Fortschritt: Grow aus dem Quest-Fortschritt oder dem Dino-Stand, Primes aus dem Dino-Stand.

@@ -212,7 +212,7 @@ internal sealed class RudelPanel
                 Aufbau();
                 DialogOeffnen?.Invoke(new Dialog(I18n.T("rudel.auftragNeu"), inhalt,
                     new Button(I18n.T("abbrechen"), () => DialogSchliessen?.Invoke()),
-                    new Button(I18n.T(""), () =>
+                    new Button(I18n.T("rudel.ausschreiben"), () =>
                     {
                         if (titel.Text.Trim().Length == 0
                             || !long.TryParse(belohnung.Text.Trim(), out var b) || b <= 0) return;
@@ -243,7 +243,7 @@ internal sealed class RudelPanel
             {
                 var zeilen = new Column { Gap = 0f };
                 zeilen.Children.Add(TabZeile.KopfZeile(new[] { 300f, 100f, 120f },
-                    I18n.T("tab.name"), I18n.T(""), ""));
+                    I18n.T("tab.name"), I18n.T("rudel.fortschritt"), ""));
                 foreach (var bo in boten)
                 {
                     var n = bo.Name.Length > 0 ? bo.Name
@@ -564,7 +564,7 @@ internal sealed class RudelPanel
 
     private static readonly float[] SpMitglied = { 26f, 220f, 150f, 170f };
     private static readonly float[] SpEinladung = { 330f, 110f, 110f };
-    private static readonly float[] SpQuest = { 260f, 110f, 110f, 130f };
+    private static readonly float[] SpQuest = { 260f, 110f, 110f, 240f };
     private static readonly float[] SpBuchung = { 90f, 90f, 140f, 250f };
     private void Spenden()
     {
