@@ -146,5 +146,5 @@ public static class LexikonDaten
     private static readonly LexEintrag[] MitGeheimen = Oeffentlich.Concat(GeheimeDinos.Alle).ToArray();
 
     /// <summary>Alle Dino-Einträge inkl. geheimer (In-Game-Lexikon).</summary>
-    public static LexEintrag[] Alle => MitGeheimen;
+    public static LexEintrag[] Alle => Feature.GeheimeDinos ? MitGeheimen : Oeffentlich;
 }
