@@ -17,7 +17,7 @@ sealed class Hud : IDisposable
     /// <summary>Mit weiterer Umgebung (etwa TS_TEILNEHMER); was der Prozess auf stderr schreibt, sammelt <see cref="Stderr"/>.</summary>
     public Hud(BackendFixture b, Dictionary<string, string> umgebung, params string[] args)
     {
-        Einzeln.Wait();
+        if (Letzter is { HasExited: false }) Letzter.Kill(true);   // ein HUD, das ein gescheiterter Test stehen ließ
         Directory.CreateDirectory(_ordner);
         File.WriteAllText(Skript, "");
         var exe = umgebung.GetValueOrDefault("exe");   // eine installierte Kopie: ihr Apphost statt dotnet ValleFenHud.dll
@@ -31,14 +31,19 @@ sealed class Hud : IDisposable
         psi.Environment["XDG_CONFIG_HOME"] = Path.Combine(_ordner, "config");
         foreach (var (k, v) in umgebung) psi.Environment[k] = v;
         psi.RedirectStandardError = true;
-        _p = Process.Start(psi)!;
+        Letzter = _p = Process.Start(psi)!;
         _p.ErrorDataReceived += (_, e) => { if (e.Data is not null) Stderr.Enqueue(e.Data); };
         _p.BeginErrorReadLine();
     }
 
     public readonly System.Collections.Concurrent.ConcurrentQueue<string> Stderr = new();
 
-    public void Eingabe(string zeile) => File.AppendAllText(Skript, zeile + "\n");
+    /// <summary>Hängt eine Zeile ans Eingabeskript, sobald das erste Bild steht (vorher sind die Tasten nicht angemeldet).</summary>
+    public void Eingabe(string zeile)
+    {
+        for (var ende = DateTime.UtcNow.AddSeconds(30); !File.Exists(Bild) && DateTime.UtcNow < ende && !_p.HasExited;) Thread.Sleep(100);
+        File.AppendAllText(Skript, zeile + "\n");
+    }
 
     /// <summary>Die Texte des letzten Bildes.</summary>
     public List<(Rectangle R, string Text)> Texte()
@@ -80,13 +85,11 @@ sealed class Hud : IDisposable
         return _p.ExitCode;
     }
 
+    static Process? Letzter;
+
     public void Dispose()
     {
         if (!_p.HasExited) _p.Kill(true);
         _p.Dispose();
-        Einzeln.Release();
     }
-
-    /// <summary>Das HUD läuft je Sitzung nur einmal (Mutex „AshHudNative“, ein zweiter Start endet sofort): HUD-Prozesse der Tests laufen nacheinander.</summary>
-    static readonly SemaphoreSlim Einzeln = new(1, 1);
 }

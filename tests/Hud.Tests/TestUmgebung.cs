@@ -1,5 +1,9 @@
 using System.Runtime.CompilerServices;
 
+// The HUD runs once per session (its mutex): tests that start it must not run side by side, and a blocked test
+// thread must not starve another test's continuations, so the tests run one after another.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Hud.Tests;
 
 static class TestUmgebung
