@@ -46,6 +46,7 @@ public class HudLeisteTests
         var o = Neu();
         File.WriteAllText(Path.Combine(o, "config", "ValleFenHUD", "settings.json"), """{"TonStumm":true}""");
         using var hud = new Hud(b, Ordner(o), "vallefen://auth?session=" + b.Token);
+        hud.WarteAuf("Kaelan");                        // das Overlay läuft, seine Tasten stehen
         hud.Eingabe("taste 116");
         foreach (var t in new[] { "37/120", "Große Wanderung", "Kaelan", "Platin  ·  ⚡ 18.450  ·  412 h", "1860/2000", "320/500",
                      "Grow-Boost", "Grow-Stop 75 %", "Server-Neustart", I18n.T("voice.tonStummHinweis") })
@@ -112,6 +113,7 @@ public class HudLeisteTests
              {"id":"c","ts":{{ts}},"cat":"system","text":"Server-Neustart um 04:00"}]
             """);
         using var hud = new Hud(b, Ordner(o), "vallefen://auth?session=" + b.Token);
+        hud.WarteAuf("Kaelan");                        // das Overlay läuft, seine Tasten stehen
         hud.Eingabe("taste 116");
         hud.KlickeDock(I18n.T("dock.postfach"));
         hud.WarteAuf("Quest abgeschlossen: Vulkan");
@@ -138,6 +140,7 @@ public class HudLeisteTests
         Rectangle ziel;
         using (var hud = new Hud(b, Ordner(o), "vallefen://auth?session=" + b.Token))
         {
+            hud.WarteAuf("Kaelan");                    // das Overlay läuft, seine Tasten stehen
             hud.Eingabe("taste 116");
             hud.WarteAuf("Rising Ash");                // bedienbar: die Waben lassen sich ziehen
             var r = hud.WarteAuf("1860/2000")[0];
