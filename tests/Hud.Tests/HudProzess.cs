@@ -90,6 +90,7 @@ sealed class Hud : IDisposable
     public void Dispose()
     {
         if (!_p.HasExited) _p.Kill(true);
+        if (Letzter == _p) Letzter = null;
         _p.Dispose();
     }
 }

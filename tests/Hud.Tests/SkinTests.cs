@@ -56,6 +56,7 @@ public class SkinTests
         hud.Eingabe("text \b\b\b\b\b\b\b#112233");
         hud.Eingabe("taste 13");
         Zeilen(b, 1);
+        Thread.Sleep(500);                                               // die Antwort der Vorschau ist da: Bestätigen wieder frei
         PanelLauf.Klicke(hud, T("skin.bestaetigen") + " · ⚡ 50");      // eine geänderte Zone kostet 50
         hud.WarteAuf(T("skin.bestaetigen"));
         var zeilen = Zeilen(b, 2);
