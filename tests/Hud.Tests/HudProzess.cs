@@ -65,7 +65,7 @@ sealed class Hud : IDisposable
         {
             var treffer = Texte().Where(t => t.Text == text).Select(t => t.R).ToList();
             if (treffer.Count == mal) return treffer;
-            Assert.True(DateTime.UtcNow < ende && !_p.HasExited, $"„{text}“ nicht {mal}× im Bild: {string.Join(" | ", Texte().Select(t => t.Text))}");
+            Assert.True(DateTime.UtcNow < ende && !_p.HasExited, $"„{text}“ nicht {mal}× im Bild: {string.Join(" | ", Texte().Select(t => t.Text))}\nstderr: {string.Join(" | ", Stderr.Where(z => !z.StartsWith("Icon")))}\nEingaben:\n{File.ReadAllText(Skript)}");
             Thread.Sleep(100);
         }
     }
