@@ -65,7 +65,7 @@ internal static partial class Program
             garZahl = new Label("", FontRole.Small, TextRole.Muted);
             talent.Rebuild = GarageListe;
             aufbauen["garage"] = GarageListe;
-            return new PanelFrame(I18n.T("dock.garage"), new Column { Gap = 10 }.Add(filter).Add(garZahl).Add(garScroll).Add(detail));
+            return new PanelFrame(I18n.T("dock.garage"), new Column { Gap = 10 }.Add(filter).Add(garZahl).Add(garScroll).Add(detail).Add(kapselB.Fold));
         }
 
         /// <summary>Baut die Slot-Liste aus dem Stand des Dienstes und den Filtern neu.</summary>

@@ -203,8 +203,8 @@ internal static partial class Program
             panels["wandern"] = faehrtenP.Panel;
             panels["lexikon"] = lexikonP.Panel;
             panels["market"] = marktP.Panel;
+            kapselB = new KapselBereich(kapselSvc) { DialogOeffnen = DialogZeigen, DialogSchliessen = DialogZu, NachWiederbelebung = bjg };
             panels["garage"] = GarageBauen();
-            KapselBereichAnhaengen((PanelFrame)panels["garage"]);
             panels["lootbox"] = lootboxP.Panel;
             panels["kapsel"] = kapselP.Panel;
             panels["futter"] = futterP.Panel;
@@ -228,6 +228,7 @@ internal static partial class Program
         internal MarktPanel marktP;
         internal LootboxPanel lootboxP;
         internal KapselPanel kapselP;
+        internal KapselBereich kapselB;     // als Fold unter der Garage: nach einer Wiederbelebung lädt sie neu
         internal FutterPanel futterP;
         internal GruppePanel gruppeP;
         internal RudelPanel rudelP;
