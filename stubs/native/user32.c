@@ -3,13 +3,15 @@
    the message queue is fed from the input script named by HUD_EINGABE, one line at a time, as the program
    waits for messages (MsgWaitForMultipleObjects). Script lines: warte MS, maus X Y, klick X Y, druecke X Y,
    lasse X Y, rad X Y N, taste VK [MOD], halte VK MS, text ..., menue ID, ordner PFAD, ende.
-   Input goes to the foreground window (SetForegroundWindow), else to the newest open window. One stderr line per window opened or closed. */
+   Input goes to the foreground window (SetForegroundWindow), else to the newest open window. One stderr line per window opened or closed.
+   A program started by one that plays the script (the HUD started by the setup) inherits it open and does not play it. */
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
 #include <limits.h>
 #include <time.h>
 #include <unistd.h>
+#include <sys/stat.h>
 #include "win32.h"
 
 #define WM_DESTROY 0x0002
@@ -112,6 +114,17 @@ static void zeile(char *z)
         for (int i = nF; i > 0; i--) if (F[i].offen) post(i, WM_CLOSE, 0, 0);
 }
 
+/* 1 when this process inherited the script open from the program that started it (the setup starting the HUD):
+   that program plays the script, this one leaves it alone */
+static int geerbt(int eigen)
+{
+    struct stat s, t;
+    if (fstat(eigen, &s)) return 0;
+    for (int fd = 3; fd < 1024; fd++)
+        if (fd != eigen && !fstat(fd, &t) && t.st_dev == s.st_dev && t.st_ino == s.st_ino) return 1;
+    return 0;
+}
+
 /* reads and runs the next script line; 0 when there is none (yet) */
 static int skriptSchritt(void)
 {
@@ -121,6 +134,7 @@ static int skriptSchritt(void)
         skriptGeprueft = 1;
         const char *p = getenv("HUD_EINGABE");
         if (p && *p && !(skript = fopen(p, "r"))) fprintf(stderr, "[user32] HUD_EINGABE nicht lesbar: %s\n", p);
+        if (skript && geerbt(fileno(skript))) { fclose(skript); skript = NULL; }
     }
     if (!skript) return 0;
     clearerr(skript);

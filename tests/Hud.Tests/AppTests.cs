@@ -31,6 +31,18 @@ public class AppTests
         Assert.Equal(0, hud.Ende());
     }
 
+    [Fact]
+    public void OhneSitzungMeldetDerLoginImBrowserDasLaufendeHudAn()
+    {
+        // der Apphost (registriert sich für vallefen://); stubs/bin/xdg-open steht für Browser und Protokoll-Aufruf
+        using var b = new BackendFixture();
+        using var hud = new Hud(b, new Dictionary<string, string> { ["exe"] = Path.Combine(AppContext.BaseDirectory, "ValleFenHud"),
+            ["PATH"] = SetupTests.StubsBin() + ":" + Environment.GetEnvironmentVariable("PATH") });
+        hud.KlickeDock(I18n.T("konto.login"));
+        hud.WarteAuf("Kaelan");                     // das Overlay, angemeldet: der Name aus GET /v1/me
+        Assert.Contains("GET /auth/login", b.Zeilen);
+    }
+
     [Theory]
     [InlineData("abgelaufen", "login.abgelaufen")]
     [InlineData("gebannt", "login.gebannt")]

@@ -24,13 +24,14 @@ public class SetupTests
         return File.Exists(datei) ? JsonNode.Parse(File.ReadAllText(datei))![RegKey] as JsonObject : null;
     }
 
-    static string StubsBin([CallerFilePath] string datei = "") =>
+    internal static string StubsBin([CallerFilePath] string datei = "") =>
         Path.GetFullPath(Path.Combine(Path.GetDirectoryName(datei)!, "..", "..", "stubs", "bin"));
 
     [Fact]
-    public void SetupInstalliertInGewaehltenOrdnerMitValleFenAngehaengt()
+    public void SetupInstalliertInGewaehltenOrdnerMitValleFenAngehaengtUndStartetDasHud()
     {
         // Main mit Eingabeskript: „Ändern …“ wählt einen nicht leeren Ordner ohne Installation → …/ValleFen.
+        using var b = new BackendFixture();
         var d = NeuerOrdner();
         File.WriteAllText(Path.Combine(d, "fremd.txt"), "");
         string skript = Path.Combine(d, "eingabe.txt"), bild = Path.Combine(d, "bild.txt");
@@ -42,11 +43,12 @@ public class SetupTests
         psi.Environment["HOME"] = d;
         psi.Environment["XDG_CONFIG_HOME"] = d;
         psi.Environment.Remove("HUD_REGISTRY");
+        psi.Environment["ASH_BACKEND"] = b.BaseUrl;
         using var p = Process.Start(psi)!;
         void Klick(string text) { var (x, y) = WarteAuf(text); File.AppendAllText(skript, $"klick {x} {y}\n"); }
         (int, int) WarteAuf(string text)
         {
-            for (var ende = DateTime.UtcNow.AddSeconds(30); DateTime.UtcNow < ende && !p.HasExited; Thread.Sleep(100))
+            for (var ende = DateTime.UtcNow.AddSeconds(30); DateTime.UtcNow < ende; Thread.Sleep(100))
             {
                 var z = (File.Exists(bild) ? File.ReadAllLines(bild) : []).Reverse().TakeWhile(l => !l.StartsWith("---"))
                     .FirstOrDefault(l => l.EndsWith("] " + text));
@@ -61,11 +63,13 @@ public class SetupTests
         WarteAuf(ziel);
         Klick("Installieren");
         WarteAuf("⚡ Fertig!");
-        File.AppendAllText(skript, "ende\n");
+        Klick("Schließen");                         // „HUD nach Abschluss starten“ ist angehakt
         Assert.True(p.WaitForExit(30_000));
         Assert.Equal(0, p.ExitCode);
         foreach (var f in new[] { "ValleFenHud.exe", "Setup.exe", "install.json" })
             Assert.True(File.Exists(Path.Combine(ziel, f)), f);
+        try { WarteAuf(global::Hud.Ui.I18n.T("konto.login")); }   // das installierte HUD zeigt sein Anmeldefenster
+        finally { foreach (var hud in Process.GetProcessesByName("ValleFenHud.exe")) hud.Kill(); }
     }
 
     [Theory]

@@ -86,6 +86,7 @@ internal static class Installation
             using var file = File.Create(hudExe);
             payload.CopyTo(file);
         }
+        if (!OperatingSystem.IsWindows()) File.SetUnixFileMode(hudExe, File.GetUnixFileMode(Environment.ProcessPath!));   // ausführbar wie das Setup
 
         // Alt-Dateinamen (HudNative.exe) räumen.
         foreach (var n in new[] { "HudNative.exe", "HudNative.old.exe" })
