@@ -2,6 +2,7 @@
 // (/auth/…, /public/status, /overlay/…) aus einer JSON-Datei. Schlüssel "METHODE /pfad?query" (erst genau, dann
 // ohne Query), Wert = Antwort-Body oder {"status": N, "body": …, "headers": {…}}. Die Datei wird bei jeder Anfrage
 // neu gelesen. Schreiben ohne Eintrag → {"ok":true}; Lesen ohne Eintrag → 404 {"error":{"message":…}}.
+// "_einmal": ["feld", …] in einem Antwort-Objekt: diese Felder nur in der ersten Antwort auf den Eintrag (etwa Toasts).
 // Jede Anfrage ergibt eine Zeile auf stdout: Methode, Pfad mit Query, Body.
 // Start: dotnet run --project stubs/Backend -- --urls http://127.0.0.1:5080 --daten stubs/Backend/daten.json
 using System.Text.Json;
@@ -22,6 +23,7 @@ namespace Backend
             builder.Logging.SetMinimumLevel(LogLevel.Warning);
             var app = builder.Build();
             var datei = app.Configuration["daten"] ?? Path.Combine(AppContext.BaseDirectory, "daten.json");
+            var beantwortet = new System.Collections.Concurrent.ConcurrentDictionary<string, bool>();
             app.Run(async ctx =>
             {
                 var req = ctx.Request;
@@ -49,6 +51,8 @@ namespace Backend
                         foreach (var (k, v) in h) ctx.Response.Headers[k] = v?.ToString();
                     if (!o.ContainsKey("body")) { ctx.Response.StatusCode = status; return; }
                 }
+                if (antwort is JsonObject e && e["_einmal"] is JsonArray einmal && e.Remove("_einmal") && !beantwortet.TryAdd(schluessel!, true))
+                    foreach (var f in einmal) e.Remove(f!.GetValue<string>());
                 ctx.Response.StatusCode = status;
                 ctx.Response.ContentType = "application/json";
                 await ctx.Response.WriteAsync(antwort?.ToJsonString() ?? "null");

@@ -49,6 +49,23 @@ public class GarageTests
     }
 
     [Fact]
+    public void NeuLadenHoltDieGarageGleich_OmniZeigtDieAllesfresser()
+    {
+        using var b = new BackendFixture();
+        using var hud = Garage(b);
+        var g = b.Daten()["GET /v1/me/garage"]!.AsObject();
+        g["slots"]!.AsArray().Add(JsonNode.Parse("""{"id":"slot-4","dino":"Gallimimus","grow":1.0}"""));
+        b.Setze("GET /v1/me/garage", g.ToJsonString());
+        b.LeereLog();
+        Klicke(hud, "↻");
+        for (int i = 0; i < 40 && !b.Zeilen.Contains("GET /v1/me/garage"); i++) Thread.Sleep(50);
+        Assert.Contains("GET /v1/me/garage", b.Zeilen);            // gleich, nicht erst nach den 15 s des Dienstes
+        Klicke(hud, I18n.T("markt.diet.omni"));
+        hud.WarteAuf(string.Format(I18n.T("garage.gefiltert"), 1, 4));
+        hud.WarteAuf("Gallimimus");
+    }
+
+    [Fact]
     public void UmbenennenZeigtDenPreisUndSchicktDenNamen()
     {
         using var b = new BackendFixture();

@@ -48,6 +48,22 @@ public class KartenTests
     }
 
     [Fact]
+    public void RevierMeldungNurInFremdenRevieren_NichtImEigenen()
+    {
+        using var b = new BackendFixture();
+        var d = b.Daten();
+        var ich = d["GET /v1/positions"]!["players"]![0]!;
+        ich["x"] = -60000; ich["y"] = 115000;                    // in den Klippen, dem Revier der Sturmschwingen
+        b.Ersetze(d);
+        using var hud = new Hud(b, "vallefen://auth?session=" + b.Token);
+        hud.WarteAuf(string.Format(I18n.T("zone.revier.betreten"), "Sturmschwingen"));
+        ich["x"] = -120000; ich["y"] = 85000;                    // zurück an die Nordsee, ins Revier des eigenen Rudels
+        b.Ersetze(d);
+        hud.WarteAuf("11 m");                                     // die Minimap zeigt Mira wieder: im selben Bild käme die Meldung
+        Assert.DoesNotContain(hud.Texte(), t => t.Text == string.Format(I18n.T("zone.revier.betreten"), "Aschezahn-Rudel"));
+    }
+
+    [Fact]
     public void MarkerHoechstens60_EntfernenMachtPlatz_DieDateiBehaeltSie()
     {
         var s = new MarkerStore();

@@ -280,6 +280,9 @@ public class ServiceTests(BackendFixture fx) : IClassFixture<BackendFixture>
         Assert.Equal((null, "Abklingzeit 10 min."), await tp.Use("tp-2"));
         Gesendet("POST /v1/teleports/tp-2/use");
 
+        var d = fx.Daten();                                       // die Toasts kommen nur einmal: vielleicht schon an einen anderen Test
+        d["GET /v1/positions"]!.AsObject().Remove("_einmal");
+        fx.Ersetze(d);
         using var pos = new PositionsPoll(api, Angemeldet);
         pos.Start();
         for (var i = 0; i < 100 && !pos.State.Connected; i++) await Task.Delay(50);

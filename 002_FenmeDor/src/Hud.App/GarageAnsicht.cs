@@ -28,13 +28,13 @@ internal static partial class Program
             garArtBtn = new Button(I18n.T("markt.alleArten"), bfq);
             garAnsicht = new Wahl(new[] { I18n.T("garage.ansicht.liste"), I18n.T("garage.ansicht.art") }, 0, bfs);
             var filter = new Row { Gap = 8 }.Has(garSuche, garArtBtn);
-            foreach (var d in new[] { "", "carni", "herbi", "omni" })
+            foreach (var d in new[] { "", "carni", "herbi", "both" })
             {
                 var chip = new Chip(DinoDiaet.Label(d), new DiaetWahl { dd = d, zustand = this }.Waehlen);
                 garDiaetChips.Add((d, chip));
                 filter.Add(chip);
             }
-            filter.Add(garAnsicht);
+            filter.Add(garAnsicht).Add(new Button("↻", GarageNeuLaden));
 
             garTitel = new Label(I18n.T("garage.waehle"), FontRole.Body, TextRole.Normal);
             var detail = new Column { Gap = 5 }.Add(garTitel);
