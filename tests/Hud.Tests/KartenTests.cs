@@ -84,17 +84,17 @@ public class KartenTests
         var zonen = new[] { new Zone("z1", "revier", "Nordsee", [new(0, 0), new(100, 0), new(100, 100), new(0, 100)]) };
         var besitzer = new Dictionary<string, string> { ["z1"] = "Aschezahn-Rudel" };
         var ich = new PollPlayer { X = -50, Y = 50 };
-        wache.Update(ich, zonen, besitzer, 0);
+        wache.Update(ich, zonen, besitzer, null, 0);
         Assert.Empty(toasts.Items);
         ich.X = 50;
-        wache.Update(ich, zonen, besitzer, 1000);
-        wache.Update(ich, zonen, besitzer, 2000);
-        ich.X = -50; wache.Update(ich, zonen, besitzer, 3000);   // kurz hinaus und zurück: keine neue Meldung
-        ich.X = 50; wache.Update(ich, zonen, besitzer, 4000);
+        wache.Update(ich, zonen, besitzer, null, 1000);
+        wache.Update(ich, zonen, besitzer, null, 2000);
+        ich.X = -50; wache.Update(ich, zonen, besitzer, null, 3000);   // kurz hinaus und zurück: keine neue Meldung
+        ich.X = 50; wache.Update(ich, zonen, besitzer, null, 4000);
         var t = Assert.Single(toasts.Items);
         Assert.Equal((1, string.Format(I18n.T("zone.revier.betreten"), "Aschezahn-Rudel")), (t.Id, t.Text));
-        ich.X = -50; wache.Update(ich, zonen, besitzer, 5000);
-        ich.X = 50; wache.Update(ich, zonen, besitzer, 70_000);  // nach 60 s draußen wieder
+        ich.X = -50; wache.Update(ich, zonen, besitzer, null, 5000);
+        ich.X = 50; wache.Update(ich, zonen, besitzer, null, 70_000);  // nach 60 s draußen wieder
         Assert.Equal(2, Assert.Single(toasts.Items).Id);
     }
 

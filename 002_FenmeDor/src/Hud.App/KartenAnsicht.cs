@@ -81,10 +81,8 @@ internal static partial class Program
                 mapView.SetZones(ctx, zonen);
                 minimap.SetZones(ctx, zonen);
             }
-            // Nur fremde Reviere melden: erst wenn das eigene Rudel bekannt ist, und ohne dessen Zonen
-            if (rudelSvc.State.Loaded)
-                revierWache.Update(me, lastZones.Where(z => !reviereSvc.ByZone.TryGetValue(z.Id, out var r) || r != rudelSvc.State.Name).ToList(),
-                    reviereSvc.ByZone, jetzt);
+            // Nur fremde Reviere melden: erst wenn das eigene Rudel bekannt ist
+            if (rudelSvc.State.Loaded) revierWache.Update(me, lastZones, reviereSvc.ByZone, rudelSvc.State.Name, jetzt);
 
             (float, float)? wp = wpListe.Count > 0 ? (wpListe[^1].Item2, wpListe[^1].Item3) : null;
             minimap.Sichtbar = einst.MinimapAn;

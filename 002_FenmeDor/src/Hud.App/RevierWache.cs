@@ -19,7 +19,7 @@ internal sealed class RevierWache
     public RevierWache(ToastCenter toasts) => _toasts = toasts;
 
     public void Update(PollPlayer? me, IReadOnlyList<Zone> zonen,
-                       IReadOnlyDictionary<string, string> eigentuemer, long jetzt)
+                       IReadOnlyDictionary<string, string> eigentuemer, string? eigenesRudel, long jetzt)
     {
         if (me == null || me.IsDead)
         {
@@ -28,10 +28,11 @@ internal sealed class RevierWache
             return;
         }
 
-        // Zone am Spieler: erstes passendes Revier
+        // Zone am Spieler: erstes passendes Revier, das nicht dem eigenen Rudel gehört
         Zone? zone = null;
         foreach (var z in zonen)
-            if (z.Type == "revier" && InPolygon(me.X, me.Y, z.Points)) { zone = z; break; }
+            if (z.Type == "revier" && !(eigentuemer.TryGetValue(z.Id, out var e) && e == eigenesRudel)
+                && InPolygon(me.X, me.Y, z.Points)) { zone = z; break; }
 
         if (zone == null)
         {
