@@ -24,14 +24,8 @@ public class EinstellungenTests
         var hud = new Hud(b, umgebung, "vallefen://auth?session=" + b.Token);
         hud.Eingabe(dockTaste);
         hud.KlickeDock(Einst);
-        Klicke(hud, I18n.T("settings.nav." + seite));
+        PanelLauf.Klicke(hud, I18n.T("settings.nav." + seite));
         return hud;
-    }
-
-    static void Klicke(Hud hud, string text)
-    {
-        var r = hud.WarteAuf(text)[0];
-        hud.Eingabe($"klick {r.X + r.Width / 2} {r.Y + r.Height / 2}");
     }
 
     [Fact]
@@ -41,7 +35,7 @@ public class EinstellungenTests
         var umgebung = Installiere(b, out var ordner);
         using (var hud = Seite(b, umgebung, "tasten"))
         {
-            Klicke(hud, "F5");                          // das Feld „Bedienmodus / Dock“ erfasst die nächste Taste
+            PanelLauf.Klicke(hud, "F5");                          // das Feld „Bedienmodus / Dock“ erfasst die nächste Taste
             hud.Eingabe("halte 118 300");
             hud.WarteAuf("F7");
             hud.Eingabe("taste 116");                   // die alte Taste tut nichts mehr …
@@ -94,7 +88,7 @@ public class EinstellungenTests
         })
         {
             b.Setze("GET /overlay/hud-native.json", $$"""{"version":"{{version}}","url":"{{link}}","sha256":"{{sha}}","kanal":"{{kanal}}"}""");
-            Klicke(hud, I18n.T("update.suchen"));
+            PanelLauf.Klicke(hud, I18n.T("update.suchen"));
             Status(hud, status);
             Assert.Equal(status.StartsWith("Update 1"), File.ReadAllBytes(Path.Combine(ordner, "ValleFenHud")).SequenceEqual(datei));
         }

@@ -16,15 +16,9 @@ public class GarageTests
         var hud = new Hud(b, "vallefen://auth?session=" + b.Token);
         hud.Eingabe("taste 116");
         hud.KlickeDock(I18n.T("dock.garage"));
-        Klicke(hud, "Grimmzahn · Allosaurus");
+        PanelLauf.Klicke(hud, "Grimmzahn · Allosaurus");
         hud.WarteAuf("Grimmzahn · Allosaurus · 100 %");
         return hud;
-    }
-
-    static void Klicke(Hud hud, string text)
-    {
-        var r = hud.WarteAuf(text)[0];
-        hud.Eingabe($"klick {r.X + r.Width / 2} {r.Y + r.Height / 2}");
     }
 
     [Theory]
@@ -37,12 +31,12 @@ public class GarageTests
     {
         using var b = new BackendFixture();
         using var hud = Garage(b);
-        Klicke(hud, I18n.T(knopf));
+        PanelLauf.Klicke(hud, I18n.T(knopf));
         if (sicher)
         {
             hud.WarteAuf(I18n.T("postfach.sure"));          // der erste Klick macht nur scharf
             Assert.DoesNotContain(anfrage, b.Zeilen);
-            Klicke(hud, I18n.T("postfach.sure"));
+            PanelLauf.Klicke(hud, I18n.T("postfach.sure"));
         }
         hud.WarteAuf(I18n.T(toast));
         Assert.Contains(anfrage, b.Zeilen);
@@ -57,10 +51,10 @@ public class GarageTests
         g["slots"]!.AsArray().Add(JsonNode.Parse("""{"id":"slot-4","dino":"Gallimimus","grow":1.0}"""));
         b.Setze("GET /v1/me/garage", g.ToJsonString());
         b.LeereLog();
-        Klicke(hud, "↻");
+        PanelLauf.Klicke(hud, "↻");
         for (int i = 0; i < 40 && !b.Zeilen.Contains("GET /v1/me/garage"); i++) Thread.Sleep(50);
         Assert.Contains("GET /v1/me/garage", b.Zeilen);            // gleich, nicht erst nach den 15 s des Dienstes
-        Klicke(hud, I18n.T("markt.diet.omni"));
+        PanelLauf.Klicke(hud, I18n.T("markt.diet.omni"));
         hud.WarteAuf(string.Format(I18n.T("garage.gefiltert"), 1, 4));
         hud.WarteAuf("Gallimimus");
     }
@@ -70,12 +64,12 @@ public class GarageTests
     {
         using var b = new BackendFixture();
         using var hud = Garage(b);
-        Klicke(hud, I18n.T("dino.umbenennen"));
+        PanelLauf.Klicke(hud, I18n.T("dino.umbenennen"));
         hud.WarteAuf(string.Format(I18n.T("dino.umbenennenKostet"), I18n.FmtInt(2500)));
         var feld = hud.Texte().Last(t => t.Text == "Grimmzahn").R;   // das Feld im Dialog, zuletzt gezeichnet
         hud.Eingabe($"klick {feld.X + feld.Width / 2} {feld.Y + feld.Height / 2}");
         hud.Eingabe("text Neu");
-        Klicke(hud, I18n.T("dino.speichern"));
+        PanelLauf.Klicke(hud, I18n.T("dino.speichern"));
         hud.WarteAuf(I18n.T("dino.umbenannt"));
         Assert.Contains("""POST /v1/me/garage/slot-2/name {"name":"GrimmzahnNeu"}""", b.Zeilen);
     }
@@ -86,7 +80,7 @@ public class GarageTests
         using var b = new BackendFixture();
         b.Setze("POST /v1/me/park", """{"status":409,"body":{"error":{"message":"Kein Dino im Spiel"}}}""");
         using var hud = Garage(b);
-        Klicke(hud, I18n.T("garage.park"));
+        PanelLauf.Klicke(hud, I18n.T("garage.park"));
         hud.WarteAuf("❌ Kein Dino im Spiel");
     }
 

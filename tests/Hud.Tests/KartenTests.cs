@@ -6,12 +6,6 @@ namespace Hud.Tests;
 
 public class KartenTests
 {
-    static void Klicke(Hud hud, string text, int mal = 1)
-    {
-        var r = hud.WarteAuf(text, mal)[^1];
-        hud.Eingabe($"klick {r.X + r.Width / 2} {r.Y + r.Height / 2}");
-    }
-
     [Fact]
     public void KarteZeigtSpielerUndTeleports_TeleportSchicktDieIdUndZeigtDiePunkte()
     {
@@ -23,8 +17,8 @@ public class KartenTests
         hud.WarteAuf("11 m");
         hud.WarteAuf($"⚡ {I18n.FmtInt(18450)}");
         b.Setze("GET /v1/teleports", """{"status":503,"body":{}}""");   // die Punkte kommen nur aus der Antwort auf /use
-        Klicke(hud, "Klippenpfad");
-        Klicke(hud, I18n.T("map.tpGo"));
+        PanelLauf.Klicke(hud, "Klippenpfad");
+        PanelLauf.Klicke(hud, I18n.T("map.tpGo"));
         hud.WarteAuf("Abklingzeit 10 min.");
         hud.WarteAuf($"⚡ {I18n.FmtInt(18150)}");
         Assert.Contains("POST /v1/teleports/tp-2/use", b.Zeilen);
@@ -38,12 +32,12 @@ public class KartenTests
         hud.Eingabe("taste 116");
         hud.KlickeDock(I18n.T("dock.map"));
         hud.WarteAuf("Mira · 11 m");                             // die Karte steht auf mir
-        Klicke(hud, I18n.T("map.mkSet"));
+        PanelLauf.Klicke(hud, I18n.T("map.mkSet"));
         hud.WarteAuf(I18n.T("map.place"));
         hud.Eingabe("klick 900 400");
         string name = I18n.T("map.mkName") + " 1";
         hud.WarteAuf(name, 3);                                    // auf der Karte (mit Schatten) und in der Liste
-        Klicke(hud, "✕");
+        PanelLauf.Klicke(hud, "✕");
         hud.WarteAuf(name, 0);
     }
 
