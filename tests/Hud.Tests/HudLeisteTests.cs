@@ -133,6 +133,20 @@ public class HudLeisteTests
     }
 
     [Fact]
+    public void PostfachFolgtDerAnmeldung()
+    {
+        var steamId = "";
+        var postfach = new Postfach(() => steamId);
+        postfach.Notiere("Willkommen");                                    // vor der Anmeldung: das Postfach „anon“
+        steamId = "76561190000000077";
+        var datei = Path.Combine(Speicher.Ordner, $"postfach-{steamId}.json");
+        File.WriteAllText(datei, """[{"id":"a","ts":1,"cat":"quest","text":"Quest abgeschlossen: Vulkan"}]""");
+        postfach.Notiere("Server-Neustart um 04:00");
+        Assert.Equal(["Quest abgeschlossen: Vulkan", "Server-Neustart um 04:00"], postfach.Items.Select(n => n.Text));
+        Assert.Contains("Quest abgeschlossen: Vulkan", File.ReadAllText(datei));
+    }
+
+    [Fact]
     public void VerschobeneWabeBleibtNachNeustartDort()
     {
         using var b = new BackendFixture();

@@ -25,6 +25,7 @@ public sealed class Postfach
     private readonly string _dir;
     private readonly Func<string> _steamId;
     private List<Note>? _items;
+    private string? _geladenAus;
     private int _naechsteId = 1;
 
     public Postfach(Func<string> steamId)
@@ -44,7 +45,9 @@ public sealed class Postfach
 
     private List<Note> Lade()
     {
-        if (_items != null) return _items;
+        var datei = Datei();
+        if (_items != null && datei == _geladenAus) return _items;
+        _geladenAus = datei;
         try
         {
             var all = File.Exists(Datei())
@@ -72,7 +75,7 @@ public sealed class Postfach
         Version++;
         try
         {
-            File.WriteAllText(Datei(), JsonSerializer.Serialize(_items, BfClient.Json));
+            File.WriteAllText(_geladenAus ?? Datei(), JsonSerializer.Serialize(_items, BfClient.Json));
         }
         catch { /* Postfach bleibt im Speicher */ }
     }
