@@ -52,6 +52,19 @@ public class EinstellungenTests
     }
 
     [Fact]
+    public void BeendenAufEinerMaustaste()
+    {
+        using var b = new BackendFixture();
+        var config = Path.Combine(TestUmgebung.Ordner, "maus-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(Path.Combine(config, "ValleFenHUD"));
+        File.WriteAllText(Path.Combine(config, "ValleFenHUD", "settings.json"), """{"QuitVk":5,"QuitMod":0}""");    // XButton1
+        using var hud = new Hud(b, new Dictionary<string, string> { ["XDG_CONFIG_HOME"] = config }, "vallefen://auth?session=" + b.Token);
+        hud.WarteAuf("Kaelan");
+        hud.Eingabe("halte 5 300");
+        Assert.Equal(0, hud.Ende());
+    }
+
+    [Fact]
     public void UpdaterPrueftKanalHostVersionUndPruefsumme_NurDieRichtigeDateiWirdGetauscht()
     {
         using var b = new BackendFixture();

@@ -818,7 +818,7 @@ internal static partial class Program
         internal void biu()
         {
             var fehl = new List<string>();
-            mausHotkeys.Clear();
+            mausHotkeys.RemoveAll(m => m.Item1 != 1 && m.Item1 != 2);
             string? e1 = biv(3, einst.MikroStummMod, einst.MikroStummVk);
             if (e1 != null) fehl.Add("Mikro: " + e1);
             string? e2 = biv(4, einst.TonStummMod, einst.TonStummVk);
