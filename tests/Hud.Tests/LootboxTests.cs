@@ -73,6 +73,17 @@ public class LootboxTests
     }
 
     [Fact]
+    public void GrabenGehtErstWiederNachDemErgebnis()
+    {
+        using var b = new BackendFixture();
+        var (lauf, _) = Lootbox(b);
+        var knopf = lauf.Warte<Button>(T("loot.graben") + " (" + T("loot.frei") + ")", k => k.Enabled);
+        knopf.OnClick();
+        lauf.Bis(() => true, "ein Frame");                      // die Box ist noch unterwegs
+        Assert.False(knopf.Enabled);
+    }
+
+    [Fact]
     public void Ei_OeffnenUndMitGewaehlterMutationSchluepfen()
     {
         using var b = new BackendFixture();

@@ -30,6 +30,7 @@ internal sealed class LootboxPanel
     private readonly Column _chancen = new() { Gap = 3 };
     private readonly ConcurrentQueue<(string? fehler, LootErgebnis? ergebnis)> _ergebnisse = new();
     private LootboxData? _zuletzt;
+    private bool _oeffnetGerade;
 
     public PanelFrame Panel { get; }
 
@@ -41,6 +42,7 @@ internal sealed class LootboxPanel
         _graben = new Button(I18n.T("loot.graben"), () =>
         {
             _graben.Enabled = false;
+            _oeffnetGerade = true;
             Task.Run(async () => _ergebnisse.Enqueue(await _svc.Open()));
         }, true);
         _pinsel = new Button(I18n.T("grab.greifen"), () => _grabung.Pinsel = !_grabung.Pinsel);
@@ -77,6 +79,7 @@ internal sealed class LootboxPanel
     {
         while (_ergebnisse.TryDequeue(out var e))
         {
+            _oeffnetGerade = false;
             if (e.fehler != null) { toasts.Push("❌ " + e.fehler, ToastLevel.Negative); continue; }
             if (e.ergebnis is not { } r) continue;
             NachOeffnen?.Invoke();
@@ -97,7 +100,7 @@ internal sealed class LootboxPanel
         _chip.Selected = s.FreeBoxes > 0;
         _stand.Text = !s.Loaded ? ""
             : $"{I18n.T("loot.freiePulls")}: {s.FreeBoxes} · {I18n.T("loot.preis")}: ⚡ {I18n.FmtInt(s.Cost)} · ⚡ {I18n.FmtInt(s.Points)}";
-        _graben.Enabled = s.Loaded && (_grabung.Fertig || !_grabung.Aktiv) && (s.FreeBoxes > 0 || s.Points >= s.Cost);
+        _graben.Enabled = !_oeffnetGerade && s.Loaded && (_grabung.Fertig || !_grabung.Aktiv) && (s.FreeBoxes > 0 || s.Points >= s.Cost);
         _graben.Text = _grabung.Aktiv && !_grabung.Fertig ? I18n.T("loot.erstFreilegen")
             : s.FreeBoxes > 0 ? I18n.T("loot.graben") + " (" + I18n.T("loot.frei") + ")" : I18n.T("loot.graben");
         _pinsel.Enabled = _grabung.Aktiv && !_grabung.Fertig;
