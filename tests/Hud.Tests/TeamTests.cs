@@ -166,6 +166,11 @@ public class TeamTests
         p.Feld(T("team.grund")).Text = "Nestraub";
         p.Feld(T("team.paragraph")).Text = "3.2";
         PanelLauf.Job(b, p, $$"""POST /v1/admin/warnings {"steamId":"{{Tarrok}}","reason":"Nestraub","paragraph":"3.2"}""", () => p.Klicke(T("team.ausfuehren")));
+        p.Toasts.Items.Clear();
+        p.Feld("Spieler (Name oder SteamID) …").Text = "76561190000000004";     // ein anderes Ziel getippt
+        p.Klicke(T("team.nachricht"));
+        p.Feld(T("team.text")).Text = "Hallo";
+        PanelLauf.Job(b, p, """POST /v1/admin/toast {"steamId":"76561190000000004","text":"Hallo"}""", () => p.Klicke(T("team.ausfuehren")));
     }
 
     [Theory]

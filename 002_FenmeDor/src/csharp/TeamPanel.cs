@@ -158,6 +158,8 @@ internal sealed class TeamPanel
     /// Aktion gegen „das Ziel" — Name ODER SteamID wird zur SteamID aufgelöst.
     private void MitZiel(Action<string> a)
     {
+        var eingabe = _zielBox.Text.Trim();
+        if (eingabe.Length > 0 && eingabe != _zielName && eingabe != _zielSteam) _zielSteam = "";
         if (_zielSteam.Length == 0) ZielAufloesen(_zielBox.Text);
         if (_zielSteam.Length == 0) { _fehler.Enqueue(I18n.T("team.keinZiel")); return; }
         a(_zielSteam);
