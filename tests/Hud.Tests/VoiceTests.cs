@@ -75,6 +75,20 @@ public class VoiceTests
     }
 
     [Fact]
+    public void TotHoertNiemanden_AuchNachDemVerbinden_UndMitTonAn()
+    {
+        using var voice = Verbinde($"{NahId} {Nah} r=10", "7 76561190000000002 r=5");
+        voice.Disconnect();
+        voice.Pump();
+        voice.SetzeTot(true);                                   // stirbt, während Voice getrennt ist
+        Assert.Null(voice.Connect("127.0.0.1", 9987, Ich, ""));
+        voice.Pump();
+        Assert.Equal(1, InLib(voice, IchId, CLIENT_OUTPUT_MUTED));
+        voice.SetzeTonStumm(false);
+        Assert.Equal(1, InLib(voice, IchId, CLIENT_OUTPUT_MUTED));
+    }
+
+    [Fact]
     public void GeraeteWahlBleibtGespeichert()
     {
         using var vorher = new TsVoiceClient();

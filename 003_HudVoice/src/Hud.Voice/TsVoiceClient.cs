@@ -147,7 +147,7 @@ public sealed class TsVoiceClient : IDisposable
         TonStumm = stumm;
         if (!Connected || _handler == 0) return;
         TsNative.ts3client_setClientSelfVariableAsInt(
-            _handler, (uint)TsNative.ClientProperties.CLIENT_OUTPUT_MUTED, stumm ? 1 : 0);
+            _handler, (uint)TsNative.ClientProperties.CLIENT_OUTPUT_MUTED, stumm || Tot ? 1 : 0);
         TsNative.ts3client_flushClientSelfUpdates(_handler, null);
     }
 
@@ -708,8 +708,8 @@ public sealed class TsVoiceClient : IDisposable
                 TsNative.ts3client_setPlaybackConfigValue(handler, "volume_modifier", Db(_gesamt));
                 if (MikroStumm || NoclipSperre)
                     SetzeMikroStumm(MikroStumm);
-                if (TonStumm)
-                    SetzeTonStumm(true);
+                if (TonStumm || Tot)
+                    SetzeTonStumm(TonStumm);
                 // Eigenen Nick prüfen und ggf. neu setzen (nach 3 s noch einmal).
                 RepariereEigenenNick();
                 _ = Task.Run(async () => { await Task.Delay(3000); RepariereEigenenNick(); });
