@@ -9,8 +9,8 @@ namespace Hud.Voice;
 public static unsafe class WindowsStandardGeraet
 {
     private const uint DRVM_MAPPER_PREFERRED_GET = 0x2015;
-    private const uint DRV_QUERYFUNCTIONINSTANCEIDSIZE = 0x0811;
-    private const uint DRV_QUERYFUNCTIONINSTANCEID = 0x0812;
+    private const uint DRV_QUERYFUNCTIONINSTANCEIDSIZE = 0x0812;
+    private const uint DRV_QUERYFUNCTIONINSTANCEID = 0x0811;
     private static readonly IntPtr WAVE_MAPPER = new(0xFFFFFFFFL);
 
     [StructLayout(LayoutKind.Sequential, Pack = 1)]
