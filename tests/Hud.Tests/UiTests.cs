@@ -173,6 +173,7 @@ public class UiTests
     [InlineData("M1 1 L2 2 m3 0 2 2", "M1,1 L2,2 E M5,2 L7,4 E")]
     [InlineData("M0 0 A5 5 0 0 1 10 0", "M0,0 C5,-5 C10,0 E")]              // Halbkreis: zwei 90°-Stücke
     [InlineData("M0 0 A0 5 0 0 1 10 0", "M0,0 L10,0 E")]                    // entarteter Bogen = Strecke
+    [InlineData("M1e1 2E-1 h5", "M10,0.2 L15,0.2 E")]                      // Exponenten, wie Vektorprogramme sie schreiben
     public void SvgPfadWirdInFigurenZerlegt(string d, string erwartet)
     {
         var sink = new Mitschrift();

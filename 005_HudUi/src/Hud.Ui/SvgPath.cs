@@ -158,6 +158,12 @@ public static class SvgPath
         bool dot = false;
         while (i < d.Length && (char.IsDigit(d[i]) || (d[i] == '.' && !dot)))
         { if (d[i] == '.') dot = true; i++; }
+        if (i > start && i < d.Length && (d[i] == 'e' || d[i] == 'E'))
+        {
+            i++;
+            if (i < d.Length && (d[i] == '-' || d[i] == '+')) i++;
+            while (i < d.Length && char.IsDigit(d[i])) i++;
+        }
         if (i == start) throw new FormatException($"SVG-Pfad: Zahl erwartet bei {i} in \"{d}\"");
         return float.Parse(d.AsSpan(start, i - start), CultureInfo.InvariantCulture);
     }
