@@ -1,4 +1,4 @@
-/* Stand-in for the TeamSpeak 3 client library (ts3client), for the binding TsNative in 003_HudVoice.
+/* Stand-in for the TeamSpeak 3 client library (ts3client), for the binding TsNative in Hud.Voice.
    One server connection at a time: startConnection reads the server's other clients from the file
    named by TS_TEILNEHMER (lines "id nick meta [spricht]", meta "-" = none; without the file the
    connection fails), adds the own client, reports the connect states 1..4 and a talk event for each

@@ -1,5 +1,5 @@
 /* Stand-in for user32.dll (Windows): the window, message, hotkey, key-state, menu and clipboard functions
-   that 006_HudCore and 005_HudUi (User32Lite) import. Windows keep their window procedure, styles and size;
+   that Hud.Core and Hud.Ui (User32Lite) import. Windows keep their window procedure, styles and size;
    the message queue is fed from the input script named by HUD_EINGABE, one line at a time, as the program
    waits for messages (MsgWaitForMultipleObjects). Script lines: warte MS, maus X Y, klick X Y, druecke X Y,
    lasse X Y, rad X Y N, taste VK [MOD], halte VK MS, text ..., menue ID, ordner PFAD, ende.

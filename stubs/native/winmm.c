@@ -1,5 +1,5 @@
 /* Stand-in for winmm.dll (Windows multimedia API), for the calls of WindowsStandardGeraet and
-   MikrofonPegel (003_HudVoice): one playback device (0) and one capture device (0), both the
+   MikrofonPegel (Hud.Voice): one playback device (0) and one capture device (0), both the
    preferred ones of the wave mapper; the playback device's name and endpoint ID (the same ID the
    ts3client stand-in lists); one mixer (0) on the capture device with a volume control whose value
    it keeps. Logs each change of the mic level to stderr ("winmm: ..."). */
