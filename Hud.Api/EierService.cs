@@ -18,13 +18,13 @@ public sealed class EierService : PeriodicService
         try
         {
             var j = await Api.Bf<JsonElement>("/me/eggs", ct: ct).ConfigureAwait(false);
-            var eggs = J.A(j, "eggs").Select(e => new Ei(
-                J.S(e, "egg_id"), J.S(e, "size"), J.NI(e, "entomb") ?? 0,
-                J.NI(e, "mutations") ?? 0, J.S(e, "source"),
-                J.S(e, "state"), J.S(e, "species"), J.S(e, "diet")))
+            var eggs = JsonLesen.Liste(j, "eggs").Select(e => new Ei(
+                JsonLesen.Text(e, "egg_id"), JsonLesen.Text(e, "size"), JsonLesen.GanzzahlOderNull(e, "entomb") ?? 0,
+                JsonLesen.GanzzahlOderNull(e, "mutations") ?? 0, JsonLesen.Text(e, "source"),
+                JsonLesen.Text(e, "state"), JsonLesen.Text(e, "species"), JsonLesen.Text(e, "diet")))
                 .Where(e => e.EggId.Length > 0).ToList();
-            var g = J.O(j, "garage");
-            _state = new(true, eggs, J.NI(g, "used") ?? 0, J.NI(g, "max") ?? 0);
+            var g = JsonLesen.Feld(j, "garage");
+            _state = new(true, eggs, JsonLesen.GanzzahlOderNull(g, "used") ?? 0, JsonLesen.GanzzahlOderNull(g, "max") ?? 0);
         }
         catch (BfException ex) when (ex.Status == 404)
         {
@@ -41,19 +41,19 @@ public sealed class EierService : PeriodicService
         {
             var j = await Api.Bf<JsonElement>($"/me/eggs/{Uri.EscapeDataString(eggId)}/open",
                 HttpMethod.Post, new { }).ConfigureAwait(false);
-            var slots = J.O(j, "slots");
-            var opts = J.A(j, "options")
-                .Select(o => { var v = J.S(o, "value"); var l = J.S(o, "label");
-                               return new MutOption(v, l.Length > 0 ? l : J.S(o, "value"),
-                                                    J.B(o, "female_only")); })
+            var slots = JsonLesen.Feld(j, "slots");
+            var opts = JsonLesen.Liste(j, "options")
+                .Select(o => { var v = JsonLesen.Text(o, "value"); var l = JsonLesen.Text(o, "label");
+                               return new MutOption(v, l.Length > 0 ? l : JsonLesen.Text(o, "value"),
+                                                    JsonLesen.Wahr(o, "female_only")); })
                 .Where(o => o.Value.Length > 0).ToList();
             RefreshNow();
-            return (null, "", new EiOffen(J.S(j, "egg_id") is { Length: > 0 } ei ? ei : eggId,
-                J.S(j, "species"), J.S(j, "diet"), J.NI(j, "entomb") ?? 0,
-                J.NI(j, "mutations") ?? 0, J.NI(slots, "base") ?? 0,
-                J.NI(slots, "parent") ?? 0, J.NI(slots, "elder") ?? 0, opts));
+            return (null, "", new EiOffen(JsonLesen.Text(j, "egg_id") is { Length: > 0 } ei ? ei : eggId,
+                JsonLesen.Text(j, "species"), JsonLesen.Text(j, "diet"), JsonLesen.GanzzahlOderNull(j, "entomb") ?? 0,
+                JsonLesen.GanzzahlOderNull(j, "mutations") ?? 0, JsonLesen.GanzzahlOderNull(slots, "base") ?? 0,
+                JsonLesen.GanzzahlOderNull(slots, "parent") ?? 0, JsonLesen.GanzzahlOderNull(slots, "elder") ?? 0, opts));
         }
-        catch (Exception ex) { var f = J.Fehler(ex); return (f.Kurz, f.Fehler, null); }
+        catch (Exception ex) { var f = JsonLesen.Fehler(ex); return (f.Kurz, f.Fehler, null); }
         finally { _busy = false; }
     }
 
@@ -71,9 +71,9 @@ public sealed class EierService : PeriodicService
                 new { gender, mutations = basis, parent_mutations = parent,
                       elder_mutations = elder }).ConfigureAwait(false);
             RefreshNow();
-            return (null, J.S(J.O(j, "dino"), "species"));
+            return (null, JsonLesen.Text(JsonLesen.Feld(j, "dino"), "species"));
         }
-        catch (Exception ex) { return (J.Fehler(ex).Kurz, ""); }
+        catch (Exception ex) { return (JsonLesen.Fehler(ex).Kurz, ""); }
         finally { _busy = false; }
     }
 }

@@ -42,30 +42,30 @@ public sealed class EntdeckerService : PeriodicService
 
     internal static EntdeckerData Lies(JsonElement d)
     {
-        var avail = J.A(d, "available_types").Select(t => t.ValueKind == JsonValueKind.String ? t.GetString() ?? "" : "")
+        var avail = JsonLesen.Liste(d, "available_types").Select(t => t.ValueKind == JsonValueKind.String ? t.GetString() ?? "" : "")
                      .Where(t => t.Length > 0).ToList();
         EntdeckerQuest? quest = null;
-        var aktiv = J.O(d, "explorer").ValueKind == JsonValueKind.Object ? d : J.O(d, "active");
-        var cont = J.O(aktiv, "explorer");
+        var aktiv = JsonLesen.Feld(d, "explorer").ValueKind == JsonValueKind.Object ? d : JsonLesen.Feld(d, "active");
+        var cont = JsonLesen.Feld(aktiv, "explorer");
         if (cont.ValueKind != JsonValueKind.Object)
             return new EntdeckerData(true, null, avail);
-        var typ = J.S(aktiv, "type");
+        var typ = JsonLesen.Text(aktiv, "type");
         if (!string.IsNullOrEmpty(typ) && typ != "explorer")
             return new EntdeckerData(true, null, avail);
-        float? heat = J.O(cont, "heat").ValueKind == JsonValueKind.Number ? (float)Math.Clamp(J.D(cont, "heat"), 0d, 1d) : null;
-        var reward = (long)J.D(cont, "reward");
-        var status = J.S(aktiv, "status");
+        float? heat = JsonLesen.Feld(cont, "heat").ValueKind == JsonValueKind.Number ? (float)Math.Clamp(JsonLesen.Zahl(cont, "heat"), 0d, 1d) : null;
+        var reward = (long)JsonLesen.Zahl(cont, "reward");
+        var status = JsonLesen.Text(aktiv, "status");
         quest = new EntdeckerQuest(
             string.IsNullOrEmpty(status) ? "active" : status,
-            J.S(cont, "image_url"), J.NI(cont, "radius_m") ?? 0, J.S(cont, "difficulty"),
+            JsonLesen.Text(cont, "image_url"), JsonLesen.GanzzahlOderNull(cont, "radius_m") ?? 0, JsonLesen.Text(cont, "difficulty"),
             reward,
-            J.O(cont, "reward_now").ValueKind == JsonValueKind.Number ? (long)J.D(cont, "reward_now") : reward,
-            J.T(cont, "expires_at"), J.T(cont, "hint_available_at"),
-            J.B(cont, "hint_unlocked"), heat, J.T(cont, "found_at"),
-            J.S(cont, "place_name"), J.NI(cont, "hint_cost_pct") ?? 30,
-            J.NI(cont, "finds_total") ?? J.NI(cont, "found_count"),
-            J.S(cont, "fail_reason") is { Length: > 0 } fr ? fr : J.S(aktiv, "reason"),
-            J.T(cont, "started_at") ?? J.T(aktiv, "started_at"));
+            JsonLesen.Feld(cont, "reward_now").ValueKind == JsonValueKind.Number ? (long)JsonLesen.Zahl(cont, "reward_now") : reward,
+            JsonLesen.Zeit(cont, "expires_at"), JsonLesen.Zeit(cont, "hint_available_at"),
+            JsonLesen.Wahr(cont, "hint_unlocked"), heat, JsonLesen.Zeit(cont, "found_at"),
+            JsonLesen.Text(cont, "place_name"), JsonLesen.GanzzahlOderNull(cont, "hint_cost_pct") ?? 30,
+            JsonLesen.GanzzahlOderNull(cont, "finds_total") ?? JsonLesen.GanzzahlOderNull(cont, "found_count"),
+            JsonLesen.Text(cont, "fail_reason") is { Length: > 0 } fr ? fr : JsonLesen.Text(aktiv, "reason"),
+            JsonLesen.Zeit(cont, "started_at") ?? JsonLesen.Zeit(aktiv, "started_at"));
         return new EntdeckerData(true, quest, avail);
     }
 
@@ -76,7 +76,7 @@ public sealed class EntdeckerService : PeriodicService
         if (_busy) return null;
         _busy = true;
         try { await fn().ConfigureAwait(false); Neu(); return null; }
-        catch (Exception ex) { var (msg, code) = J.Fehler(ex); return code switch { "no_place" => "Gerade ist kein neuer Ort frei. Versuch es später noch einmal.", "too_early" => "Der Hinweis lässt sich noch nicht freischalten.", _ => msg }; }
+        catch (Exception ex) { var (msg, code) = JsonLesen.Fehler(ex); return code switch { "no_place" => "Gerade ist kein neuer Ort frei. Versuch es später noch einmal.", "too_early" => "Der Hinweis lässt sich noch nicht freischalten.", _ => msg }; }
         finally { _busy = false; }
     }
 

@@ -41,33 +41,33 @@ public sealed class FaehrtenService : PeriodicService
         }
         if (_wahl != wahl) return;        // während der Anfrage gewählt → der Ersatz-Tick räumt auf
 
-        var dinos = J.A(d, "dinos").Select(x => new FbDino(J.S(x, "dino_id"), J.S(x, "name"), J.S(x, "species"), J.S(x, "status"), J.B(x, "active")))
+        var dinos = JsonLesen.Liste(d, "dinos").Select(x => new FbDino(JsonLesen.Text(x, "dino_id"), JsonLesen.Text(x, "name"), JsonLesen.Text(x, "species"), JsonLesen.Text(x, "status"), JsonLesen.Wahr(x, "active")))
             .Where(x => x.DinoId.Length > 0).ToList();
         var cats = new Dictionary<string, FbBereich>();
-        var katsEl = J.O(d, "categories");
+        var katsEl = JsonLesen.Feld(d, "categories");
         foreach (var k in Faehrtenbuch.Kategorien)
         {
-            var c = J.O(katsEl, k);
-            cats[k] = new FbBereich(J.D(c, "week_m"), J.D(c, "total_m"), J.NI(c, "rank_week"), J.NI(c, "rank_total"));
+            var c = JsonLesen.Feld(katsEl, k);
+            cats[k] = new FbBereich(JsonLesen.Zahl(c, "week_m"), JsonLesen.Zahl(c, "total_m"), JsonLesen.GanzzahlOderNull(c, "rank_week"), JsonLesen.GanzzahlOderNull(c, "rank_total"));
         }
         var milestones = new Dictionary<string, List<FbMeilenstein>>();
-        var mEl = J.O(d, "milestones");
+        var mEl = JsonLesen.Feld(d, "milestones");
         if (mEl.ValueKind == JsonValueKind.Object)
             foreach (var p in mEl.EnumerateObject())
                 if (p.Value.ValueKind == JsonValueKind.Array)
                     milestones[p.Name] = p.Value.EnumerateArray()
-                        .Select(m => new FbMeilenstein(J.S(m, "milestone_id"), J.D(m, "km"), (long)J.D(m, "points"), J.T(m, "reached_at")))
+                        .Select(m => new FbMeilenstein(JsonLesen.Text(m, "milestone_id"), JsonLesen.Zahl(m, "km"), (long)JsonLesen.Zahl(m, "points"), JsonLesen.Zeit(m, "reached_at")))
                         .OrderBy(m => m.Km).ToList();     // nach Kilometern sortiert
         var route = new List<FbPunkt>();
-        foreach (var p in J.A(d, "route"))
+        foreach (var p in JsonLesen.Liste(d, "route"))
             if (p.ValueKind == JsonValueKind.Array && p.GetArrayLength() >= 2
                 && p[0].ValueKind == JsonValueKind.Number && p[1].ValueKind == JsonValueKind.Number)
                 route.Add(new FbPunkt(p[0].GetSingle(), p[1].GetSingle(), p.GetArrayLength() > 2 && p[2].ValueKind == JsonValueKind.String ? p[2].GetString() ?? "walk" : "walk"));
-        var titles = J.A(d, "titles").Select(t => new FbTitel(J.S(t, "category"), J.NI(t, "place") ?? 0, J.S(t, "title"), J.S(t, "player_name"), J.S(t, "dino_name"), J.S(t, "species"), J.B(t, "mine"))).ToList();
+        var titles = JsonLesen.Liste(d, "titles").Select(t => new FbTitel(JsonLesen.Text(t, "category"), JsonLesen.GanzzahlOderNull(t, "place") ?? 0, JsonLesen.Text(t, "title"), JsonLesen.Text(t, "player_name"), JsonLesen.Text(t, "dino_name"), JsonLesen.Text(t, "species"), JsonLesen.Wahr(t, "mine"))).ToList();
 
         // Neue Meilensteine gegen den letzten Stand desselben Tieres — erst NACH dem Abwurf
         // fortschreiben, sonst wirft der nächste Stand sie noch einmal
-        var dinoId = J.S(d, "dino_id");
+        var dinoId = JsonLesen.Text(d, "dino_id");
         var alle = milestones.SelectMany(kv => kv.Value.Where(m => m.ReachedAt is not null).Select(m => (cat: kv.Key, m))).ToList();
         if (dinoId.Length > 0)
         {
@@ -82,8 +82,8 @@ public sealed class FaehrtenService : PeriodicService
                 _gesehen[dinoId] = alle.Select(e => e.cat + "|" + e.m.Id + "|" + e.m.ReachedAt).ToHashSet();
             }
         }
-        _state = new Faehrtenbuch(true, dinoId, dinos, J.B(d, "can_fly"), cats, milestones, (long)J.D(d, "week_points"),
-            route, titles, J.S(d, "week_start"), J.T(d, "week_end_at"), false);
+        _state = new Faehrtenbuch(true, dinoId, dinos, JsonLesen.Wahr(d, "can_fly"), cats, milestones, (long)JsonLesen.Zahl(d, "week_points"),
+            route, titles, JsonLesen.Text(d, "week_start"), JsonLesen.Zeit(d, "week_end_at"), false);
     }
 
     public override void ClearState()
@@ -99,14 +99,14 @@ public sealed class FaehrtenService : PeriodicService
         try
         {
             var d = await Api.Bf<JsonElement>($"/leaderboard/travel?category={Uri.EscapeDataString(category)}&scope={scope}&limit={limit}").ConfigureAwait(false);
-            return new FbRangliste(J.A(d, "rows").Select(ToZeile).ToList(), J.A(d, "mine").Select(ToZeile).ToList());
+            return new FbRangliste(JsonLesen.Liste(d, "rows").Select(ToZeile).ToList(), JsonLesen.Liste(d, "mine").Select(ToZeile).ToList());
         }
         catch { return new FbRangliste(Array.Empty<FbRangZeile>(), Array.Empty<FbRangZeile>()); }
     }
 
     private static FbRangZeile ToZeile(JsonElement r) => new(
-        J.NI(r, "rank") ?? 0, J.S(r, "dino_id"), J.S(r, "dino_name"), J.S(r, "species"), J.S(r, "player_name"),
-        J.D(r, "distance_m"), J.NI(r, "trend"), J.B(r, "mine"));
+        JsonLesen.GanzzahlOderNull(r, "rank") ?? 0, JsonLesen.Text(r, "dino_id"), JsonLesen.Text(r, "dino_name"), JsonLesen.Text(r, "species"), JsonLesen.Text(r, "player_name"),
+        JsonLesen.Zahl(r, "distance_m"), JsonLesen.GanzzahlOderNull(r, "trend"), JsonLesen.Wahr(r, "mine"));
 
     /// <summary>Bestenliste der Errungenschaften (über `/v2`).</summary>
     public async Task<ErfolgRangliste> ErfolgeRangliste(string scope, int limit = 50)
@@ -114,15 +114,15 @@ public sealed class FaehrtenService : PeriodicService
         try
         {
             var d = await Api.V2<JsonElement>($"/leaderboard/achievements?scope={scope}&limit={limit}").ConfigureAwait(false);
-            var me = J.O(d, "me");
-            return new ErfolgRangliste(J.A(d, "items").Select(ToErfolg).ToList(),
+            var me = JsonLesen.Feld(d, "me");
+            return new ErfolgRangliste(JsonLesen.Liste(d, "items").Select(ToErfolg).ToList(),
                 me.ValueKind == JsonValueKind.Object ? ToErfolg(me) : null);
         }
         catch { return new ErfolgRangliste(Array.Empty<ErfolgZeile>(), null); }
     }
 
     private static ErfolgZeile ToErfolg(JsonElement r) => new(
-        J.NI(r, "rank") ?? 0, J.S(r, "name"), (long)J.D(r, "points"), J.NI(r, "count") ?? 0, J.S(r, "title"));
+        JsonLesen.GanzzahlOderNull(r, "rank") ?? 0, JsonLesen.Text(r, "name"), (long)JsonLesen.Zahl(r, "points"), JsonLesen.GanzzahlOderNull(r, "count") ?? 0, JsonLesen.Text(r, "title"));
 }
 
 public sealed record ErfolgZeile(int Rank, string Name, long Points, int Count, string Title);

@@ -28,7 +28,7 @@ public sealed class GarageService : PeriodicService
                     m = new Mutationen(Xt("base", mu), Xt("parent", mu), Xt("elder", mu));
                 slots.Add(new GarageSlotD(Str(s, "id"), Str(s, "dino"), Str(s, "gender"), Num(s, "grow"), Bool(s, "isElder"), Bool(s, "isPrime"),
                     Str(s, "label"), Num(s, "health"), Num(s, "hunger"), Num(s, "thirst"), Num(s, "stamina"), Num(s, "blood"), Num(s, "sellMinGrow"),
-                    (long)Num(s, "serverPrice"), m, J.A(s, "growEffects").Select(e => GrowEffekt.Lies(e, jetzt, true)).ToList()));
+                    (long)Num(s, "serverPrice"), m, JsonLesen.Liste(s, "growEffects").Select(e => GrowEffekt.Lies(e, jetzt, true)).ToList()));
             }
         long cPark = 0, cUnpark = 0, cSwap = 0;
         if (g.TryGetProperty("cooldowns", out var cd) && cd.ValueKind == JsonValueKind.Object)

@@ -8,10 +8,10 @@ public sealed record GrowEffekt(string Kind, int TargetPct, long EndeMs, string 
     string Species = "")
 {
     internal static GrowEffekt Lies(JsonElement e, long jetztMs, bool camel) => new(
-        J.S(e, "kind"),
-        J.NI(e, camel ? "targetPct" : "target_pct") ?? 0,
-        jetztMs + (long)(J.D(e, camel ? "remainingSeconds" : "remaining_seconds") * 1000),
-        J.S(e, "dino_name"), J.S(e, "species"));
+        JsonLesen.Text(e, "kind"),
+        JsonLesen.GanzzahlOderNull(e, camel ? "targetPct" : "target_pct") ?? 0,
+        jetztMs + (long)(JsonLesen.Zahl(e, camel ? "remainingSeconds" : "remaining_seconds") * 1000),
+        JsonLesen.Text(e, "dino_name"), JsonLesen.Text(e, "species"));
 }
 
 public sealed record TimerData(bool Loaded, IReadOnlyList<GrowEffekt> Grow, long RestartAtMs)
@@ -50,10 +50,10 @@ public sealed class TimerService : PeriodicService
 
     internal static TimerData Lies(JsonElement d, long jetztMs)
     {
-        var grow = J.A(d, "grow").Select(e => GrowEffekt.Lies(e, jetztMs, false))
+        var grow = JsonLesen.Liste(d, "grow").Select(e => GrowEffekt.Lies(e, jetztMs, false))
             .Where(g => g.Kind is "stop" or "boost").ToList();
-        var r = J.O(d, "restart");
-        var rs = r.ValueKind == JsonValueKind.Object ? jetztMs + (long)(J.D(r, "in_seconds") * 1000) : 0L;
+        var r = JsonLesen.Feld(d, "restart");
+        var rs = r.ValueKind == JsonValueKind.Object ? jetztMs + (long)(JsonLesen.Zahl(r, "in_seconds") * 1000) : 0L;
         return new TimerData(true, grow, rs);
     }
 
