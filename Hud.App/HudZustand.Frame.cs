@@ -98,11 +98,11 @@ internal static partial class Program
             stummHinweis.Measure(ctx, seite);
             stummHinweis.Arrange(new System.Drawing.RectangleF((seite.Width - stummHinweis.Desired.Width) / 2, 130, stummHinweis.Desired.Width, stummHinweis.Desired.Height));
             Magnet.Rects.Clear();
-            su(kompass, kompass.Sichtbar); su(minimap, minimap.Sichtbar); su(kopfLeiste, kopfLeiste.Sichtbar); su(kopfInsel, kopfInsel.Sichtbar);
-            su(toastHost, true); su(timerPillen, true); su(sprecherLeiste, true);
-            su(stummHinweis, true);
+            QuelleMerken(kompass, kompass.Sichtbar); QuelleMerken(minimap, minimap.Sichtbar); QuelleMerken(kopfLeiste, kopfLeiste.Sichtbar); QuelleMerken(kopfInsel, kopfInsel.Sichtbar);
+            QuelleMerken(toastHost, true); QuelleMerken(timerPillen, true); QuelleMerken(sprecherLeiste, true);
+            QuelleMerken(stummHinweis, true);
             // Das Dock rastet nur ein, solange das Fenster klickbar ist
-            su(dock, !window.ClickThrough);
+            QuelleMerken(dock, !window.ClickThrough);
             if (dialogAktiv is not null)
             {
                 dialogAktiv.Measure(ctx, seite); dialogAktiv.Arrange(new System.Drawing.RectangleF(0, 0, seite.Width, seite.Height));

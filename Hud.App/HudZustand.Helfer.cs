@@ -198,13 +198,13 @@ internal static partial class Program
     private MapPlayer KartenSpieler(PollPlayer p, PollSnapshot snap, float meinYaw)
     {
         var ich = p.IsYou || snap.Me is not null && p.SteamId == snap.Me.SteamId;
-        return new MapPlayer(p.X, p.Y, sr(ich ? meinYaw : p.Heading), p.Name, ich, p.Team && p.OnDuty);
+        return new MapPlayer(p.X, p.Y, HeadingWinkel(ich ? meinYaw : p.Heading), p.Name, ich, p.Team && p.OnDuty);
     }
 
     private MiniOther MiniAnderer(PollPlayer me, PollPlayer o)
     {
         var (x, y) = calSvc.Cal.WorldToNorm(o.X, o.Y);
-        return new MiniOther(x, y, sr(o.Heading), true, PositionsPoll.DistanceM(me, o), o.Team && o.OnDuty);
+        return new MiniOther(x, y, HeadingWinkel(o.Heading), true, PositionsPoll.DistanceM(me, o), o.Team && o.OnDuty);
     }
 
     private void SchalteZone(string zone, bool an)

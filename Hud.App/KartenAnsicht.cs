@@ -99,11 +99,11 @@ internal static partial class Program
             if (me is not null)
             {
                 (minimap.MeNx, minimap.MeNy) = WeltZuNorm(me.X, me.Y);
-                minimap.MeHeadingDeg = kompass.HeadingDeg = sr(yaw);
+                minimap.MeHeadingDeg = kompass.HeadingDeg = HeadingWinkel(yaw);
                 minimap.Andere = snap.Others.Where(o => InGruppe(me, o)).Select(o => MiniAnderer(me, o)).ToList();
                 if (wp is { } w)
                 {
-                    kompass.WpBearingDeg = sr(MathF.Atan2(w.Item2 - me.Y, w.Item1 - me.X) * 180f / MathF.PI);
+                    kompass.WpBearingDeg = HeadingWinkel(MathF.Atan2(w.Item2 - me.Y, w.Item1 - me.X) * 180f / MathF.PI);
                     kompass.WpDistM = MathF.Sqrt((w.Item1 - me.X) * (w.Item1 - me.X) + (w.Item2 - me.Y) * (w.Item2 - me.Y)) / PositionsPoll.EinheitenJeMeter;
                 }
             }

@@ -23,22 +23,22 @@ internal static partial class Program
 
     private static string[] Args = Array.Empty<string>();
 
-    internal static EinstellungZeile sn(string name, string hint, Widget steuer) => Einstellung.Zeile(name, hint, steuer, 700f);
+    internal static EinstellungZeile EinstellungZeileBreit(string name, string hint, Widget steuer) => Einstellung.Zeile(name, hint, steuer, 700f);
 
-    internal static bool so(uint mod)
+    internal static bool ModifikatorenGedrueckt(uint mod)
     {
         if ((mod & 1u) != 0 && !Eingabe.Taste(0x12)) return false;
         if ((mod & 2u) != 0 && !Eingabe.Taste(0x11)) return false;
         return (mod & 4u) == 0 || Eingabe.Taste(0x10);
     }
 
-    internal static string sp(long ms) => $"{ms / 60000}:{ms / 1000 % 60:00}";
+    internal static string MinutenSekunden(long ms) => $"{ms / 60000}:{ms / 1000 % 60:00}";
 
-    internal static string sq(float? f) => f is { } v ? $"{v * 100:0}%" : "—";
+    internal static string ProzentText(float? f) => f is { } v ? $"{v * 100:0}%" : "—";
 
-    internal static float sr(float yaw) => (yaw + 90f + 360f) % 360f;
+    internal static float HeadingWinkel(float yaw) => (yaw + 90f + 360f) % 360f;
 
-    internal static void su(Widget w, bool sichtbar)
+    internal static void QuelleMerken(Widget w, bool sichtbar)
     {
         if (!sichtbar || w.Desired.Width <= 0 || w.Desired.Height <= 0) return;
         Magnet.Rects.Add(w.Bounds);

@@ -288,7 +288,7 @@ internal static partial class Program
                 // Tasten auf Maustasten fängt RegisterHotKey nicht: sie werden je Frame abgefragt
                 foreach (var (id, vk, mod) in mausHotkeys.ToArray())
                 {
-                    bool unten = Eingabe.Taste((int)vk) && so(mod);
+                    bool unten = Eingabe.Taste((int)vk) && ModifikatorenGedrueckt(mod);
                     if (unten && mausUnten.Add(id)) Taste(id);
                     else if (!unten) mausUnten.Remove(id);
                 }
