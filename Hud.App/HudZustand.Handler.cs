@@ -17,9 +17,7 @@ internal static partial class Program
     {
         internal void bfq()
         {
-            Column column = new Column();
-            column.Gap = 0f;
-            Column column2 = column;
+            var column = new Column { Gap = 0f };
             Zeile("", I18n.T("markt.alleArten"));
             foreach (string art in garArten)
                 Zeile(art, art);
@@ -32,15 +30,14 @@ internal static partial class Program
                         talent.Index = 0;
                         talent.Rebuild();
                     };
-                ((Container)column2).Children.Add(new TabellenZeile(text, "", value)
+                column.Children.Add(new TabellenZeile(text, "", value)
                 {
                     Selected = key == garArt,
                     NameBreite = 380f
                 });
             }
 
-            Dialog dialog;
-            Dialog dialog2 = dialog = new Dialog(I18n.T("markt.art"), new ScrollView(column2, 380f)
+            var dialog = new Dialog(I18n.T("markt.art"), new ScrollView(column, 380f)
             {
                 BalkenAussen = true
             }, new Button(I18n.T("abbrechen"), delegate
@@ -48,7 +45,7 @@ internal static partial class Program
                 DialogZu();
             }, primary: false));
             dialog.Breite = 460f;
-            DialogZeigen(dialog2);
+            DialogZeigen(dialog);
         }
 
         internal void bfs(int i)
@@ -112,8 +109,8 @@ internal static partial class Program
 
         internal void bfy()
         {
-            string? id;
-            if ((id = garAuswahl) != null)
+            string? id = garAuswahl;
+            if (id != null)
             {
                 GarageData state = garageSvc.State;
                 var st = state.Umbenennung(id);
@@ -121,10 +118,9 @@ internal static partial class Program
                 TextBox box = new TextBox { Platzhalter = I18n.T("dino.name"), Width = 320f, MaxLaenge = 30, Text = txt ?? "" };
                 Label price = new Label(st.Free ? I18n.T("dino.umbenennenGratis") : string.Format(I18n.T("dino.umbenennenKostet"), I18n.FmtInt(st.Cost)), FontRole.Caption, st.Free ? TextRole.Success : TextRole.Warning);
                 box.Abgeschickt = Umbenennen;
-                Column column = new Column();
-                column.Gap = 10f;
-                ((Container)column).Children.Add(box);
-                ((Container)column).Children.Add(price);
+                var column = new Column { Gap = 10f };
+                column.Children.Add(box);
+                column.Children.Add(price);
                 DialogZeigen(new Dialog(I18n.T("dino.umbenennen"), column, new Button(I18n.T("abbrechen"), delegate
                 {
                     DialogZu();
@@ -224,14 +220,12 @@ internal static partial class Program
         internal void bgi()
         {
             diagText = I18n.T("konto.checking");
-            Task.Run<string>(() => bgj());
+            Task.Run(() => bgj());
         }
 
         internal async Task<string> bgj()
         {
-            string text = await policy.VerbindungPruefen(session.Token);
-
-            return diagText = text;
+            return diagText = await policy.VerbindungPruefen(session.Token);
         }
 
         internal int bgk()
@@ -273,7 +267,7 @@ internal static partial class Program
 
             accentIndex = i;
             einst.AccentCustom = null;
-            Theme.Current.SetAccent(Theme.RankColors[i].Item2);
+            Theme.Current.SetAccent(Theme.RankColors[i].Rgb);
             einst.AccentIndex = i;
             einst.Speichern();
         }
@@ -286,8 +280,8 @@ internal static partial class Program
                 return;
             }
 
-            var (r, g2, b) = FarbPicker.HsvZuRgb(customPicker.H, customPicker.S, customPicker.V);
-            uint wert = (uint)(r * 255f) << 16 | (uint)(g2 * 255f) << 8 | (uint)(b * 255f);
+            var (r, g, b) = FarbPicker.HsvZuRgb(customPicker.H, customPicker.S, customPicker.V);
+            uint wert = (uint)(r * 255f) << 16 | (uint)(g * 255f) << 8 | (uint)(b * 255f);
             einst.AccentCustom = wert;
             Theme.Current.SetAccent(wert);
             einstDirty = true;
@@ -312,10 +306,10 @@ internal static partial class Program
                 v = (uint)(Math.Clamp(r, 0, 255) << 16 | Math.Clamp(g, 0, 255) << 8 | Math.Clamp(b, 0, 255));
             }
 
-            var (h, s5, v5) = FarbPicker.RgbZuHsv(((float)(v >> 16 & 0xFF) / 255f), (float)(v >> 8 & 0xFF) / 255f, (float)(v & 0xFF) / 255f);
-            customPicker.H = h;
-            customPicker.S = s5;
-            customPicker.V = v5;
+            var (farbton, saettigung, hellwert) = FarbPicker.RgbZuHsv((float)(v >> 16 & 0xFF) / 255f, (float)(v >> 8 & 0xFF) / 255f, (float)(v & 0xFF) / 255f);
+            customPicker.H = farbton;
+            customPicker.S = saettigung;
+            customPicker.V = hellwert;
             einst.AccentCustom = v;
             Theme.Current.SetAccent(v);
             einst.Speichern();
@@ -325,7 +319,7 @@ internal static partial class Program
         internal void bgp()
         {
             einst.AccentCustom = null;
-            Theme.Current.SetAccent(Theme.RankColors[accentIndex].Item2);
+            Theme.Current.SetAccent(Theme.RankColors[accentIndex].Rgb);
             einst.Speichern();
         }
 
@@ -535,7 +529,7 @@ internal static partial class Program
 
         internal void bht()
         {
-            string[] array = new string[7]
+            string[] texte =
             {
             "+250 Punkte gutgeschrieben (Quest-Belohnung)",
             "Quest abgeschlossen: Wanderung zum Vulkan",
@@ -548,7 +542,7 @@ internal static partial class Program
 
             for (int i = 0; i < 25; i++)
             {
-                postfach.Notiere(array[i % array.Length] + $" (Test {i + 1})");
+                postfach.Notiere(texte[i % texte.Length] + $" (Test {i + 1})");
             }
         }
 
@@ -661,10 +655,8 @@ internal static partial class Program
             }
             var list = voice.GeraeteListe(capture);
             string aktiv = voice.GeraetId(capture);
-            Column column = new Column();
-            column.Gap = 0f;
-            Column column2 = column;
-            ((Container)column2).Children.Add(new TabellenZeile(I18n.T("settings.standardGeraet"), "", () =>
+            var column = new Column { Gap = 0f };
+            column.Children.Add(new TabellenZeile(I18n.T("settings.standardGeraet"), "", () =>
             {
                 voice.WaehleGeraet(capture, "", "");
                 einst.SetDevice(capture, "");
@@ -674,23 +666,22 @@ internal static partial class Program
             {
                 Selected = aktiv.Length == 0
             });
-            foreach (TsVoiceClient.TsDevice dd in list)
+            foreach (TsVoiceClient.TsDevice geraet in list)
             {
-                ((Container)column2).Children.Add(new TabellenZeile(dd.Name, "", () =>
+                column.Children.Add(new TabellenZeile(geraet.Name, "", () =>
                 {
-                    voice.WaehleGeraet(capture, dd.Id, dd.Name);
-                    einst.SetDevice(capture, dd.Id);
+                    voice.WaehleGeraet(capture, geraet.Id, geraet.Name);
+                    einst.SetDevice(capture, geraet.Id);
                     einst.Speichern();
                     DialogZu();
                 })
                 {
-                    Selected = dd.Id == aktiv,
+                    Selected = geraet.Id == aktiv,
                     NameBreite = 520f
                 });
             }
 
-            Dialog dialog;
-            Dialog dialog2 = dialog = new Dialog(I18n.T(capture ? "settings.mikro" : "settings.ausgabe"), new ScrollView(column2, 360f)
+            var dialog = new Dialog(I18n.T(capture ? "settings.mikro" : "settings.ausgabe"), new ScrollView(column, 360f)
             {
                 BalkenAussen = true
             }, new Button(I18n.T("abbrechen"), delegate
@@ -698,7 +689,7 @@ internal static partial class Program
                 DialogZu();
             }, primary: false));
             dialog.Breite = 600f;
-            DialogZeigen(dialog2);
+            DialogZeigen(dialog);
         }
 
         internal void bic()
@@ -771,7 +762,7 @@ internal static partial class Program
         {
             uint vk = einst.DockVk; uint mod = einst.DockMod;
             uint vk2 = einst.QuitVk; uint mod2 = einst.QuitMod;
-            mausHotkeys.RemoveAll(m => m.Item1 is 1 or 2);
+            mausHotkeys.RemoveAll(m => m.id is 1 or 2);
             if (vk > 0 && vk < 8) { mausHotkeys.Add((1, vk, mod)); vk = 116; }
             if (vk2 > 0 && vk2 < 8) { mausHotkeys.Add((2, vk2, mod2)); vk2 = 0; }
             string? warn = window.SetzeHotkeys(mod, vk, mod2, vk2);
@@ -802,8 +793,8 @@ internal static partial class Program
         }
         internal bool bip()
         {
-            var j = policy.State;
-            return j != null && j.Loaded && j.Status == 200;
+            var rechte = policy.State;
+            return rechte != null && rechte.Loaded && rechte.Status == 200;
         }
         internal bool biq(ProfileData pr) { return bip() && policy.Can("hud.team.panel.show"); }
         internal bool bir(ProfileData pr)
@@ -818,7 +809,7 @@ internal static partial class Program
         internal void biu()
         {
             var fehl = new List<string>();
-            mausHotkeys.RemoveAll(m => m.Item1 != 1 && m.Item1 != 2);
+            mausHotkeys.RemoveAll(m => m.id != 1 && m.id != 2);
             string? e1 = biv(3, einst.MikroStummMod, einst.MikroStummVk);
             if (e1 != null) fehl.Add("Mikro: " + e1);
             string? e2 = biv(4, einst.TonStummMod, einst.TonStummVk);
@@ -912,12 +903,11 @@ internal static partial class Program
 
         internal void bje(string k)
         {
-            ((Container)seitenRechts).Children.Clear();
-            ((Container)seitenRechts).Children.Add(seiten[k]);
-            foreach (var (text, chip) in navChips)
+            seitenRechts.Children.Clear();
+            seitenRechts.Children.Add(seiten[k]);
+            foreach (var (seite, chip) in navChips)
             {
-                string item = text;
-                chip.Selected = (item == k);
+                chip.Selected = seite == k;
             }
         }
 
