@@ -9,7 +9,7 @@ namespace Hud.App;
 internal static partial class Program
 {
     /// <summary>Die Garage (Dock-Ziel „garage“): Filter, Slot-Liste, Werte des gewählten Slots und seine Aktionen.
-    /// Die Knöpfe rufen die Garagen-Handler (bfq…bga, bfz); Ergebnisse kommen über garErgebnisse als Toast.</summary>
+    /// Die Knöpfe rufen die Garagen-Handler (GarageArtFilterOeffnen…GarageAbrufen, GarageVerkaufen); Ergebnisse kommen über garErgebnisse als Toast.</summary>
     private sealed partial class HudZustand
     {
         TextBox garSuche, garName;
@@ -25,8 +25,8 @@ internal static partial class Program
         internal PanelFrame GarageBauen()
         {
             garSuche = new TextBox { Platzhalter = I18n.T("garage.suche"), Width = 260 };
-            garArtBtn = new Button(I18n.T("markt.alleArten"), bfq);
-            garAnsicht = new Wahl(new[] { I18n.T("garage.ansicht.liste"), I18n.T("garage.ansicht.art") }, 0, bfs);
+            garArtBtn = new Button(I18n.T("markt.alleArten"), GarageArtFilterOeffnen);
+            garAnsicht = new Wahl(new[] { I18n.T("garage.ansicht.liste"), I18n.T("garage.ansicht.art") }, 0, GarageAnsichtWaehlen);
             var filter = new Row { Gap = 8 }.Has(garSuche, garArtBtn);
             foreach (var d in new[] { "", "carni", "herbi", "both" })
             {
@@ -54,12 +54,12 @@ internal static partial class Program
             garNameHinweis = new Label("", FontRole.Small, TextRole.Muted);
             garSellHinweis = new Label("", FontRole.Small, TextRole.Muted);
             detail.Add(new Row { Gap = 8 }.Has(new Label(I18n.T("garage.name"), FontRole.Small, TextRole.Muted), garName, garNameHinweis));
-            garParkBtn = new Button(I18n.T("garage.park"), bfu, primary: true);
-            garUnparkBtn = new Button(I18n.T("garage.unpark"), bfv);
-            garSwapBtn = new Button(I18n.T("garage.swap"), bfw);
-            garRenameBtn = new Button(I18n.T("dino.umbenennen"), bfy);
-            garReleaseBtn = new Button(I18n.T("garage.release"), bfx);
-            garSellBtn = new Button(I18n.T("garage.sell"), bfz);
+            garParkBtn = new Button(I18n.T("garage.park"), GarageParken, primary: true);
+            garUnparkBtn = new Button(I18n.T("garage.unpark"), GarageAusparken);
+            garSwapBtn = new Button(I18n.T("garage.swap"), GarageTauschen);
+            garRenameBtn = new Button(I18n.T("dino.umbenennen"), GarageDinoUmbenennen);
+            garReleaseBtn = new Button(I18n.T("garage.release"), GarageFreilassen);
+            garSellBtn = new Button(I18n.T("garage.sell"), GarageVerkaufen);
             detail.Add(new Row { Gap = 8 }.Has(garParkBtn, garUnparkBtn, garSwapBtn, garRenameBtn, garReleaseBtn, garSellBtn, garSellHinweis));
 
             garZahl = new Label("", FontRole.Small, TextRole.Muted);

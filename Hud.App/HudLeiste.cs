@@ -109,8 +109,8 @@ internal static partial class Program
         /// <summary>Das Profil: Mitte (Konto, Punkte, Server), links die letzte Aktivität, rechts die Dino-Limits.</summary>
         internal Widget ProfilBauen()
         {
-            linksBtn = new Button("", bgg);
-            rechtsBtn = new Button("", bgh);
+            linksBtn = new Button("", ProfilLinksUmschalten);
+            rechtsBtn = new Button("", ProfilRechtsUmschalten);
             profilGruppe = new PanelGruppe(new PanelFrame(I18n.T("profil.activity"), profilLinks),
                 new PanelFrame(I18n.T("dock.profil"), profilMitte), new PanelFrame(I18n.T("profil.dinoLimits"), profilRechts))
             {

@@ -90,7 +90,7 @@ internal static partial class Program
 				einst.Speichern();
 				break;
 			case 7:
-				if (bir(profil.State))
+				if (DarfDienst(profil.State))
 				{
 					_ = Task.Run(async () =>
 					{
@@ -128,9 +128,9 @@ internal static partial class Program
 				if (id >= 100 && id < 100 + panelKeys.Length)
 				{
 					var key = panelKeys[id - 100];
-					if (key == "team" && !biq(profil.State))
+					if (key == "team" && !DarfTeamPanel(profil.State))
 						return;
-					if (key == "rudelverwaltung" && !bit())
+					if (key == "rudelverwaltung" && !DarfRudelVerwalten())
 						return;
 					if (window.ClickThrough)
 						window.SetClickThrough(false);
@@ -152,7 +152,7 @@ internal static partial class Program
 					dock.Toggle("settings");
 				if (id == 3)
 				{
-					bje("update");
+					EinstellungsSeiteZeigen("update");
 					updater.PruefeJetzt();
 				}
 				break;

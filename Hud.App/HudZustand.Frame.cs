@@ -192,7 +192,7 @@ internal static partial class Program
             string neu = box.Text.Trim();
             if (neu.Length == 0) return;
             zustand.Neuaufbau();
-            zustand.bft(() => zustand.garageSvc.Umbenennen(id, neu), I18n.T("garage.umbenannt"));
+            zustand.GarageAufgabeStarten(() => zustand.garageSvc.Umbenennen(id, neu), I18n.T("garage.umbenannt"));
         }
 
         internal void BeiEnter(string _) => Ausfuehren();
@@ -281,7 +281,7 @@ internal static partial class Program
         {
             zustand.einst.PanelTasten[key2] = new uint[] { vk, mod };
             zustand.einst.Speichern();
-            zustand.biu();
+            zustand.FunktionsTastenRegistrieren();
         }
     }
 

@@ -15,7 +15,7 @@ internal static partial class Program
 {
     private sealed partial class HudZustand
     {
-        internal void bfq()
+        internal void GarageArtFilterOeffnen()
         {
             var column = new Column { Gap = 0f };
             Zeile("", I18n.T("markt.alleArten"));
@@ -48,13 +48,13 @@ internal static partial class Program
             DialogZeigen(dialog);
         }
 
-        internal void bfs(int i)
+        internal void GarageAnsichtWaehlen(int i)
         {
             garGruppiert = i == 1;
             garGruppierenSpeichern(garGruppiert);
         }
 
-        internal void bft(Func<Task<string>> tu, string ok)
+        internal void GarageAufgabeStarten(Func<Task<string>> tu, string ok)
         {
             Task.Run(async delegate
             {
@@ -62,30 +62,30 @@ internal static partial class Program
             });
         }
 
-        internal void bfu()
+        internal void GarageParken()
         {
-            bft(garageSvc.Park, I18n.T("garage.geparkt"));
+            GarageAufgabeStarten(garageSvc.Park, I18n.T("garage.geparkt"));
         }
 
-        internal void bfv()
-        {
-            if (garAuswahl != null)
-            {
-                string id = garAuswahl;
-                bft(() => garageSvc.Unpark(id), I18n.T("garage.ausgeparkt"));
-            }
-        }
-
-        internal void bfw()
+        internal void GarageAusparken()
         {
             if (garAuswahl != null)
             {
                 string id = garAuswahl;
-                bft(() => garageSvc.Swap(id), I18n.T("garage.getauscht"));
+                GarageAufgabeStarten(() => garageSvc.Unpark(id), I18n.T("garage.ausgeparkt"));
             }
         }
 
-        internal void bfx()
+        internal void GarageTauschen()
+        {
+            if (garAuswahl != null)
+            {
+                string id = garAuswahl;
+                GarageAufgabeStarten(() => garageSvc.Swap(id), I18n.T("garage.getauscht"));
+            }
+        }
+
+        internal void GarageFreilassen()
         {
             long now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
             if (now - garReleaseArm < 2500L)
@@ -96,7 +96,7 @@ internal static partial class Program
                 if (garAuswahl != null)
                 {
                     string id = garAuswahl;
-                    bft(() => garageSvc.Release(id), I18n.T("garage.freigelassen"));
+                    GarageAufgabeStarten(() => garageSvc.Release(id), I18n.T("garage.freigelassen"));
                     garAuswahl = null;
                 }
             }
@@ -107,7 +107,7 @@ internal static partial class Program
             }
         }
 
-        internal void bfy()
+        internal void GarageDinoUmbenennen()
         {
             string? id = garAuswahl;
             if (id != null)
@@ -134,13 +134,13 @@ internal static partial class Program
 
                 void Umbenennen(string name)
                 {
-                    bft(() => garageSvc.Umbenennen(id, name), I18n.T("dino.umbenannt"));
+                    GarageAufgabeStarten(() => garageSvc.Umbenennen(id, name), I18n.T("dino.umbenannt"));
                     DialogZu();
                 }
             }
         }
 
-        internal void bfz()
+        internal void GarageVerkaufen()
         {
             long now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
             if (now - garSellArm < 2500L)
@@ -149,7 +149,7 @@ internal static partial class Program
                 if (garAuswahl != null)
                 {
                     string id = garAuswahl;
-                    bft(async () =>
+                    GarageAufgabeStarten(async () =>
                     {
                         string text = await marktSvc.AnServerVerkaufen(id);
                         garageSvc.RefreshNow();
@@ -165,12 +165,12 @@ internal static partial class Program
             }
         }
 
-        internal void bga()
+        internal void GarageAbrufen()
         {
             garageSvc.RefreshNow();
         }
 
-        internal void bgb(string id)
+        internal void TeleportNutzen(string id)
         {
             Task.Run(async delegate
             {
@@ -178,30 +178,30 @@ internal static partial class Program
             });
         }
 
-        internal void bgc()
+        internal void TeleportBestaetigen()
         {
             if (tpAuswahl != null)
-                bgb(tpAuswahl);
+                TeleportNutzen(tpAuswahl);
             tpAuswahl = null;
         }
 
-        internal void bgd()
+        internal void TeleportAbbrechen()
         {
             tpAuswahl = null;
         }
 
-        internal void bge(string id)
+        internal void TeleportAuswaehlen(string id)
         {
             tpAuswahl = id;
         }
 
-        internal void bgf(bool g)
+        internal void GruppierungSpeichern(bool g)
         {
             einst.GarageGruppieren = g;
             einst.Speichern();
         }
 
-        internal void bgg()
+        internal void ProfilLinksUmschalten()
         {
             profilGruppe.LinksAn = !profilGruppe.LinksAn;
             einst.ProfilLinksAn = profilGruppe.LinksAn;
@@ -209,7 +209,7 @@ internal static partial class Program
             linksBtn.Text = I18n.T(profilGruppe.LinksAn ? "profil.linksWeg" : "profil.linksZeigen");
         }
 
-        internal void bgh()
+        internal void ProfilRechtsUmschalten()
         {
             profilGruppe.RechtsAn = !profilGruppe.RechtsAn;
             einst.ProfilRechtsAn = profilGruppe.RechtsAn;
@@ -217,18 +217,18 @@ internal static partial class Program
             rechtsBtn.Text = I18n.T(profilGruppe.RechtsAn ? "profil.rechtsWeg" : "profil.rechtsZeigen");
         }
 
-        internal void bgi()
+        internal void VerbindungTestStarten()
         {
             diagText = I18n.T("konto.checking");
-            Task.Run(() => bgj());
+            Task.Run(() => VerbindungTestAusfuehren());
         }
 
-        internal async Task<string> bgj()
+        internal async Task<string> VerbindungTestAusfuehren()
         {
             return diagText = await policy.VerbindungPruefen(session.Token);
         }
 
-        internal int bgk()
+        internal int RangStufe()
         {
             if (!profil.State.Loaded)
             {
@@ -243,9 +243,9 @@ internal static partial class Program
             return SkinPanel.RangIndex(profil.State.EffectiveTier);
         }
 
-        internal int bgl()
+        internal int FreieAkzentFarben()
         {
-            switch (bgk())
+            switch (RangStufe())
             {
                 case 0:
                     return 1;
@@ -256,9 +256,9 @@ internal static partial class Program
             }
         }
 
-        internal void bgm(int i)
+        internal void AkzentFarbeWaehlen(int i)
         {
-            if (i >= bgl())
+            if (i >= FreieAkzentFarben())
             {
                 rangWahl.Index = accentIndex;
                 toastCenter.Push("🔒 " + I18n.T("settings.farbeGesperrt"), ToastLevel.Warning);
@@ -272,9 +272,9 @@ internal static partial class Program
             einst.Speichern();
         }
 
-        internal void bgn()
+        internal void AkzentPickerGeaendert()
         {
-            if (bgk() < 3)
+            if (RangStufe() < 3)
             {
                 toastCenter.Push("🔒 " + I18n.T("settings.farbeCustomHint"), ToastLevel.Warning);
                 return;
@@ -287,9 +287,9 @@ internal static partial class Program
             einstDirty = true;
         }
 
-        internal void bgo(string t)
+        internal void AkzentCodeUebernehmen(string t)
         {
-            if (bgk() < 3)
+            if (RangStufe() < 3)
             {
                 toastCenter.Push("🔒 " + I18n.T("settings.farbeCustomHint"), ToastLevel.Warning);
                 return;
@@ -316,14 +316,14 @@ internal static partial class Program
             customHex.Leeren();
         }
 
-        internal void bgp()
+        internal void AkzentZuruecksetzen()
         {
             einst.AccentCustom = null;
             Theme.Current.SetAccent(Theme.RankColors[accentIndex].Rgb);
             einst.Speichern();
         }
 
-        internal void bgq(float v)
+        internal void PanelAlphaSetzen(float v)
         {
             panelAlphaWert.Text = $"{v:0} %";
             einst.PanelAlpha = v / 100f;
@@ -331,7 +331,7 @@ internal static partial class Program
             einstDirty = true;
         }
 
-        internal void bgr(float v)
+        internal void HudAlphaSetzen(float v)
         {
             hudAlphaWert.Text = $"{v:0} %";
             einst.HudAlpha = v / 100f;
@@ -339,64 +339,64 @@ internal static partial class Program
             einstDirty = true;
         }
 
-        internal void bgs(bool an)
+        internal void MinimapRadarSchalten(bool an)
         {
             einst.MinimapRadar = an;
             einst.Speichern();
         }
 
-        internal void bgt(int i)
+        internal void WabenStilSetzen(int i)
         {
             einst.WabenStil = (i == 0) ? "hex" : "balken";
             einst.Speichern();
         }
 
-        internal void bgu(int i)
+        internal void MinimapStilSetzen(int i)
         {
             einst.MinimapStil = (i == 1) ? "nordfest" : "drehend";
             einst.Speichern();
         }
 
-        internal void bgv()
+        internal void PfeilFarbeSetzen()
         {
             var (r, g, b) = FarbPicker.HsvZuRgb(pfeilPicker.H, pfeilPicker.S, pfeilPicker.V);
             einst.PfeilFarbe = (uint)(r * 255f) << 16 | (uint)(g * 255f) << 8 | (uint)(b * 255f);
             einstDirty = true;
         }
 
-        internal void bgw()
+        internal void PfeilFarbeZuruecksetzen()
         {
             einst.PfeilFarbe = null;
             einst.Speichern();
         }
 
-        internal void bgx(int i)
+        internal void MinimapFormSetzen(int i)
         {
             einst.MinimapRund = i == 1;
             einst.Speichern();
         }
 
-        internal void bgy(int i)
+        internal void WabenBlockSetzen(int i)
         {
             einst.WabenBlock = i == 1;
             einst.Speichern();
         }
 
-        internal void bgz(float v)
+        internal void MinimapGroesseSetzen(float v)
         {
             mmGroesseWert.Text = $"{v:0} px";
             einst.MinimapGroesse = v;
             einstDirty = true;
         }
 
-        internal void bha(float v)
+        internal void MinimapReichweiteSetzen(float v)
         {
             mmReichweiteWert.Text = $"{v:0} m";
             einst.MinimapReichweite = (int)v;
             einstDirty = true;
         }
 
-        internal void bhb(bool an)
+        internal void SpiegelAnwenden(bool an)
         {
             if (an && spiegel == null)
             {
@@ -409,7 +409,7 @@ internal static partial class Program
                         einst.Speichern();
                         if (obsSchalter != null)
                             obsSchalter.An = false;
-                        bhb(false);
+                        SpiegelAnwenden(false);
                     };
                     if (!compositor.SpiegelSetzen(spiegel.Hwnd))
                     {
@@ -430,56 +430,56 @@ internal static partial class Program
             }
         }
 
-        internal void bhd(bool an)
+        internal void ObsSpiegelSchalten(bool an)
         {
             einst.ObsSpiegel = an;
             einst.Speichern();
-            bhb(an);
+            SpiegelAnwenden(an);
         }
 
-        internal void bhe(int a, int b)
+        internal void SpiegelAnpassen(int a, int b)
         {
             if (spiegel != null)
                 compositor.SpiegelSetzen(spiegel.Hwnd);
         }
 
-        internal void bhf(bool an)
+        internal void WabenSchalten(bool an)
         {
             einst.WabenAn = an;
             einst.Speichern();
         }
 
-        internal void bhg(bool an)
+        internal void MinimapSchalten(bool an)
         {
             einst.MinimapAn = an;
             einst.Speichern();
         }
 
-        internal void bhh(bool an)
+        internal void KompassSchalten(bool an)
         {
             einst.KompassAn = an;
             einst.Speichern();
         }
 
-        internal void bhi(bool an)
+        internal void KopfSchalten(bool an)
         {
             einst.KopfAn = an;
             einst.Speichern();
         }
 
-        internal void bhj(bool an)
+        internal void DwmTaktSchalten(bool an)
         {
             einst.DwmTakt = an;
             einst.Speichern();
         }
 
-        internal void bhk(int i)
+        internal void GruppenReichweiteSetzen(int i)
         {
             einst.GruppenReichweite = new[] { 100, 200, 500, 0 }[i];
             einst.Speichern();
         }
 
-        internal void bhl()
+        internal void PositionenZuruecksetzen()
         {
             einst.MeldungenX = einst.MeldungenY = einst.SprecherX = einst.SprecherY
                 = einst.MinimapX = einst.MinimapY = einst.KopfX = einst.KopfY
@@ -490,44 +490,44 @@ internal static partial class Program
             einst.Speichern();
         }
 
-        internal void bhm(int i)
+        internal void EffektStufeSetzen(int i)
         {
             Fx.Level = (FxLevel)i;
             einst.FxLevel = i;
             einst.Speichern();
         }
 
-        internal void bhn()
+        internal void TestToastInfo()
         {
             toastCenter.Push("Eine Info-Meldung.");
         }
 
-        internal void bho()
+        internal void TestToastErfolg()
         {
             toastCenter.Push("✅ Aktion erfolgreich.");
         }
 
-        internal void bhp()
+        internal void TestToastWarnung()
         {
             toastCenter.Push("⚠ Achtung, etwas braucht Aufmerksamkeit.");
         }
 
-        internal void bhq()
+        internal void TestToastFehler()
         {
             toastCenter.Push("❌ Fehler: etwas ist fehlgeschlagen.");
         }
 
-        internal void bhr()
+        internal void TestToastTeam()
         {
             toastCenter.Push("💬 Team-Nachricht — bleibt bis zum Wegklicken.");
         }
 
-        internal void bhs()
+        internal void TestToastCountdown()
         {
             toastCenter.PushCountdown("Test-Countdown", DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + 60000L, ToastLevel.Warning, "demo");
         }
 
-        internal void bht()
+        internal void TestPostfachFuellen()
         {
             string[] texte =
             {
@@ -546,7 +546,7 @@ internal static partial class Program
             }
         }
 
-        internal void bhu()
+        internal void VoiceVerbinden()
         {
             voice ??= new TsVoiceClient();
             voice.SetzeGesamt(einst.VoiceGesamt);
@@ -569,7 +569,7 @@ internal static partial class Program
                     Task.Run(async delegate
                     {
                         await Task.Delay(2000);
-                        uiAktionen.Enqueue(bhu);
+                        uiAktionen.Enqueue(VoiceVerbinden);
                     });
                 }
                 else
@@ -583,7 +583,7 @@ internal static partial class Program
             }
         }
 
-        internal void bhw()
+        internal void HudNeustarten()
         {
             voice?.Disconnect();
             Task.Run(async delegate
@@ -602,7 +602,7 @@ internal static partial class Program
             });
         }
 
-        internal void bhz(LoginFenster.Grund grund)
+        internal void AbmeldenUndNeustarten(LoginFenster.Grund grund)
         {
             session.SetToken(null);
             voice?.Disconnect();
@@ -630,7 +630,7 @@ internal static partial class Program
             }
         }
 
-        internal void bia()
+        internal void VoiceNeuVerbinden()
         {
             if (!ingameVorher)
             {
@@ -639,11 +639,11 @@ internal static partial class Program
             else
             {
                 voiceVersuche = 0;
-                bhu();
+                VoiceVerbinden();
             }
         }
 
-        internal void bib(bool capture)
+        internal void AudioGeraetDialog(bool capture)
         {
             if (voice == null)
                 voice = new TsVoiceClient();
@@ -692,24 +692,24 @@ internal static partial class Program
             DialogZeigen(dialog);
         }
 
-        internal void bic()
+        internal void MikrofonWaehlen()
         {
-            bib(true);
+            AudioGeraetDialog(true);
         }
 
-        internal void bid()
+        internal void AusgabeWaehlen()
         {
-            bib(false);
+            AudioGeraetDialog(false);
         }
 
-        internal void bie(int i)
+        internal void VoiceReichweiteSetzen(int i)
         {
             einst.VoiceReichweite = reichweiten[i];
             einst.Speichern();
             voice?.SetzeReichweite(einst.VoiceReichweite);
         }
 
-        internal void bif(float v)
+        internal void VadPegelSetzen(float v)
         {
             vadWert.Text = $"{v:0} dB";
             einst.VadPegel = (int)v;
@@ -717,7 +717,7 @@ internal static partial class Program
             voice?.SetzeVadPegel(einst.VadPegel);
         }
 
-        internal void big(int i)
+        internal void SendeModusSetzen(int i)
         {
             sendeModus = (TsVoiceClient.SendeModus)i;
             try { File.WriteAllText(modusDatei, sendeModus.ToString()); }
@@ -725,7 +725,7 @@ internal static partial class Program
             voice?.SetzeModus(sendeModus);
         }
 
-        internal void bih(float v)
+        internal void VoiceGesamtSetzen(float v)
         {
             einst.VoiceGesamt = v / 100f;
             einstDirty = true;
@@ -733,14 +733,14 @@ internal static partial class Program
             voice?.SetzeGesamt(einst.VoiceGesamt);
         }
 
-        internal void bii(float v)
+        internal void MikrofonPegelSetzen(float v)
         {
             mikroWert.Text = $"{v:0} %";
             if (!MikrofonPegel.Setzen(v / 100f))
                 toastCenter.Push("⚠️ Mikrofon-Pegel nicht setzbar", ToastLevel.Warning);
         }
 
-        internal void bij(bool an)
+        internal void MikroStummSchalten(bool an)
         {
             voice ??= new TsVoiceClient();
             voice.SetzeMikroStumm(an);
@@ -750,7 +750,7 @@ internal static partial class Program
                 toastCenter.Push(I18n.T("voice.noclipGesperrt"), ToastLevel.Warning);
         }
 
-        internal void bik(bool an)
+        internal void TonStummSchalten(bool an)
         {
             voice ??= new TsVoiceClient();
             voice.SetzeTonStumm(an);
@@ -758,7 +758,7 @@ internal static partial class Program
             einst.Speichern();
         }
 
-        internal void bil()
+        internal void FensterTastenRegistrieren()
         {
             uint vk = einst.DockVk; uint mod = einst.DockMod;
             uint vk2 = einst.QuitVk; uint mod2 = einst.QuitMod;
@@ -770,68 +770,68 @@ internal static partial class Program
                 toastCenter.Push("⚠️ " + warn, ToastLevel.Warning);
         }
 
-        internal void bim(uint vk, uint mod)
+        internal void DockTasteSetzen(uint vk, uint mod)
         {
             einst.DockVk = vk;
             einst.DockMod = mod;
             einst.Speichern();
-            bil();
+            FensterTastenRegistrieren();
         }
 
-        internal void bin(uint vk, uint mod)
+        internal void BeendenTasteSetzen(uint vk, uint mod)
         {
             einst.QuitVk = vk;
             einst.QuitMod = mod;
             einst.Speichern();
-            bil();
+            FensterTastenRegistrieren();
         }
 
-        internal void bio(uint vk, uint mod)
+        internal void PttTasteSetzen(uint vk, uint mod)
         {
             einst.PttTasten[0] = (int)vk;
             einst.Speichern();
         }
-        internal bool bip()
+        internal bool RechteGeladen()
         {
             var rechte = policy.State;
             return rechte != null && rechte.Loaded && rechte.Status == 200;
         }
-        internal bool biq(ProfileData pr) { return bip() && policy.Can("hud.team.panel.show"); }
-        internal bool bir(ProfileData pr)
+        internal bool DarfTeamPanel(ProfileData pr) { return RechteGeladen() && policy.Can("hud.team.panel.show"); }
+        internal bool DarfDienst(ProfileData pr)
         {
-            return bip() && policy.Can("core.voice.duty.use.self");
+            return RechteGeladen() && policy.Can("core.voice.duty.use.self");
         }
-        internal bool bit()
+        internal bool DarfRudelVerwalten()
         {
             RudelData state = rudelSvc.State;
             return state.Loaded && !state.KeinRudel && state.DarfVerwalten && state.Ich.AufSpezies;
         }
-        internal void biu()
+        internal void FunktionsTastenRegistrieren()
         {
             var fehl = new List<string>();
             mausHotkeys.RemoveAll(m => m.id != 1 && m.id != 2);
-            string? e1 = biv(3, einst.MikroStummMod, einst.MikroStummVk);
+            string? e1 = TasteRegistrieren(3, einst.MikroStummMod, einst.MikroStummVk);
             if (e1 != null) fehl.Add("Mikro: " + e1);
-            string? e2 = biv(4, einst.TonStummMod, einst.TonStummVk);
+            string? e2 = TasteRegistrieren(4, einst.TonStummMod, einst.TonStummVk);
             if (e2 != null) fehl.Add("Ton: " + e2);
-            string? e3 = biv(5, einst.ReichweiteMod, einst.ReichweiteVk);
+            string? e3 = TasteRegistrieren(5, einst.ReichweiteMod, einst.ReichweiteVk);
             if (e3 != null) fehl.Add("Reichweite: " + e3);
-            string? e4 = biv(7, einst.DienstMod, bir(profil.State) ? einst.DienstVk : 0);
+            string? e4 = TasteRegistrieren(7, einst.DienstMod, DarfDienst(profil.State) ? einst.DienstVk : 0);
             if (e4 != null) fehl.Add("Dienst: " + e4);
-            string? e5 = biv(8, einst.MinimapPlusMod, einst.MinimapPlusVk);
+            string? e5 = TasteRegistrieren(8, einst.MinimapPlusMod, einst.MinimapPlusVk);
             if (e5 != null) fehl.Add("Minimap +: " + e5);
-            string? e6 = biv(9, einst.MinimapMinusMod, einst.MinimapMinusVk);
+            string? e6 = TasteRegistrieren(9, einst.MinimapMinusMod, einst.MinimapMinusVk);
             if (e6 != null) fehl.Add("Minimap −: " + e6);
             for (int i = 0; i < panelKeys.Length; i++)
             {
                 var ts = einst.PanelTasten.TryGetValue(panelKeys[i], out uint[] td) && td.Length > 1 ? td : new uint[2];
-                string? e = biv(100 + i, ts[1], ts[0]);
+                string? e = TasteRegistrieren(100 + i, ts[1], ts[0]);
                 if (e != null) fehl.Add(I18n.T("dock." + panelKeys[i]) + ": " + e);
             }
             if (fehl.Count > 0)
                 toastCenter.Push("⚠️ " + string.Join(" · ", fehl), ToastLevel.Warning);
         }
-        internal string? biv(int id, uint mod, uint vk)
+        internal string? TasteRegistrieren(int id, uint mod, uint vk)
         {
             if (vk > 0 && vk < 8)
             {
@@ -841,67 +841,67 @@ internal static partial class Program
             }
             return window.SetzeHotkey(id, mod, vk);
         }
-        internal void biw(uint vk, uint mod)
+        internal void MikroStummTasteSetzen(uint vk, uint mod)
         {
             einst.MikroStummVk = vk;
             einst.MikroStummMod = mod;
             einst.Speichern();
-            biu();
+            FunktionsTastenRegistrieren();
         }
 
-        internal void bix(uint vk, uint mod)
+        internal void TonStummTasteSetzen(uint vk, uint mod)
         {
             einst.TonStummVk = vk;
             einst.TonStummMod = mod;
             einst.Speichern();
-            biu();
+            FunktionsTastenRegistrieren();
         }
 
-        internal void biy(uint vk, uint mod)
+        internal void AufnahmeTasteSpeichern(uint vk, uint mod)
         {
             einst.AufnahmeVk = vk;
             einst.AufnahmeMod = mod;
             einst.Speichern();
         }
 
-        internal void biz(uint vk, uint mod)
+        internal void ReichweiteTasteSetzen(uint vk, uint mod)
         {
             einst.ReichweiteVk = vk;
             einst.ReichweiteMod = mod;
             einst.Speichern();
-            biu();
+            FunktionsTastenRegistrieren();
         }
 
-        internal void bja(uint vk, uint mod)
+        internal void MinimapPlusTasteSetzen(uint vk, uint mod)
         {
             einst.MinimapPlusVk = vk;
             einst.MinimapPlusMod = mod;
             einst.Speichern();
-            biu();
+            FunktionsTastenRegistrieren();
         }
 
-        internal void bjb(uint vk, uint mod)
+        internal void MinimapMinusTasteSetzen(uint vk, uint mod)
         {
             einst.MinimapMinusVk = vk;
             einst.MinimapMinusMod = mod;
             einst.Speichern();
-            biu();
+            FunktionsTastenRegistrieren();
         }
 
-        internal void bjc(uint vk, uint mod)
+        internal void DienstTasteSetzen(uint vk, uint mod)
         {
             einst.DienstVk = vk;
             einst.DienstMod = mod;
             einst.Speichern();
-            biu();
+            FunktionsTastenRegistrieren();
         }
 
-        internal void bjd()
+        internal void UpdateSuchen()
         {
             updater.PruefeJetzt();
         }
 
-        internal void bje(string k)
+        internal void EinstellungsSeiteZeigen(string k)
         {
             seitenRechts.Children.Clear();
             seitenRechts.Children.Add(seiten[k]);
@@ -911,22 +911,22 @@ internal static partial class Program
             }
         }
 
-        internal void bjf()
+        internal void InventarAbrufen()
         {
             inventory.RefreshNow();
         }
 
-        internal void bjg()
+        internal void GarageNachAenderungAbrufen()
         {
             garageSvc.RefreshNow();
         }
 
-        internal IReadOnlyDictionary<string, int> bjh()
+        internal IReadOnlyDictionary<string, int> InventarBestand()
         {
             return inventory.Items;
         }
 
-        internal void bji(uint vk, uint mod)
+        internal void AufnahmeTasteSetzen(uint vk, uint mod)
         {
             aufnahme.Vk = vk;
             aufnahme.Mod = mod;

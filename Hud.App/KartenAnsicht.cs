@@ -8,7 +8,7 @@ namespace Hud.App;
 
 internal static partial class Program
 {
-    /// <summary>Die Karte (Dock-Ziel „map“): links die Teleports (wählen, bestätigen: bgc/bgd, Karte: bge), rechts unten
+    /// <summary>Die Karte (Dock-Ziel „map“): links die Teleports (wählen, bestätigen: TeleportBestaetigen/TeleportAbbrechen, Karte: TeleportAuswaehlen), rechts unten
     /// Spieler, Zonen, Wegpunkte und Marker. Je Frame werden Karte, Minimap und Kompass aus Poll und Kalibrierung gefüttert.</summary>
     private sealed partial class HudZustand
     {
@@ -30,14 +30,14 @@ internal static partial class Program
         {
             revierWache = new RevierWache(toastCenter);
             mapView.WorldToNorm = WeltZuNorm;
-            mapView.TeleportClicked = bge;
+            mapView.TeleportClicked = TeleportAuswaehlen;
             mapView.MapClicked = KarteGeklickt;
             mapView.ZonenAus = new HashSet<string>(einst.ZonenAus);
             minimap.ZonenAus = mapView.ZonenAus;
             tpPunkte = new Label("", FontRole.UiBold, TextRole.Normal);
             tpFrage = new Label("", FontRole.Small, TextRole.Muted);
             tpLeer = new Label(I18n.T("map.tpNone"), FontRole.Small, TextRole.Muted);
-            tpBestaetigen = new Row { Gap = 8 }.Has(new Button(I18n.T("map.tpGo"), bgc, primary: true), new Button(I18n.T("map.tpCancel"), bgd));
+            tpBestaetigen = new Row { Gap = 8 }.Has(new Button(I18n.T("map.tpGo"), TeleportBestaetigen, primary: true), new Button(I18n.T("map.tpCancel"), TeleportAbbrechen));
             return new PanelFrame(I18n.T("dock.map"), new Column().Add(buehne));
         }
 

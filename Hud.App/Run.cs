@@ -96,7 +96,7 @@ internal static partial class Program
                     case PrimeLabelsService p: p.Start(); break;
                     case Updater u: u.Start(); break;
                 }
-            _ = policy.Load().ContinueWith(_ => uiAktionen.Enqueue(biu));
+            _ = policy.Load().ContinueWith(_ => uiAktionen.Enqueue(FunktionsTastenRegistrieren));
 
             // HUD
             himmel = new Himmel();
@@ -120,11 +120,11 @@ internal static partial class Program
 
             // Steuerungen, die Tasten und Modus schon vor der Einstellungsseite brauchen
             modeTile = new StatTile(I18n.T("demo.mode.interactive"), I18n.T("demo.mode"));
-            mikroStummSchalter = new Schalter(einst.MikroStumm, bij);
-            tonStummSchalter = new Schalter(einst.TonStumm, bik);
-            reichweiteWahl = new Wahl(reichweiten.Select(r => $"{r} m").ToArray(), Math.Max(0, Array.IndexOf(reichweiten, einst.VoiceReichweite)), bie);
+            mikroStummSchalter = new Schalter(einst.MikroStumm, MikroStummSchalten);
+            tonStummSchalter = new Schalter(einst.TonStumm, TonStummSchalten);
+            reichweiteWahl = new Wahl(reichweiten.Select(r => $"{r} m").ToArray(), Math.Max(0, Array.IndexOf(reichweiten, einst.VoiceReichweite)), VoiceReichweiteSetzen);
             mmReichweiteWert = new Label($"{einst.MinimapReichweite} m", FontRole.Small, TextRole.Muted);
-            mmReichweiteSlider = new Slider { Min = 100, Max = 1200, Step = 50, Value = einst.MinimapReichweite, Changed = bha };
+            mmReichweiteSlider = new Slider { Min = 100, Max = 1200, Step = 50, Value = einst.MinimapReichweite, Changed = MinimapReichweiteSetzen };
 
             PanelsBauen();
             dock = new Dock(panelKeys.Select(k => new DockItem(k, "dock." + k, k, false)))
@@ -154,21 +154,21 @@ internal static partial class Program
             window.Zeichen += TextBox.Eingabe;
             window.ClickThroughChanged += ModusShowcase;
             ModusShowcase(window.ClickThrough);
-            bil();
-            biu();
+            FensterTastenRegistrieren();
+            FunktionsTastenRegistrieren();
             garGruppiert = einst.GarageGruppieren;
-            garGruppierenSpeichern = bgf;
-            if (einst.ObsSpiegel) bhb(true);
+            garGruppierenSpeichern = GruppierungSpeichern;
+            if (einst.ObsSpiegel) SpiegelAnwenden(true);
 
             // Anmeldung: eine Übergabe (zweiter Start mit Deep-Link) gilt sofort, ein abgelehnter Token führt zurück zum Login
             session.Adopted += () => uiAktionen.Enqueue(() =>
             {
                 profil.RefreshNow();
-                _ = policy.Load().ContinueWith(_ => uiAktionen.Enqueue(biu));
+                _ = policy.Load().ContinueWith(_ => uiAktionen.Enqueue(FunktionsTastenRegistrieren));
             });
             api.NichtAngemeldet += () => uiAktionen.Enqueue(() =>
             {
-                if (session.IsAuthenticated) bhz(LoginFenster.Grund.Abgelaufen);
+                if (session.IsAuthenticated) AbmeldenUndNeustarten(LoginFenster.Grund.Abgelaufen);
             });
         }
 
@@ -181,13 +181,13 @@ internal static partial class Program
             faehrtenP = new FaehrtenbuchPanel(faehrtenSvc, dinoSvc, true);
             lexikonP = new LexikonPanel();
             marktP = new MarktPanel(marktSvc, inventory, garageSvc);
-            lootboxP = new LootboxPanel(lootboxSvc, eierSvc) { NachOeffnen = bjf, NachSchluepfen = bjg };
-            kapselP = new KapselPanel(kapselSvc) { NachWiederbelebung = bjg };
+            lootboxP = new LootboxPanel(lootboxSvc, eierSvc) { NachOeffnen = InventarAbrufen, NachSchluepfen = GarageNachAenderungAbrufen };
+            kapselP = new KapselPanel(kapselSvc) { NachWiederbelebung = GarageNachAenderungAbrufen };
             futterP = new FutterPanel(futterSvc);
             gruppeP = new GruppePanel(gruppeSvc);
             rudelP = new RudelPanel(rudelSvc);
             rudelVerwP = new RudelVerwaltungPanel(rudelSvc);
-            freundeP = new FreundePanel(freundeSvc) { Inventar = bjh };
+            freundeP = new FreundePanel(freundeSvc) { Inventar = InventarBestand };
             adventP = new AdventPanel(adventSvc);
             erfolgeP = new ErfolgePanel(erfolgeSvc);
             teamP = new TeamPanel(teamSvc);
@@ -203,7 +203,7 @@ internal static partial class Program
             panels["wandern"] = faehrtenP.Panel;
             panels["lexikon"] = lexikonP.Panel;
             panels["market"] = marktP.Panel;
-            kapselB = new KapselBereich(kapselSvc) { DialogOeffnen = DialogZeigen, DialogSchliessen = DialogZu, NachWiederbelebung = bjg };
+            kapselB = new KapselBereich(kapselSvc) { DialogOeffnen = DialogZeigen, DialogSchliessen = DialogZu, NachWiederbelebung = GarageNachAenderungAbrufen };
             panels["garage"] = GarageBauen();
             panels["lootbox"] = lootboxP.Panel;
             panels["kapsel"] = kapselP.Panel;
@@ -256,13 +256,13 @@ internal static partial class Program
             gruppeP.Update(toastCenter, snap);
             rudelP.Update(toastCenter);
             rudelVerwP.Update(toastCenter, snap);
-            if (bit()) dock.Versteckt.Remove("rudelverwaltung"); else dock.Versteckt.Add("rudelverwaltung");
+            if (DarfRudelVerwalten()) dock.Versteckt.Remove("rudelverwaltung"); else dock.Versteckt.Add("rudelverwaltung");
             freundeP.Update(toastCenter);
             supportP.Update(toastCenter, dock.Active == "support");
             adventP.Update(toastCenter);
             erfolgeP.Update(toastCenter);
             teamP.Update(toastCenter, snap, meSteam);
-            if (biq(profil.State)) dock.Versteckt.Remove("team"); else dock.Versteckt.Add("team");
+            if (DarfTeamPanel(profil.State)) dock.Versteckt.Remove("team"); else dock.Versteckt.Add("team");
             EinstellungenAktualisieren();
         }
 

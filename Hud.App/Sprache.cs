@@ -27,7 +27,7 @@ internal static partial class Program
             if (snap.Ingame && !ingameVorher)
             {
                 voiceVersuche = 0;
-                bhu();
+                VoiceVerbinden();
             }
             ingameVorher = snap.Ingame;
             foreach (var p in snap.Players)
@@ -76,22 +76,22 @@ internal static partial class Program
         /// <summary>Die Zeilen der Voice-Seite in den Einstellungen (die Push-to-Talk-Taste steht bei den Tasten).</summary>
         partial void VoiceSeiteBauen(Column seite)
         {
-            micBtn = new Button(voice?.CaptureName ?? "Standard", bic);
-            outBtn = new Button(voice?.PlaybackName ?? "Standard", bid);
+            micBtn = new Button(voice?.CaptureName ?? "Standard", MikrofonWaehlen);
+            outBtn = new Button(voice?.PlaybackName ?? "Standard", AusgabeWaehlen);
             vadWert = new Label($"{einst.VadPegel} dB", FontRole.Small, TextRole.Muted);
             gesamtWert = new Label($"{einst.VoiceGesamt * 100:0} %", FontRole.Small, TextRole.Muted);
             mikroWert = new Label("", FontRole.Small, TextRole.Muted);
             seite.Children.AddRange(new Widget[]
             {
-                Einstellung.Zeile(I18n.T("settings.voiceVerbinden"), I18n.T("settings.voiceHint"), new Button(I18n.T("settings.voiceReconnect"), bia)),
+                Einstellung.Zeile(I18n.T("settings.voiceVerbinden"), I18n.T("settings.voiceHint"), new Button(I18n.T("settings.voiceReconnect"), VoiceNeuVerbinden)),
                 Einstellung.Zeile(I18n.T("settings.mikro"), I18n.T("settings.geraetWaehlen"), micBtn),
                 Einstellung.Zeile(I18n.T("settings.ausgabe"), I18n.T("settings.geraetWaehlen"), outBtn),
                 Einstellung.Zeile(I18n.T("settings.senden"), I18n.T("settings.sendenHint"), new Wahl(new[]
-                    { I18n.T("settings.vad"), I18n.T("settings.tastePtt"), I18n.T("settings.mikroStumm") }, (int)sendeModus, big)),
-                Einstellung.Zeile(I18n.T("settings.vad"), I18n.T("settings.vadHint"), WertRegler(-50, 0, 1, einst.VadPegel, bif, vadWert)),
+                    { I18n.T("settings.vad"), I18n.T("settings.tastePtt"), I18n.T("settings.mikroStumm") }, (int)sendeModus, SendeModusSetzen)),
+                Einstellung.Zeile(I18n.T("settings.vad"), I18n.T("settings.vadHint"), WertRegler(-50, 0, 1, einst.VadPegel, VadPegelSetzen, vadWert)),
                 Einstellung.Zeile(I18n.T("settings.reichweite"), I18n.T("settings.reichweiteHint"), reichweiteWahl),
-                Einstellung.Zeile(I18n.T("settings.voiceGesamt"), I18n.T("settings.voiceGesamtHint"), WertRegler(0, 200, 5, einst.VoiceGesamt * 100, bih, gesamtWert)),
-                Einstellung.Zeile(I18n.T("settings.mikroPegel"), I18n.T("settings.mikroPegelHint"), WertRegler(0, 100, 5, 100, bii, mikroWert)),
+                Einstellung.Zeile(I18n.T("settings.voiceGesamt"), I18n.T("settings.voiceGesamtHint"), WertRegler(0, 200, 5, einst.VoiceGesamt * 100, VoiceGesamtSetzen, gesamtWert)),
+                Einstellung.Zeile(I18n.T("settings.mikroPegel"), I18n.T("settings.mikroPegelHint"), WertRegler(0, 100, 5, 100, MikrofonPegelSetzen, mikroWert)),
                 Einstellung.Zeile(I18n.T("settings.mikroStumm"), I18n.T("settings.mikroStummHint"), mikroStummSchalter),
                 Einstellung.Zeile(I18n.T("settings.tonStumm"), I18n.T("settings.tonStummHint"), tonStummSchalter),
                 voiceSpielerListe,

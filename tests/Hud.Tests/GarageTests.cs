@@ -94,9 +94,9 @@ public class GarageTests
         z["garReleaseBtn"] = knopf;
         z["garAuswahl"] = "slot-2";
         z["garReleaseArm"] = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() - 2600;   // ein zu alter Klick
-        z.Rufe("bfx");
+        z.Rufe("GarageFreilassen");
         Assert.Equal(I18n.T("postfach.sure"), knopf.Text);
-        z.Rufe("bfx");
+        z.Rufe("GarageFreilassen");
         Assert.Equal(I18n.T("garage.release"), knopf.Text);
         Assert.Null(z["garAuswahl"]);
         for (int i = 0; i < 100 && !b.Zeilen.Contains("DELETE /v1/me/garage/slot-2"); i++) Thread.Sleep(50);
