@@ -56,8 +56,7 @@ internal sealed class LexikonPanel
                 _diet = k;
                 foreach ((string, Chip) eintrag in _dietListe)
                 {
-                    string schluessel = eintrag.Item1;
-                    eintrag.Item2.Selected = schluessel == k;
+                    eintrag.Item2.Selected = eintrag.Item1 == k;
                 }
                 BaueGrid();
             })
@@ -212,10 +211,10 @@ internal sealed class LexikonPanel
             Vortice.Direct2D1.ID2D1Bitmap url = ctx.Images.Get(DinoBild.Url(_e.Art));
             if (url != null)
             {
-                float num = Math.Min((base.Bounds.Width - 16f) / url.Size.Width, 74f / url.Size.Height);
-                float num2 = url.Size.Width * num;
-                float num3 = url.Size.Height * num;
-                ctx.Dc.DrawBitmap(url, new V::Rect(base.Bounds.X + (base.Bounds.Width - num2) / 2f, base.Bounds.Y + 8f + (74f - num3) / 2f, num2, num3), 1f, Vortice.Direct2D1.BitmapInterpolationMode.Linear, new V::Rect(0f, 0f, url.Size.Width, url.Size.Height));
+                float massstab = Math.Min((base.Bounds.Width - 16f) / url.Size.Width, 74f / url.Size.Height);
+                float breite = url.Size.Width * massstab;
+                float hoehe = url.Size.Height * massstab;
+                ctx.Dc.DrawBitmap(url, new V::Rect(base.Bounds.X + (base.Bounds.Width - breite) / 2f, base.Bounds.Y + 8f + (74f - hoehe) / 2f, breite, hoehe), 1f, Vortice.Direct2D1.BitmapInterpolationMode.Linear, new V::Rect(0f, 0f, url.Size.Width, url.Size.Height));
             }
             else
             {

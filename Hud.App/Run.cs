@@ -39,7 +39,7 @@ internal static partial class Program
             Func<bool> auth = () => session.IsAuthenticated;
             einst = Einstellungen.Laden();
             accentIndex = Math.Clamp(einst.AccentIndex, 0, Theme.RankColors.Length - 1);
-            Theme.Current.SetAccent(einst.AccentCustom ?? Theme.RankColors[accentIndex].Item2);
+            Theme.Current.SetAccent(einst.AccentCustom ?? Theme.RankColors[accentIndex].Rgb);
             Theme.Current.SetPanelAlpha(einst.PanelAlpha);
             Theme.HudAlpha = einst.HudAlpha;
             Fx.Level = (FxLevel)einst.FxLevel;

@@ -20,8 +20,8 @@ internal static class Easing
     public static float OutCubic(float t)
     {
         t = Clamp01(t);
-        float num = 1f - t;
-        return 1f - num * num * num;
+        float rest = 1f - t;
+        return 1f - rest * rest * rest;
     }
 
     public static float InOut(float t)

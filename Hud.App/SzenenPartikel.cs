@@ -60,26 +60,26 @@ internal sealed class Partikel
 
     public void Schritt(float dt, double zeit)
     {
-        int num = 0;
-        float num2 = MathF.Max(0f, 1f - Bremse * dt);
+        int aktiv = 0;
+        float daempfung = MathF.Max(0f, 1f - Bremse * dt);
         for (int i = 0; i < _t.Length; i++)
         {
-            ref Teil reference = ref _t[i];
-            if (!(reference.Alter >= reference.Dauer))
+            ref Teil teil = ref _t[i];
+            if (!(teil.Alter >= teil.Dauer))
             {
-                reference.Alter += dt;
-                reference.VY += Schwerkraft * dt;
-                reference.VX *= num2;
-                reference.VY *= num2;
-                reference.X += (reference.VX + ((Wackeln != 0f) ? (MathF.Sin((float)zeit * 3.1f + reference.Phase) * Wackeln) : 0f)) * dt;
-                reference.Y += reference.VY * dt;
-                if (reference.Alter < reference.Dauer)
+                teil.Alter += dt;
+                teil.VY += Schwerkraft * dt;
+                teil.VX *= daempfung;
+                teil.VY *= daempfung;
+                teil.X += (teil.VX + ((Wackeln != 0f) ? (MathF.Sin((float)zeit * 3.1f + teil.Phase) * Wackeln) : 0f)) * dt;
+                teil.Y += teil.VY * dt;
+                if (teil.Alter < teil.Dauer)
                 {
-                    num++;
+                    aktiv++;
                 }
             }
         }
-        Aktiv = num;
+        Aktiv = aktiv;
     }
 
     public void Zeichne(UiContext ctx, SzenenPinsel pinsel, GradientStop[] glow = null)
@@ -89,26 +89,24 @@ internal sealed class Partikel
             Teil t = _t[i];
             if (!(t.Alter >= t.Dauer))
             {
-                float num = t.Alter / t.Dauer;
-                float num2 = t.Farbe.A * MathF.Min(1f, num * 8f) * (1f - num * num);
-                if (!(num2 <= 0.01f))
+                float alter = t.Alter / t.Dauer;
+                float alpha = t.Farbe.A * MathF.Min(1f, alter * 8f) * (1f - alter * alter);
+                if (!(alpha <= 0.01f))
                 {
-                    Vector2 vector = new Vector2(t.X, t.Y);
+                    Vector2 mitte = new Vector2(t.X, t.Y);
                     if (glow != null)
                     {
-                        pinsel.Glow(ctx, glow, vector, t.Groesse * 4f, t.Groesse * 4f, num2 * 0.5f);
+                        pinsel.Glow(ctx, glow, mitte, t.Groesse * 4f, t.Groesse * 4f, alpha * 0.5f);
                     }
-                    SzenenPinsel szenenPinsel = pinsel;
-                    UiContext ctx2 = ctx;
-                    Color4 farbe = new Color4(t.Farbe.R, t.Farbe.G, t.Farbe.B, num2);
-                    ID2D1SolidColorBrush solidColorBrush = szenenPinsel.Voll(ctx2, in farbe);
+                    Color4 farbe = new Color4(t.Farbe.R, t.Farbe.G, t.Farbe.B, alpha);
+                    ID2D1SolidColorBrush pinselVoll = pinsel.Voll(ctx, in farbe);
                     if (t.Stern)
                     {
-                        float num3 = t.Groesse * 2.6f;
-                        ctx.Dc.DrawLine(vector - new Vector2(num3, 0f), vector + new Vector2(num3, 0f), solidColorBrush, 1.1f);
-                        ctx.Dc.DrawLine(vector - new Vector2(0f, num3), vector + new Vector2(0f, num3), solidColorBrush, 1.1f);
+                        float strahl = t.Groesse * 2.6f;
+                        ctx.Dc.DrawLine(mitte - new Vector2(strahl, 0f), mitte + new Vector2(strahl, 0f), pinselVoll, 1.1f);
+                        ctx.Dc.DrawLine(mitte - new Vector2(0f, strahl), mitte + new Vector2(0f, strahl), pinselVoll, 1.1f);
                     }
-                    ctx.Dc.FillEllipse(new Ellipse(in vector, t.Groesse, t.Groesse), solidColorBrush);
+                    ctx.Dc.FillEllipse(new Ellipse(in mitte, t.Groesse, t.Groesse), pinselVoll);
                 }
             }
         }

@@ -85,15 +85,15 @@ internal sealed class SzenenPinsel
 
     public static GradientStop[] Stops(params (float Position, uint Hex, float Alpha)[] s)
     {
-        GradientStop[] array = new GradientStop[s.Length];
+        GradientStop[] stops = new GradientStop[s.Length];
         for (int i = 0; i < s.Length; i++)
         {
-            array[i] = new GradientStop
+            stops[i] = new GradientStop
             {
                 Position = s[i].Position,
                 Color = Hud.Ui.Theme.FromHex(s[i].Hex, s[i].Alpha)
             };
         }
-        return array;
+        return stops;
     }
 }
