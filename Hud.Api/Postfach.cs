@@ -50,8 +50,8 @@ public sealed class Postfach
         _geladenAus = datei;
         try
         {
-            var all = File.Exists(Datei())
-                ? JsonSerializer.Deserialize<List<Note>>(File.ReadAllText(Datei()), BfClient.Json)
+            var all = File.Exists(datei)
+                ? JsonSerializer.Deserialize<List<Note>>(File.ReadAllText(datei), BfClient.Json)
                 : null;
             _items = (all ?? new List<Note>())
                 .Where(n => n.Text.Length > 0 && n.Ts > 0)
