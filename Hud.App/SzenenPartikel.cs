@@ -89,8 +89,8 @@ internal sealed class Partikel
             Teil t = _t[i];
             if (!(t.Alter >= t.Dauer))
             {
-                float alter = t.Alter / t.Dauer;
-                float alpha = t.Farbe.A * MathF.Min(1f, alter * 8f) * (1f - alter * alter);
+                float lebensAnteil = t.Alter / t.Dauer;
+                float alpha = t.Farbe.A * MathF.Min(1f, lebensAnteil * 8f) * (1f - lebensAnteil * lebensAnteil);
                 if (!(alpha <= 0.01f))
                 {
                     Vector2 mitte = new Vector2(t.X, t.Y);
