@@ -372,7 +372,8 @@ internal sealed class RudelPanel
 
         var s = _svc.State;
         var gesperrt = !s.KeinRudel && !s.Ich.AufSpezies;
-        _chip.Text = s.KeinRudel || !s.Loaded ? "—" : "🦴 " + I18n.FmtInt(s.KasseKnochen);
+        _chip.Text = s.KeinRudel || !s.Loaded ? "—"
+            : gesperrt ? Galaktisch.Verzerre(I18n.T("rudel.kasse")) : "🦴 " + I18n.FmtInt(s.KasseKnochen);
         _chip.Selected = s.KasseRueckstand;
 
         _spendeWert.Text = $"{_spende.Value:0} 🦴 = ⚡ {I18n.FmtInt((long)_spende.Value * s.PunkteJeKnochen)}";

@@ -316,4 +316,17 @@ public class RudelTests
         Assert.DoesNotContain(p.Widgets, w => PanelLauf.Text(w) is var t && (t == T("rudel.fehdeStellen") || t == T("rudel.auftragNeu")
             || t == T("rudel.boten") || t == T("rudel.zurueckziehen")));
     }
+
+    [Fact]
+    public void FremdeSpezies_SperrtAuchDieKasse_UeberDenNaechstenFrameHinaus()
+    {
+        using var b = new BackendFixture();
+        var daten = b.Daten();
+        daten["GET /v1/me/rudel"]!["ich"]!["aufSpezies"] = false;
+        b.Ersetze(daten);
+        var (p, _) = Rudel(b);
+        p.Warte<Label>(T("rudel.fremdeSpezies"));
+        p.Bis(() => true, "ein Frame mehr");
+        Assert.Equal(Galaktisch.Verzerre(T("rudel.kasse")), p.Widgets.OfType<Chip>().Single().Text);
+    }
 }
