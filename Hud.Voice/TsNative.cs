@@ -27,11 +27,11 @@ public static partial class TsNative
     {
         public IntPtr onConnectStatusChangeEvent;                           // 1
         private IntPtr _2, _3, _4, _5, _6, _7, _8, _9;
-        public IntPtr onTalkStatusChangeEvent;                              // 10
+        public IntPtr onClientMoveEvent;                                    // 10
         private IntPtr _11, _12, _13, _14, _15, _16, _17, _18, _19;
-        public IntPtr onClientMoveEvent;                                    // 20
+        public IntPtr onServerErrorEvent;                                   // 20
         private IntPtr _21, _22;
-        public IntPtr onServerErrorEvent;                                   // 23
+        public IntPtr onTalkStatusChangeEvent;                              // 23
         private IntPtr _24, _25, _26, _27, _28, _29, _30, _31, _32, _33, _34, _35, _36, _37,
             _38, _39, _40, _41, _42, _43, _44, _45, _46, _47, _48, _49, _50;
     }

@@ -180,7 +180,7 @@ unsigned ts3client_startConnection(uint64_t h, const char *identitaet, const cha
     status(h, 3, 0);
     status(h, 4, 0);
     for (int i = 0; i < n; i++)
-        if (cl[i].wert[TALKING] && funcs[9]) ((TalkFn)funcs[9])(h, 1, 0, cl[i].id);
+        if (cl[i].wert[TALKING] && funcs[22]) ((TalkFn)funcs[22])(h, 1, 0, cl[i].id);
     return 0;
 }
 
