@@ -424,7 +424,6 @@ internal sealed class RudelPanel
             if (gesperrt)
             {
                 _sperrHinweis.Text = I18n.T("rudel.fremdeSpezies");
-                _chip.Text = Galaktisch.Verzerre(I18n.T("rudel.kasse"));
             }
 
             _mitglieder.Children.Clear();
